@@ -1,0 +1,5 @@
+namespace EvvoBex.Yonetim.Core;
+
+public sealed partial class SambaDb
+{
+}

@@ -1,0 +1,431 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using EvvoBex.Yonetim.Core;
+using EvvoBex.Yonetim.Views;
+
+namespace EvvoBex.Yonetim
+{
+    public sealed partial class MainViewModel : ObservableObject, IHost
+    {
+        public Category SelectedCategory
+        {
+            get => _selectedCategory;
+            set
+            {
+                if (SetProperty(ref _selectedCategory, value))
+                {
+                    CategoryNameEdit = value?.Name ?? "";
+                    RenameCategoryCommand.NotifyCanExecuteChanged();
+                    MoveCategoryUpCommand.NotifyCanExecuteChanged();
+                    MoveCategoryDownCommand.NotifyCanExecuteChanged();
+                    DeleteCategoryCommand.NotifyCanExecuteChanged();
+                }
+            }
+        }
+        public string CategoryNameEdit { get => _categoryNameEdit; set => SetProperty(ref _categoryNameEdit, value); }
+        public string NewCategoryName
+        {
+            get => _newCategoryName;
+            set { if (SetProperty(ref _newCategoryName, value)) AddCategoryCommand.NotifyCanExecuteChanged(); }
+        }
+        public MasaRow SelectedMasa
+        {
+            get => _selectedMasa;
+            set { if (SetProperty(ref _selectedMasa, value)) RemoveMasaCommand.NotifyCanExecuteChanged(); }
+        }
+        public string NewMasaName { get => _newMasaName; set { if (SetProperty(ref _newMasaName, value)) AddMasaCommand.NotifyCanExecuteChanged(); } }
+        public string BulkMasaPrefix { get => _bulkMasaPrefix; set { if (SetProperty(ref _bulkMasaPrefix, value)) AddMasasBulkCommand.NotifyCanExecuteChanged(); } }
+        public string BulkMasaCount { get => _bulkMasaCount; set { if (SetProperty(ref _bulkMasaCount, value)) AddMasasBulkCommand.NotifyCanExecuteChanged(); } }
+
+        // Toplu fiyat
+        public Category SelectedBulkTarget
+        {
+            get => _selectedBulkTarget;
+            set { if (SetProperty(ref _selectedBulkTarget, value)) LoadBulkScopeAsync(); }
+        }
+        public int BulkModeIndex { get => _bulkModeIndex; set { if (SetProperty(ref _bulkModeIndex, value)) RecomputeBulk(); } }
+        public string BulkValue { get => _bulkValue; set { if (SetProperty(ref _bulkValue, value)) RecomputeBulk(); } }
+        public int RoundIndex { get => _roundIndex; set { if (SetProperty(ref _roundIndex, value)) RecomputeBulk(); } }
+
+        // Yazıcı eşleme
+        public PrinterMapRow SelectedPrinterMap
+        {
+            get => _selectedPrinterMap;
+            set
+            {
+                if (SetProperty(ref _selectedPrinterMap, value))
+                {
+                    // The editors are refilled from the id lists when the selection changes. An id
+                    // with no matching entry leaves the editor null.
+                    MapPrinter = value == null ? null : FindRef(PrinterRefs, value.PrinterId);
+                    MapTemplate = value == null ? null : FindRef(TemplateRefs, value.TemplateId);
+                    OnPropertyChanged(nameof(MapHeader));
+                    SaveMapCommand.NotifyCanExecuteChanged();
+                }
+            }
+        }
+        public NamedRef MapPrinter { get => _mapPrinter; set { if (SetProperty(ref _mapPrinter, value)) SaveMapCommand.NotifyCanExecuteChanged(); } }
+        public NamedRef MapTemplate { get => _mapTemplate; set { if (SetProperty(ref _mapTemplate, value)) SaveMapCommand.NotifyCanExecuteChanged(); } }
+        public string MapHeader => SelectedPrinterMap?.Display ?? "Bir yazdırma görevi seçin";
+        public string SelectedWindowsPrinter { get => _selectedWindowsPrinter; set { if (SetProperty(ref _selectedWindowsPrinter, value)) TestPrintCommand.NotifyCanExecuteChanged(); } }
+
+        // Pasife alınan ürünler
+        public OffMenuProduct SelectedOffMenu { get => _selectedOffMenu; set { if (SetProperty(ref _selectedOffMenu, value)) ReAddToMenuCommand.NotifyCanExecuteChanged(); } }
+        public Category ReAddCategory { get => _reAddCategory; set { if (SetProperty(ref _reAddCategory, value)) ReAddToMenuCommand.NotifyCanExecuteChanged(); } }
+
+        // Veri aktarım
+        public string ImportFile { get => _importFile; set => SetProperty(ref _importFile, value); }
+        public string ImportSummary { get => _importSummary; set => SetProperty(ref _importSummary, value); }
+
+        // Ayarlar / geçmiş
+        public bool AutoBackup { get => _cfg.AutoBackupBeforeRisky; set { if (_cfg.AutoBackupBeforeRisky != value) { _cfg.AutoBackupBeforeRisky = value; ConfigStore.Save(_cfg); OnPropertyChanged(); } } }
+        public AuditEntry SelectedHistory { get => _selectedHistory; set { if (SetProperty(ref _selectedHistory, value)) UndoSelectedCommand.NotifyCanExecuteChanged(); } }
+        public string HistorySearch { get => _historySearch; set { if (SetProperty(ref _historySearch, value)) HistoryView.Refresh(); } }
+        public string HistoryFile => AuditLog.FilePath;
+
+        // ---------------- yardımcılar ----------------
+
+        private static NamedRef? FindRef(IEnumerable<NamedRef> list, int id)
+        {
+            foreach (var r in list) if (r.Id == id) return r;
+            return null;
+        }
+
+        private bool FilterProduct(object o)
+        {
+            if (o is not Product p) return false;
+            // An empty or whitespace search shows every product. Otherwise the trimmed text is
+            // matched case-insensitively against name, category or barcode.
+            if (string.IsNullOrWhiteSpace(_search)) return true;
+            var s = _search.Trim();
+            return p.Name.Contains(s, StringComparison.OrdinalIgnoreCase)
+                || p.Category.Contains(s, StringComparison.OrdinalIgnoreCase)
+                || p.Barcode.Contains(s, StringComparison.OrdinalIgnoreCase);
+        }
+
+        private bool FilterHistory(object o)
+        {
+            if (o is not AuditEntry e) return false;
+            if (string.IsNullOrWhiteSpace(_historySearch)) return true;
+            var s = _historySearch.Trim();
+            return e.Action.Contains(s, StringComparison.OrdinalIgnoreCase)
+                || e.Detail.Contains(s, StringComparison.OrdinalIgnoreCase)
+                || e.User.Contains(s, StringComparison.OrdinalIgnoreCase)
+                || e.TimeText.Contains(s);
+        }
+
+        public async Task InitAsync()
+        {
+            Busy = true;
+            Status = "Yükleniyor…";
+            try
+            {
+                ScreenMenus.Clear();
+                ScreenMenus.Add(new ScreenMenu { Id = 0, Name = "Tüm menüler" });
+                foreach (var m in await _db.GetScreenMenusAsync()) ScreenMenus.Add(m);
+                // The field is assigned directly so the property setter's side effects do not run
+                // before Overview and the products load.
+                _selectedMenu = ScreenMenus[0];
+                OnPropertyChanged(nameof(SelectedMenu));
+
+                Overview = await _db.GetOverviewAsync();
+                // AuditLog.Database is set before any reload, so audit entries written later carry
+                // the database taken from the overview.
+                AuditLog.Database = Overview.Database;
+                await ReloadMenuAsync();
+
+                await RefreshOverviewExtrasAsync();
+            }
+            catch (Exception ex) { Status = "Hata: " + ex.Message; }
+            finally { Busy = false; }
+        }
+
+        private async Task RefreshOverviewExtrasAsync()
+        {
+            try
+            {
+                // Reading the backup history can fail without msdb access. That failure only
+                // changes the status text and does not stop startup.
+                var last = (await _db.GetBackupsAsync(1)).FirstOrDefault();
+                LastBackupText = last == null ? "Hiç yedek alınmamış" : $"{last.FinishedText} · {last.SizeText}";
+            }
+            catch { LastBackupText = "Okunamadı (msdb erişimi yok)"; }
+
+            var la = AuditLog.Last();
+            LastActionText = la == null ? "Henüz işlem yok" : $"{la.TimeText} · {la.Action}";
+
+            try
+            {
+                // A failure to count off-menu products is ignored, and OffMenuCount keeps its
+                // previous value.
+                var off = await _db.GetOffMenuProductsAsync();
+                OffMenuCount = off.Count;
+            }
+            catch { }
+        }
+
+        private async Task ReloadMenuAsync()
+        {
+            Busy = true;
+            try
+            {
+                // Id 0 is the "Tüm menüler" placeholder added in InitAsync. It maps to null,
+                // meaning no menu filter.
+                int? mid = (_selectedMenu != null && _selectedMenu.Id != 0) ? _selectedMenu.Id : null;
+                Products.Clear();
+                foreach (var p in await _db.GetProductsAsync(mid, null)) Products.Add(p);
+                ProductsView.Refresh();
+
+                Categories.Clear();
+                foreach (var c in await _db.GetCategoriesAsync(mid)) Categories.Add(c);
+                BulkTargets.Clear();
+                BulkTargets.Add(new Category { Id = 0, Name = "★ Tüm menü (tüm kategoriler)" });
+                foreach (var c in Categories) BulkTargets.Add(c);
+                // The backing field is set directly so LoadBulkScopeAsync is not triggered during
+                // a reload. The view is then notified by hand. Each reload resets the bulk target
+                // to the whole-menu entry, Id 0.
+                _selectedBulkTarget = BulkTargets[0];
+                OnPropertyChanged(nameof(SelectedBulkTarget));
+
+                // Default selections are filled only when they are still null, so a reload keeps a
+                // choice the user already made.
+                if (SelectedAddCategory == null && Categories.Count > 0) SelectedAddCategory = Categories[0];
+                if (BulkProductCategory == null && Categories.Count > 0) BulkProductCategory = Categories[0];
+                if (ReAddCategory == null && Categories.Count > 0) ReAddCategory = Categories[0];
+
+                Status = $"{Products.Count} satır · {Categories.Count} kategori yüklendi.";
+            }
+            catch (Exception ex) { Status = "Hata: " + ex.Message; }
+            finally { Busy = false; }
+        }
+
+        /// <summary>Riskli bir işlemden önce otomatik yedek. Başarısız olursa yine de devam edilsin mi ister.</summary>
+        private async Task<bool> EnsureBackupAsync(string reason)
+        {
+            if (!_cfg.AutoBackupBeforeRisky) return true;
+            // Within the cooldown window after the last successful automatic backup, risky actions
+            // skip the backup. A negative cooldown is clamped to 0. With a cooldown of 10 minutes,
+            // an action 4 minutes after a backup takes none.
+            if ((DateTime.Now - _lastAutoBackup).TotalMinutes < Math.Max(0, _cfg.AutoBackupCooldownMinutes)) return true;
+            Status = "Güvenlik yedeği alınıyor…";
+            try
+            {
+                var file = await _db.BackupAsync("Otomatik: " + reason);
+                // The timestamp is set only on success, so a failed backup does not start the
+                // cooldown and the next risky action tries again.
+                _lastAutoBackup = DateTime.Now;
+                AuditLog.Write("Otomatik yedek", reason + " öncesi → " + file, true);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                var msg = SambaDb.FriendlyBackupError(ex);
+                AuditLog.Write("Otomatik yedek", reason + " öncesi yedek alınamadı: " + msg, false);
+                // Returns true only when the user picks Yes, meaning they choose to go on without
+                // a backup.
+                return MessageBox.Show(
+                    "İşlemden önce güvenlik yedeği alınamadı:\n\n" + msg +
+                    "\n\nYedeksiz devam edilsin mi? (İşlem yine de geri alınabilir.)",
+                    "Yedek alınamadı", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
+            }
+        }
+
+        private static string Money(decimal v) => v.ToString("#,##0.00", TR) + " ₺";
+
+        // ---------------- fiyat düzenleme ----------------
+
+        private async Task SavePriceAsync()
+        {
+            if (SelectedProduct is not { } p) return;
+            if (!TryParsePrice(PriceEdit, out var np)) { Status = "Geçersiz fiyat. Örnek: 25,50"; return; }
+            // Saving an equal price is refused, so no empty audit or undo entry is written.
+            if (np == p.Price) { Status = "Fiyat zaten aynı."; return; }
+
+            if (MessageBox.Show($"\"{p.Name}\" ({p.PortionText})\n{p.PriceText}  →  {Money(np)}\n\nKaydedilsin mi?",
+                "Fiyat güncelle", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
+
+            await Run(async () =>
+            {
+                var old = await _db.SetNormalPriceAsync(p.PortionId, np);
+                // old is null when the portion had no price before. The PriceUndo keeps that null
+                // so undo can tell "no price" apart from zero.
+                AuditLog.Write("Fiyat değiştirildi", $"{p.Name} ({p.PortionText}): {(old.HasValue ? Money(old.Value) : "fiyat yoktu")} → {Money(np)}",
+                    true, "prices", new List<PriceUndo> { new PriceUndo(p.PortionId, old, np) });
+                await ReloadMenuAsync();
+                Status = $"Fiyat güncellendi ({(old.HasValue ? old.Value.ToString("0.00") : "yoktu")} → {np:0.00}). " + await CacheNoteAsync();
+            }, "Fiyat güncellenemedi");
+        }
+
+        // ---------------- çoklu porsiyon ----------------
+
+        private async Task LoadPortionsAsync(Product? p)
+        {
+            // The pending-deletion list is cleared on every product switch, so portion deletions
+            // that were never saved are discarded.
+            _deletedPortionIds.Clear();
+            Portions.Clear();
+            SelectedPortion = null;
+            if (p is null) return;
+            await Run(async () =>
+            {
+                foreach (var (pid, pname, mult, price) in await _db.GetPortionsAsync(p.ItemId))
+                    Portions.Add(new PortionEdit { Id = pid, Name = pname, Multiplier = mult, Price = price });
+            }, "Porsiyonlar yüklenemedi");
+        }
+
+        private void AddPortion()
+        {
+            // The first portion of an empty list gets the default name "Normal". Later ones start
+            // blank, so the user must name them before saving.
+            var pe = new PortionEdit { Id = 0, Name = Portions.Count == 0 ? "Normal" : "", Multiplier = 1, Price = 0m };
+            Portions.Add(pe);
+            SelectedPortion = pe;
+        }
+
+        private void DeletePortion()
+        {
+            if (SelectedPortion is not { } pe) return;
+            // At least one portion must remain. Only rows already stored (Id > 0) are queued for
+            // database deletion; unsaved rows are just dropped from the list.
+            if (Portions.Count <= 1) { Status = "Üründe en az bir porsiyon kalmalı."; return; }
+            if (pe.Id > 0) _deletedPortionIds.Add(pe.Id);
+            Portions.Remove(pe);
+            SelectedPortion = null;
+        }
+
+        // ---------------- ürün düzenleme (ad + barkod + porsiyonlar) ----------------
+
+        private async Task SaveProductAsync()
+        {
+            if (SelectedProduct is not { } p) return;
+
+            var name = (ProductNameEdit ?? "").Trim();
+            if (name.Length == 0) { Status = "Ürün adı boş olamaz."; return; }
+            // Only portions with a non-blank name count toward the at-least-one rule and the
+            // duplicate check. Blank-named rows still go to SavePortionsAsync.
+            if (Portions.Count(x => !string.IsNullOrWhiteSpace(x.Name)) == 0) { Status = "En az bir porsiyon olmalı."; return; }
+            // Duplicates are found on trimmed names with current-culture case-insensitive
+            // comparison, so "Büyük" and " büyük" clash.
+            var dup = Portions.Where(x => !string.IsNullOrWhiteSpace(x.Name)).GroupBy(x => x.Name.Trim(), StringComparer.CurrentCultureIgnoreCase)
+                .Where(g => g.Count() > 1).Select(g => g.Key).ToList();
+            if (dup.Count > 0) { Status = "Aynı adda iki porsiyon olamaz: " + string.Join(", ", dup); return; }
+
+            int keepId = p.ItemId;
+            await Run(async () =>
+            {
+                // The snapshot is taken before the update and portion save, so the "productEdit"
+                // audit entry holds the old name and portions for undo.
+                var snap = await _db.SnapshotProductEditAsync(keepId, name);
+
+                await _db.UpdateProductAsync(keepId, name, p.GroupCode, ProductBarcodeEdit);
+                await _db.SavePortionsAsync(keepId,
+                    Portions.Select(x => (x.Id, x.Name, x.Multiplier, x.Price)),
+                    _deletedPortionIds.ToList());
+
+                var pText = string.Join(", ", Portions.Select(x => x.Name + " " + Money(x.Price)));
+                AuditLog.Write("Ürün düzenlendi",
+                    $"\"{snap.Name}\" → \"{name}\" · barkod: {ProductBarcodeEdit} · porsiyonlar: {pText}",
+                    true, "productEdit", snap);
+
+                // A reload replaces the Product instances, so the edited item is found again by
+                // ItemId to keep it selected.
+                await ReloadMenuAsync();
+                foreach (var q in Products)
+                    if (q.ItemId == keepId) { SelectedProduct = q; break; }
+                Status = $"Kaydedildi → \"{name}\" ({Portions.Count} porsiyon). " + await CacheNoteAsync();
+            }, "Kaydedilemedi");
+        }
+
+        private async Task DeleteProductAsync()
+        {
+            if (SelectedProduct is not { } p) return;
+            await DeleteOrHideAsync(new List<int> { p.ItemId }, $"\"{p.Name}\"");
+        }
+
+        /// <summary>Seçili/işaretli ürünleri toplu siler veya pasife alır.</summary>
+        public async Task DeleteByIdsAsync(List<int> ids)
+        {
+            // Duplicate ids are removed first, so the label count and the per-id sold total do not
+            // double-count.
+            ids = ids.Distinct().ToList();
+            if (ids.Count == 0) { Status = "Silmek için satırları seçin (Ctrl ile çoklu) ya da kutucukları işaretleyin."; return; }
+            await DeleteOrHideAsync(ids, $"{ids.Count} ürün");
+        }
+
+        /// <summary>
+        /// Checks in order: open-ticket usage, then sales history, then the backup, then the real
+        /// delete. If open tickets are found, the only choice offered is hiding, and the method
+        /// returns whatever the answer.
+        /// </summary>
+        private async Task DeleteOrHideAsync(List<int> ids, string label)
+        {
+            var open = new List<(int Id, string Name, int Count)>();
+            // If the open-ticket query throws, open stays empty and the flow goes on to the
+            // sales-history check as if no ticket held the items.
+            try { open = await _db.GetOpenTicketUsageAsync(ids); } catch { }
+            if (open.Count > 0)
+            {
+                var detail = string.Join("\n", open.Take(8).Select(o => $"  • {o.Name} ({o.Count} sipariş)"));
+                var yes = MessageBox.Show(
+                    $"Şu an AÇIK adisyonda olan ürün var:\n\n{detail}\n\nAçık adisyondaki ürün silinemez; SambaPOS o adisyonu hesaplarken hataya düşer.\n\nBunun yerine menüden kaldırılsın mı (pasife al)? Ürün POS'ta görünmez, açık adisyon etkilenmez; adisyon kapandıktan sonra isterseniz silebilirsiniz.",
+                    "Ürün açık adisyonda", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+                if (yes == MessageBoxResult.Yes) await HideProductsAsync(ids, label);
+                return;
+            }
+            int sold = 0;
+            // Order counts are summed over all ids, so for a bulk delete the message shows the
+            // total across products. A query failure leaves sold at whatever it had reached, often
+            // 0, which shows the plain delete prompt.
+            try { foreach (var id in ids) sold += await _db.GetOrderCountAsync(id); }
+            catch { /* POS veritabanına erişilemiyorsa sadece genel onay sorulur */ }
+            var msg = sold > 0
+                ? $"{label} için geçmişte {sold} satış satırı var.\n\n" +
+                  "Öneri: SİLMEK yerine MENÜDEN KALDIRIN (pasife alın): ürün POS'ta görünmez, satış raporları bozulmaz, istediğiniz zaman geri eklenir.\n\n" +
+                  "Evet = Menüden kaldır (önerilen)\nHayır = Yine de tamamen sil\nİptal = Vazgeç"
+                : $"{label} TAMAMEN silinsin mi?\n\nFiyat, porsiyon ve menü butonu da silinir.\n\n" +
+                  "Evet = Tamamen sil\nHayır = Silme, sadece menüden kaldır (pasife al)\nİptal = Vazgeç";
+            var ans = MessageBox.Show(msg, "Ürün sil", MessageBoxButton.YesNoCancel,
+                sold > 0 ? MessageBoxImage.Warning : MessageBoxImage.Question);
+            if (ans == MessageBoxResult.Cancel) return;
+            // The Yes/No meaning swaps with sold. With sales history Yes hides; without it Yes
+            // deletes and No hides. Any change to the message texts must keep this mapping in
+            // step.
+            if ((sold > 0 && ans == MessageBoxResult.Yes) || (sold == 0 && ans == MessageBoxResult.No))
+            { await HideProductsAsync(ids, label); return; }
+            // The backup comes only after the user has chosen a full delete. Hiding paths return
+            // earlier and never trigger a backup. A false result here means the backup failed and
+            // the user declined to go on.
+            if (!await EnsureBackupAsync(label + " silme")) return;
+
+            await Run(async () =>
+            {
+                // The rows are snapshotted before the delete so the "restoreRows" audit entry can
+                // bring them back. Taking the snapshot after DeleteProductsBulkAsync would capture
+                // nothing.
+                var snap = await _db.SnapshotProductsAsync(ids);
+                var names = string.Join(", ", snap.Where(s => s.Table == "MenuItems").Select(s => Convert.ToString(s.Get("Name"))));
+                var n = await _db.DeleteProductsBulkAsync(ids);
+                AuditLog.Write("Ürün silindi", $"{n} ürün: {names}", true, "restoreRows", snap);
+                await ReloadMenuAsync();
+                Status = $"{n} ürün silindi (Geri Al ile geri getirilebilir). " + await CacheNoteAsync();
+            }, "Silme başarısız");
+        }
+
+        // ---------------- pasife al / geri al ----------------
+
+        private async Task HideSelectedProductAsync()
+        {
+            if (SelectedProduct is not { } p) return;
+            if (MessageBox.Show(
+                $"\"{p.Name}\" menüden kaldırılsın mı (pasife al)?\n\nÜrün, fiyatları ve satış geçmişi silinmez; POS'ta görünmez. \"Pasif Ürünler\" ekranından geri eklenebilir.",
+                "Pasife al", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
+            await HideProductsAsync(new List<int> { p.ItemId }, $"\"{p.Name}\"");
+        }
+    }
+}
