@@ -179,7 +179,7 @@ public static class PcInfo
                 {
                     double mem = proc.WorkingSet64 / 1_048_576.0;
                     string name = proc.ProcessName;
-                    all.Add(new ProcInfo(name, proc.Id, mem));
+                    all.Add(new ProcInfo(name, proc.Id, mem, ""));
                     // Memory from every sqlservr instance is added together, and each one is
                     // counted.
                     if (name.Equals("sqlservr", StringComparison.OrdinalIgnoreCase))

@@ -5,6 +5,21 @@ namespace EvvoBex.Yonetim.Core;
 /// <summary>Grid'in tek satırının anlık-görüntüsü: kolon adı → string değer (NULL=null).</summary>
 public sealed class RowSnap
 {
+    public RowSnap() { }
+    public RowSnap(string table, int id, List<ColVal> cols) { Table = table; Cols = cols; }
+    /// <summary>Fiyat satırı görüntüsü: Id ve Price.</summary>
+    public RowSnap(int id, decimal price) { Cols = [ColVal.From("Id", id), ColVal.From("Price", price)]; }
+
+    /// <summary>Okuyucunun o anki satırı; timestamp/rowversion kolonları alınmaz.</summary>
+    public static RowSnap From(SqlDataReader r, string table = "")
+    {
+        var snap = new RowSnap { Table = table };
+        for (int i = 0; i < r.FieldCount; i++)
+            if (r.GetDataTypeName(i).ToLowerInvariant() is not ("timestamp" or "rowversion"))
+                snap.Cols.Add(ColVal.From(r.GetName(i), r.IsDBNull(i) ? null : r.GetValue(i)));
+        return snap;
+    }
+
     public string Table { get; set; } = "";
     public List<ColVal> Cols { get; set; } = new();
     /// <summary>
@@ -19,6 +34,9 @@ public sealed class ColVal
     public string N { get; set; } = "";
     public string T { get; set; } = "s"; // type tag
     public string? V { get; set; }
+
+    public ColVal() { }
+    public ColVal(string name, object? v) { var c = From(name, v); N = c.N; T = c.T; V = c.V; }
 
     private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
     /// <summary>

@@ -9,38 +9,6 @@ using Microsoft.Win32;
 
 namespace EvvoBex.Yonetim.Core;
 
-/// <summary>Tarama sonucu bulunan SQL sunucusu.</summary>
-public sealed record FoundServer
-{
-    public string Server { get; init; } = "";
-    /// <summary>Bu bilgisayarda kurulu örnek mi? (localdb hariç)</summary>
-    public bool IsLocal { get; init; }
-    /// <summary>Kaynak: bu bilgisayar / SambaPOS ayarı / ağ.</summary>
-    public string Source { get; init; } = "";
-    public List<FoundDb> Databases { get; init; } = [];
-    /// <summary>Sunucuyla hiç kimlik bilgisiyle bile bağlanılamadıysa neden.</summary>
-    public string? Error { get; set; }
-}
-
-public sealed record FoundDb
-{
-    public string Server { get; init; } = "";
-    public string Database { get; init; } = "";
-    public bool WindowsAuth { get; init; }
-    public string User { get; init; } = "";
-    public string Password { get; init; } = "";
-    /// <summary>dbo.VersionInfo şeması (null = şema tablosu yok).</summary>
-    public int? Version { get; init; }
-    public int Products { get; init; }
-    public int Tickets { get; init; }
-    public DateTime? LastTicket { get; init; }
-    public double SizeMb { get; init; }
-    /// <summary>Bu bilgisayarda herhangi bir SambaPOS ayarı bu veritabanını gösteriyor mu.</summary>
-    public bool InSambaSettings { get; init; }
-
-    public bool LooksLikeMimero => Version.HasValue && Products > 0;
-}
-
 /// <summary>
 /// POS sunucusunu bulmak için: bu bilgisayardaki SambaPOS ayar dosyaları + yerel SQL Server
 /// kurulumları + ağ keşfi (SQL Browser, UDP 1434). Belli bir veritabanı adına bağlı değil;
@@ -112,10 +80,10 @@ public static class DbDiscovery
         return found;
     }
 
-    private sealed record Cred(bool Windows, string User, string Password, string Source);
+    internal sealed record Cred(bool Windows, string User, string Password, string Source);
 
     /// <summary>SambaPOS'un kendi ayar dosyalarından bağlantı bilgileri (veritabanı + kimlik).</summary>
-    private static List<(string server, string db, Cred cred)> SettingsConnections()
+    internal static List<(string server, string db, Cred cred)> SettingsConnections()
     {
         var r = new List<(string, string, Cred)>();
         var common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);

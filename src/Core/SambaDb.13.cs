@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Data.SqlClient;
-using EvvoBex.Yonetim.Services;
 
 namespace EvvoBex.Yonetim.Core;
 

@@ -82,6 +82,27 @@ public sealed partial class SambaDb
         catch { await tx.RollbackAsync(ct); throw; }
     }
 
+    /// <summary>Köşeli parantezli tablo/kolon adı.</summary>
+    private static string SafeIdent(string name) => "[" + name.Replace("]", "]]") + "]";
+
+    private static readonly Dictionary<string, string> EventNames = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["AutomationCommandExecuted"] = "Otomasyon komutu çalıştırıldı",
+        ["TicketCreated"] = "Adisyon oluşturuldu",
+        ["TicketOpened"] = "Adisyon açıldı",
+        ["TicketClosing"] = "Adisyon kapanıyor",
+        ["OrderAdded"] = "Sipariş eklendi",
+        ["PaymentProcessed"] = "Ödeme alındı",
+        ["WorkPeriodStarted"] = "Gün başlatıldı",
+        ["WorkPeriodEnded"] = "Gün sonu yapıldı",
+        ["UserLoggedIn"] = "Kullanıcı giriş yaptı",
+        ["UserLoggedOut"] = "Kullanıcı çıkış yaptı",
+        ["ApplicationStarted"] = "Program başladı",
+    };
+
+    /// <summary>Kural olayının Türkçe adı; bilinmeyen olay kendi adıyla.</summary>
+    public static string EventTr(string eventName) => EventNames.TryGetValue(eventName ?? "", out var t) ? t : eventName ?? "";
+
     public static async Task<List<RowSnap>> QueryRowsAsync(string table, string where,
         SqlConnection c, CancellationToken ct,
         params (string name, object val)[] ps)

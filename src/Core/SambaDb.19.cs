@@ -10,7 +10,7 @@ public sealed partial class SambaDb
     /// entry commits or none does. Returns the user-facing summary text. Any exception, including a
     /// refusal thrown by a case, rolls back all work already done for the entry.
     /// </summary>
-    public async Task<string> UndoAsync(UndoEntry entry, CancellationToken ct)
+    public async Task<string> UndoAsync(AuditEntry entry, CancellationToken ct)
     {
         // Entries without a kind or payload cannot be replayed, so they are rejected before a
         // connection is opened.

@@ -7,7 +7,7 @@ namespace EvvoBex.Yonetim.Core;
 /// <summary>SambaPOS5 SQL Server bağlantısı.</summary>
 public sealed partial class SambaDb
 {
-    public SambaDb(AppConfig cfg, string password) { xx = cfg; xy = password; }
+    public SambaDb(AppConfig cfg, string password) { _config = cfg; _password = password; }
 
     public string ConnectionString
     {
@@ -15,16 +15,16 @@ public sealed partial class SambaDb
         {
             var b = new SqlConnectionStringBuilder
             {
-                DataSource = xx.Server,
-                InitialCatalog = string.IsNullOrWhiteSpace(xx.Database) ? "SambaPOS5" : xx.Database,
+                DataSource = _config.Server,
+                InitialCatalog = string.IsNullOrWhiteSpace(_config.Database) ? "SambaPOS5" : _config.Database,
                 TrustServerCertificate = true,
                 Encrypt = false,
                 ConnectTimeout = 8,
                 ApplicationName = "EvvoBex Yonetim Merkezi",
             };
             // With Windows authentication the stored user and password are ignored.
-            if (xx.WindowsAuth) b.IntegratedSecurity = true;
-            else { b.UserID = xx.User; b.Password = xy; }
+            if (_config.WindowsAuth) b.IntegratedSecurity = true;
+            else { b.UserID = _config.User; b.Password = _password; }
             return b.ConnectionString;
         }
     }
@@ -64,7 +64,7 @@ public sealed partial class SambaDb
         int cat = await ScalarIntAsync(c, "SELECT COUNT(*) FROM ScreenMenuCategories", ct);
         int por = await ScalarIntAsync(c, "SELECT COUNT(*) FROM MenuItemPortions", ct);
         var ver = await ScalarStringAsync(c, "SELECT TOP 1 [Value] FROM ProgramSettings WHERE [Name]='DatabaseVersion'", ct) ?? "";
-        return new Overview { ProductCount = prod, CategoryCount = cat, PortionCount = por, SambaVersion = ver, Database = c.Database, Server = xx.Server };
+        return new Overview { ProductCount = prod, CategoryCount = cat, PortionCount = por, SambaVersion = ver, Database = c.Database, Server = _config.Server };
     }
 
     public async Task<List<ScreenMenu>> GetScreenMenusAsync(CancellationToken ct = default)
@@ -254,6 +254,15 @@ public sealed partial class SambaDb
             dict[r.GetString(0)] = new ColInfo(r.GetString(0), r.GetString(1).ToLowerInvariant(), r.GetBoolean(2), r.GetBoolean(3), r.GetInt16(4));
         lock (_cols) _cols[table] = dict;
         return dict;
+    }
+
+    /// <summary>Tabloda olmayan kolonları (tablo yoksa tabloyu) missing listesine ekler.</summary>
+    private async Task CheckColumnsAsync(SqlConnection c, List<string> missing, string table, IEnumerable<string> cols, CancellationToken ct)
+    {
+        var have = await ColumnsAsync(c, null, table, ct);
+        if (have.Count == 0) { missing.Add(table); return; }
+        foreach (var col in cols.Distinct(StringComparer.OrdinalIgnoreCase))
+            if (!have.ContainsKey(col)) missing.Add(table + "." + col);
     }
 
     // Bu tabloya (parent olarak) bağlanan alt tablolar: (childTable, kolon, silinince cascade mi)

@@ -132,9 +132,50 @@ public sealed partial class SambaDb
         foreach (var p in ps) cmd.Parameters.AddWithValue(p.Key, P(p.Value));
         var all = new List<RowSnap>();
         await using var rr = await cmd.ExecuteReaderAsync(ct);
-        while (await rr.ReadAsync(ct)) all.Add(RowSnap.From(rr));
+        while (await rr.ReadAsync(ct)) all.Add(RowSnap.From(rr, table));
         return all;
     }
+    /// <summary>Parametre değeri: null → DBNull.</summary>
+    private static object P(object? v) => v ?? DBNull.Value;
+
+    /// <summary>Form değerini kolonun türüne çevirir; çevrilemezse alan adıyla hata verir.</summary>
+    private static object? ToDb(object? v, ColInfo col, string label)
+    {
+        if (v is null or DBNull) return null;
+        var tr = CultureInfo.GetCultureInfo("tr-TR");
+        string? s = v as string;
+        if (s != null && col.Type is not ("nvarchar" or "varchar" or "nchar" or "char" or "ntext" or "text" or "xml"))
+        {
+            s = s.Trim();
+            if (s.Length == 0) return col.Nullable ? null : TypeDefault(col);
+        }
+        try
+        {
+            switch (col.Type)
+            {
+                case "int": return s != null ? int.Parse(s, NumberStyles.Integer, tr) : Convert.ToInt32(v, CultureInfo.InvariantCulture);
+                case "smallint": return s != null ? short.Parse(s, NumberStyles.Integer, tr) : Convert.ToInt16(v, CultureInfo.InvariantCulture);
+                case "tinyint": return s != null ? byte.Parse(s, NumberStyles.Integer, tr) : Convert.ToByte(v, CultureInfo.InvariantCulture);
+                case "bigint": return s != null ? long.Parse(s, NumberStyles.Integer, tr) : Convert.ToInt64(v, CultureInfo.InvariantCulture);
+                case "bit": return s != null ? s is "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase) : Convert.ToBoolean(v, CultureInfo.InvariantCulture);
+                case "decimal" or "numeric" or "money" or "smallmoney": return s != null ? decimal.Parse(s, NumberStyles.Number, tr) : Convert.ToDecimal(v, CultureInfo.InvariantCulture);
+                case "float": return s != null ? double.Parse(s, NumberStyles.Float | NumberStyles.AllowThousands, tr) : Convert.ToDouble(v, CultureInfo.InvariantCulture);
+                case "real": return s != null ? float.Parse(s, NumberStyles.Float | NumberStyles.AllowThousands, tr) : Convert.ToSingle(v, CultureInfo.InvariantCulture);
+                case "datetime" or "date" or "datetime2" or "smalldatetime": return s != null ? DateTime.Parse(s, tr) : Convert.ToDateTime(v, CultureInfo.InvariantCulture);
+                case "uniqueidentifier": return v is Guid ? v : Guid.Parse(s!);
+            }
+        }
+        catch (Exception e) when (e is FormatException or OverflowException or InvalidCastException)
+        {
+            throw new InvalidOperationException($"'{label}' değeri geçersiz: {v}");
+        }
+        var text = Convert.ToString(v, CultureInfo.InvariantCulture) ?? "";
+        // max_length is in bytes (-1 = max); n-types take two bytes a character.
+        int max = col.MaxLength <= 0 ? 0 : col.Type is "nvarchar" or "nchar" ? col.MaxLength / 2 : col.MaxLength;
+        if (max > 0 && text.Length > max) throw new InvalidOperationException($"'{label}' en fazla {max} karakter olabilir.");
+        return text;
+    }
+
     /// <summary>
     /// Unknown types fall back to an empty string. Date columns get the current local time and
     /// uniqueidentifier gets a fresh Guid, so these defaults differ on every call.
@@ -179,9 +220,9 @@ public sealed partial class SambaDb
         cs.Inserted.Add(new TableId(table, id));
         return id;
     }
-    public Task<int> InsertTrackedAsync(DefHookContext ctx, string table, IDictionary<string, object?> values, CancellationToken ct = default)
+    public Task<int> InsertTrackedAsync(DefHookContext ctx, string table, Dictionary<string, object?> values, CancellationToken ct = default)
         => InsertRowAsync(ctx.Connection, ctx.Transaction, table, values, ctx.Changes, ct);
-    public Task<bool> UpdateTrackedAsync(DefHookContext ctx, string table, int id, IDictionary<string, object?> values, CancellationToken ct = default)
+    public Task<bool> UpdateTrackedAsync(DefHookContext ctx, string table, int id, Dictionary<string, object?> values, CancellationToken ct = default)
         => UpdateRowAsync(ctx.Connection, ctx.Transaction, table, id, values, ctx.Changes, ct);
     private async Task<bool> UpdateRowAsync(SqlConnection c, SqlTransaction tx, string table, int id,
         IDictionary<string, object?> values, ChangeSet cs, CancellationToken ct,

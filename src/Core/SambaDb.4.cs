@@ -17,7 +17,7 @@ public sealed partial class SambaDb
     {
         var cs = new ChangeSet { Module = m.Key };
         await using var c = await OpenAsync(ct);
-        await using var tx = await c.BeginTransactionAsync(ct);
+        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(ct);
         try
         {
             // Blockers are checked inside the same transaction as the delete, so the answer and
@@ -49,7 +49,7 @@ public sealed partial class SambaDb
     public async Task<string> DescribeDeleteAsync(ModuleDef m, int id, CancellationToken ct = default)
     {
         await using var c = await OpenAsync(ct);
-        await using var tx = await c.BeginTransactionAsync(ct);
+        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(ct);
         try
         {
             var blockers = await DeleteBlockersAsync(c, tx, m, id, ct);
@@ -153,7 +153,7 @@ public sealed partial class SambaDb
     {
         // The transaction is rolled back in every case, so the blocker and snapshot queries leave
         // nothing written.
-        await using var tx = await c.BeginTransactionAsync(ct);
+        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(ct);
         try
         {
             var m = ModuleCatalog.Find(cs.Module);
@@ -264,7 +264,7 @@ public sealed partial class SambaDb
         if (name.Length == 0) throw new InvalidOperationException("Ad boş bırakılamaz.");
         var cs = new ChangeSet { Module = "varlik" };
         await using var c = await OpenAsync(ct);
-        await using var tx = await c.BeginTransactionAsync(ct);
+        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(ct);
         try
         {
             // With no id, 0 is used so Id<>0 excludes nothing; the name is unique per type only,
@@ -325,7 +325,7 @@ public sealed partial class SambaDb
     {
         var cs = new ChangeSet { Module = "varlik" };
         await using var c = await OpenAsync(ct);
-        await using var tx = await c.BeginTransactionAsync(ct);
+        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(ct);
         try
         {
             // Usage in tickets blocks deletion first, so ticket history and reports still find the

@@ -2,8 +2,6 @@ using Microsoft.Data.SqlClient;
 
 namespace EvvoBex.Yonetim.Core;
 
-public sealed record BarcodeHit(int MenuItemId, int PortionId, string Name, string GroupName, decimal Price);
-
 public sealed partial class SambaDb
 {
     /// <summary>Fiyatları toplu işler (Eklentiler → Fiyat yardımcısı). PriceTag=NULL satır yoksa eklenir.

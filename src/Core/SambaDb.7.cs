@@ -57,7 +57,10 @@ public sealed partial class SambaDb
         {
             var cols = new List<ColVal>();
             // DBNull is stored as null so snapshot values and comparisons deal only with null.
-            for (int i = 0; i < r.FieldCount; i++) cols.Add(new ColVal(r.GetName(i), r.GetValue(i) is DBNull ? null : r.GetValue(i)));
+            // timestamp/rowversion values cannot be written back, so they are left out.
+            for (int i = 0; i < r.FieldCount; i++)
+                if (r.GetDataTypeName(i).ToLowerInvariant() is not ("timestamp" or "rowversion"))
+                    cols.Add(new ColVal(r.GetName(i), r.GetValue(i) is DBNull ? null : r.GetValue(i)));
             var id = cols.Find(x => x.N.Equals("Id", StringComparison.OrdinalIgnoreCase));
             // The Id column is found without regard to case. A row with no int Id is recorded with
             // Id 0.
@@ -258,7 +261,7 @@ public sealed partial class SambaDb
         return $"Bu işlem geri alındıktan sonra bazı kayıtlar istemci üzerinden değiştirilmiş. Yine de geri alınsın mı?\n(Etkilenen alanlar: {string.Join(", ", changed.Take(limit))}" + (changed.Count > limit ? " ve diğerleri" : "") + ")";
     }
 
-    public async Task<string?> UndoAsync(AuditEntry e, CancellationToken ct = default)
+    public async Task<string?> UndoSnapshotAsync(AuditEntry e, CancellationToken ct = default)
     {
         var rows = SnapshotJson.Rows(e.UndoJson);
         if (rows.Count == 0) return "bu kayda ait yedek bulunamadı.";
@@ -277,7 +280,7 @@ public sealed partial class SambaDb
             }
             // The audit row is flagged inside the same transaction, so the flag is set only when
             // every restored row commits with it.
-            await Exec(c, tx, "UPDATE AuditLog SET Geri=1 WHERE Id=@id", ("@id", e.Id));
+            await Exec(c, tx, "UPDATE AuditLog SET Geri=1 WHERE Id=@id", ct, ("@id", e.Id));
             await tx.CommitAsync(ct);
             return null;
         }

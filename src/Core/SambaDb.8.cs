@@ -214,8 +214,7 @@ public sealed partial class SambaDb
         int menu = screenMenuId;
         if (menu <= 0)
         {
-            // MIN over an empty table returns DBNull, not null. The ?? fallback only catches a
-            // null from Scalar.
+            // MIN over an empty table gives NULL, which Scalar returns as null.
             var mid = await Scalar(c, "SELECT MIN(ScreenMenuId) FROM ScreenMenuCategories", ct);
             menu = Convert.ToInt32(mid ?? 1);
         }

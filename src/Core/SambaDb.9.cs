@@ -290,19 +290,8 @@ public sealed partial class SambaDb
     {
         await using var cmd = new SqlCommand(sql, c);
         foreach (var (p, v) in ps) cmd.Parameters.AddWithValue(p, v);
-        return await cmd.ExecuteScalarAsync(ct);
-    }
-
-    /// <summary>
-    /// Same as the overload above, but the command is enlisted in the given transaction. Commands
-    /// on a connection with an open transaction must carry it.
-    /// </summary>
-    private static async Task<object?> Scalar(SqlConnection c, SqlTransaction tx, string sql, CancellationToken ct,
-        params (string p, object v)[] ps)
-    {
-        await using var cmd = new SqlCommand(sql, c, tx);
-        foreach (var (p, v) in ps) cmd.Parameters.AddWithValue(p, v);
-        return await cmd.ExecuteScalarAsync(ct);
+        var r = await cmd.ExecuteScalarAsync(ct);
+        return r is DBNull ? null : r;
     }
 
     /// <summary>
@@ -336,12 +325,12 @@ public sealed partial class SambaDb
     /// <summary>
     /// A NULL becomes "" and any other type is converted to text, so callers never receive null.
     /// </summary>
-    internal static string ReadString(SqlDataReader r, int i)
+    internal static string Str(SqlDataReader r, int i)
         => r.IsDBNull(i) ? "" : Convert.ToString(r.GetValue(i)) ?? "";
 
     /// <summary>
     /// A NULL becomes 0. Other numeric types are converted to decimal.
     /// </summary>
-    internal static decimal ReadDecimal(SqlDataReader r, int i)
+    internal static decimal D(SqlDataReader r, int i)
         => r.IsDBNull(i) ? 0m : Convert.ToDecimal(r.GetValue(i));
 }

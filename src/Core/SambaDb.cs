@@ -18,6 +18,8 @@ public sealed partial class SambaDb
 
     private AppConfig _config;
 
+    private readonly string _password;
+
     private string _lastMessage;
 
     /// <summary>
@@ -376,7 +378,7 @@ public sealed partial class SambaDb
     };
 
     public static string FreeStateJson(string state)
-        => JsonSerializer.Serialize(new[] { new { SV = state, SN = "Status" } }, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+        => JsonSerializer.Serialize(new[] { new { S = state, SN = "Status" } }, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
 
     // ==================================================== ÖN İZLEME / ÇALIŞTIRMA
 

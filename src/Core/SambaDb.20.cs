@@ -1,5 +1,0 @@
-namespace EvvoBex.Yonetim.Core;
-
-public sealed partial class SambaDb
-{
-}
