@@ -43,6 +43,64 @@ namespace EvvoBex.Yonetim
         public string BulkMasaPrefix { get => _bulkMasaPrefix; set { if (SetProperty(ref _bulkMasaPrefix, value)) AddMasasBulkCommand.NotifyCanExecuteChanged(); } }
         public string BulkMasaCount { get => _bulkMasaCount; set { if (SetProperty(ref _bulkMasaCount, value)) AddMasasBulkCommand.NotifyCanExecuteChanged(); } }
 
+        /// <summary>"Masalar" varlık tipindeki masaları yükler.</summary>
+        public async Task LoadMasalarAsync()
+        {
+            await Run(async () =>
+            {
+                Masalar.Clear();
+                foreach (var (id, name) in await _db.GetMasalarAsync()) Masalar.Add(new MasaRow { Id = id, Name = name });
+                Status = $"{Masalar.Count} masa.";
+            }, "Masalar yüklenemedi");
+        }
+
+        private async Task AddMasaAsync()
+        {
+            var name = NewMasaName.Trim();
+            await Run(async () =>
+            {
+                int id = await _db.AddMasaAsync(name);
+                AuditLog.Write("Masa eklendi", $"\"{name}\"", true, UndoKinds.MasasAdded, new List<int> { id });
+                NewMasaName = "";
+                await LoadMasalarAsync();
+                Status = $"✓ Masa eklendi: \"{name}\". " + await CacheNoteAsync();
+            }, "Masa eklenemedi");
+        }
+
+        private async Task AddMasasBulkAsync()
+        {
+            if (!int.TryParse(BulkMasaCount, out var count) || count <= 0) return;
+            // Names run from 1 to the count after the prefix ("Bahçe " + 10 → Bahçe 1 … Bahçe 10);
+            // names that already exist are skipped by the database layer.
+            var names = Enumerable.Range(1, count).Select(i => BulkMasaPrefix + i).ToList();
+            await Run(async () =>
+            {
+                var added = await _db.AddMasasBulkAsync(names);
+                if (added.Count > 0)
+                    AuditLog.Write("Toplu masa eklendi", $"{added.Count} masa: {names.First()} … {names.Last()}", true, UndoKinds.MasasAdded, added);
+                await LoadMasalarAsync();
+                Status = $"✓ {added.Count} masa eklendi" + (added.Count < count ? $" ({count - added.Count} ad zaten vardı)" : "") + ". "
+                    + (added.Count > 0 ? await CacheNoteAsync() : "");
+            }, "Masalar eklenemedi");
+        }
+
+        private async Task RemoveMasaAsync()
+        {
+            if (SelectedMasa is not { } m) return;
+            if (MessageBox.Show($"\"{m.Name}\" masası silinsin mi?\n\nMasa ekranındaki düğmesi de kaldırılır. İşlem Geçmişi'nden geri alınabilir.",
+                "Masa sil", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
+            await Run(async () =>
+            {
+                // The snapshot is taken before the delete, so the "restoreRows" entry can bring the
+                // table, its screen buttons and state values back.
+                var snap = await _db.SnapshotMasaAsync(m.Id);
+                await _db.RemoveMasaAsync(m.Id);
+                AuditLog.Write("Masa silindi", $"\"{m.Name}\"", true, UndoKinds.Restore, snap);
+                await LoadMasalarAsync();
+                Status = $"✓ Masa silindi: \"{m.Name}\". " + await CacheNoteAsync();
+            }, "Masa silinemedi");
+        }
+
         // Toplu fiyat
         public Category SelectedBulkTarget
         {
@@ -74,6 +132,67 @@ namespace EvvoBex.Yonetim
         public NamedRef MapTemplate { get => _mapTemplate; set { if (SetProperty(ref _mapTemplate, value)) SaveMapCommand.NotifyCanExecuteChanged(); } }
         public string MapHeader => SelectedPrinterMap?.Display ?? "Bir yazdırma görevi seçin";
         public string SelectedWindowsPrinter { get => _selectedWindowsPrinter; set { if (SetProperty(ref _selectedWindowsPrinter, value)) TestPrintCommand.NotifyCanExecuteChanged(); } }
+
+        /// <summary>SambaPOS yazıcı tanımlarını ve Windows yazıcılarını yükler.</summary>
+        public async Task LoadPrintersAsync()
+        {
+            await Run(async () =>
+            {
+                Printers.Clear();
+                foreach (var (id, name, type, port) in await _db.GetPrintersAsync())
+                    Printers.Add(new PrinterRow { Id = id, Name = name, Type = type, Port = port });
+                WindowsPrinters.Clear();
+                foreach (var w in SambaDb.GetWindowsPrinters()) WindowsPrinters.Add(w);
+                Status = $"{Printers.Count} yazıcı tanımı · {WindowsPrinters.Count} Windows yazıcısı.";
+            }, "Yazıcılar yüklenemedi");
+        }
+
+        /// <summary>Yazdırma yönlendirmelerini, yazıcı ve şablon seçeneklerini yükler.</summary>
+        public async Task LoadRoutingAsync()
+        {
+            await Run(async () =>
+            {
+                // The reload replaces every row, so the selection is found again by Id; the refs
+                // are loaded first because the selection fills its editors from them.
+                int? keep = SelectedPrinterMap?.Id;
+                SelectedPrinterMap = null;
+                PrinterRefs.Clear();
+                foreach (var r in await _db.GetPrinterRefsAsync()) PrinterRefs.Add(r);
+                TemplateRefs.Clear();
+                foreach (var t in await _db.GetPrinterTemplatesAsync()) TemplateRefs.Add(t);
+                PrinterMaps.Clear();
+                foreach (var m in await _db.GetPrinterMapsAsync()) PrinterMaps.Add(m);
+                if (keep is int k) SelectedPrinterMap = PrinterMaps.FirstOrDefault(m => m.Id == k);
+                Status = $"{PrinterMaps.Count} yazdırma yönlendirmesi.";
+            }, "Yazdırma yönlendirmeleri yüklenemedi");
+        }
+
+        private async Task SaveMapAsync()
+        {
+            if (SelectedPrinterMap is not { } map || MapPrinter is not { } pr || MapTemplate is not { } tp) return;
+            if (pr.Id == map.PrinterId && tp.Id == map.TemplateId) { Status = "Yönlendirme zaten aynı."; return; }
+            await Run(async () =>
+            {
+                await _db.UpdatePrinterMapAsync(map.Id, pr.Id, tp.Id);
+                AuditLog.Write("Yazdırma yönlendirmesi değiştirildi",
+                    $"{map.Display}: {map.PrinterName} / {map.TemplateName} → {pr.Name} / {tp.Name}",
+                    true, UndoKinds.PrinterMap, new PrinterMapUndo(map.Id, map.PrinterId, map.TemplateId, pr.Id, tp.Id));
+                await LoadRoutingAsync();
+                Status = $"✓ Yönlendirme kaydedildi: {map.Display} → {pr.Name} / {tp.Name}. " + await CacheNoteAsync();
+            }, "Yönlendirme kaydedilemedi");
+        }
+
+        private void TestPrintSelected()
+        {
+            var name = SelectedWindowsPrinter;
+            if (string.IsNullOrWhiteSpace(name)) return;
+            try
+            {
+                TestPrint.Print(name);
+                Status = $"✓ Test sayfası gönderildi: {name}";
+            }
+            catch (Exception ex) { Status = "Test sayfası yazdırılamadı: " + ex.Message; }
+        }
 
         // Pasife alınan ürünler
         public OffMenuProduct SelectedOffMenu { get => _selectedOffMenu; set { if (SetProperty(ref _selectedOffMenu, value)) ReAddToMenuCommand.NotifyCanExecuteChanged(); } }

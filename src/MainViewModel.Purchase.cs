@@ -141,7 +141,7 @@ public sealed partial class MainViewModel
             AuditLog.Write(category,
                 $"{type.Name} · {PurchaseName} · {PurchaseWarehouse?.Name} · "
                 + string.Join(", ", PurchaseRows.Select(r => $"{r.Item.Name} {r.QuantityText} {r.TotalText}")),
-                canUndo: true, "purchaseAdded", saved);
+                undoable: true, "purchaseAdded", saved);
 
             PurchaseRows.Clear();
             PurchaseName = "";
