@@ -1,11 +1,14 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Diagnostics;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EvvoBex.Yonetim.Core;
+using EvvoBex.Yonetim.Views;
 
 namespace EvvoBex.Yonetim;
 
@@ -140,6 +143,7 @@ public sealed partial class MainViewModel : ObservableObject, Views.IHost
         ProductsView.Filter = FilterProduct;
         HistoryView = CollectionViewSource.GetDefaultView(History);
         HistoryView.Filter = FilterHistory;
+        BuildNav();
 
         RefreshCacheCommand = new AsyncRelayCommand(RefreshCacheManualAsync);
         SavePriceCommand = new AsyncRelayCommand(SavePriceAsync, () => SelectedProduct is not null);
@@ -243,6 +247,205 @@ public sealed partial class MainViewModel : ObservableObject, Views.IHost
     public Overview? Overview { get => _overview; set => SetProperty(ref _overview, value); }
     public bool Busy { get => _busy; set => SetProperty(ref _busy, value); }
     public string Status { get => _status; set => SetProperty(ref _status, value); }
+
+    // ---------- Ana pencere kabuğu: IHost, menü, yardımcılar ----------
+
+    /// <summary>Açık POS veritabanı.</summary>
+    public SambaDb Db => _db;
+
+    /// <summary>Alt durum satırına yazar.</summary>
+    public void SetStatus(string text) => Status = text;
+
+    /// <summary>Türkçe kültür (tr-TR): para ve sayı gösterimi.</summary>
+    public static readonly CultureInfo TR = CultureInfo.GetCultureInfo("tr-TR");
+
+    /// <summary>Türkçe yazılmış fiyatı okur ("25,50", "1.234,50", "25.5").</summary>
+    public static bool TryParsePrice(string? text, out decimal value)
+        => FieldVM.TryDec((text ?? "").Trim().Replace("₺", ""), out value);
+
+    /// <summary>İşi meşgul göstergesiyle çalıştırır; hata olursa durum satırına "önek: hata" yazar.</summary>
+    public async Task Run(Func<Task> body, string errorPrefix)
+    {
+        Busy = true;
+        try { await body(); }
+        catch (Exception ex) { Status = errorPrefix + ": " + ex.Message; }
+        finally { Busy = false; }
+    }
+
+    /// <summary>Sol menüde o an açık sayfa.</summary>
+    public NavItem? CurrentNav { get => _currentNav; set => SetProperty(ref _currentNav, value); }
+
+    /// <summary>Sol menü araması: başlıkta ya da grup adında geçenler kalır.</summary>
+    public string NavSearch
+    {
+        get => _navSearch;
+        set { if (SetProperty(ref _navSearch, value)) _navView?.Refresh(); }
+    }
+
+    /// <summary>Raporlar ekranının view model'i.</summary>
+    public ReportsViewModel Reports => _reports ??= new ReportsViewModel(this);
+
+    /// <summary>
+    /// Sol menü: MainWindow.Navigate'in açtığı her sayfa ve ModuleCatalog'daki her tanım ekranı,
+    /// kılavuzdaki gruplar ve başlıklarla.
+    /// </summary>
+    private void BuildNav()
+    {
+        void Page(string group, string key, string title) => NavItems.Add(new NavItem(key, title, group));
+        void Def(string group, string key)
+        {
+            if (ModuleCatalog.Find(key) is { } d) NavItems.Add(new NavItem(d.Key, d.Title, group));
+        }
+
+        Page(GGenel, "overview", "Genel Bakış");
+        Page(GGenel, "raporlar", "Raporlar");
+        Page(GGenel, "adisyonlar", "Adisyonlar");
+        Page(GGenel, "egitim", "Eğitim Rehberi");
+
+        Page(GMenu, "quickadd", "Ürün Ekle");
+        Page(GMenu, "products", "Ürünler ve Fiyatlar");
+        Page(GMenu, "categories", "Kategoriler");
+        Page(GMenu, "bulk", "Toplu Fiyat");
+        Page(GMenu, "csv", "CSV Aktarımı");
+        Page(GMenu, "offmenu", "Menü Dışı Ürünler");
+        Def(GMenu, "fiyatlistesi");
+        Page(GMenu, "fiyatgrid", "Fiyat Listesi Fiyatları");
+        Def(GMenu, "siparisetiket");
+        Def(GMenu, "menuler");
+        Def(GMenu, "kategorigorunum");
+
+        Page(GStok, "stock", "Stok");
+        Page(GStok, "purchase", "Alış");
+        Def(GStok, "depo");
+
+        Def(GSatis, "odeme");
+        Def(GSatis, "indirim");
+        Def(GSatis, "vergi");
+        Def(GSatis, "adisyontipi");
+        Def(GSatis, "adisyonetiket");
+        Def(GSatis, "departman");
+
+        Page(GSalon, "masalar", "Masalar");
+        Page(GSalon, "musteriler", "Müşteriler ve Varlıklar");
+        Def(GSalon, "varlikekrani");
+        Def(GSalon, "varliktipi");
+
+        Def(GPersonel, "kullanici");
+        Def(GPersonel, "rol");
+
+        Page(GYazici, "printers", "Yazıcılar");
+        Def(GYazici, "yazici");
+        Def(GYazici, "yazdirmagorev");
+        Def(GYazici, "yazicisablon");
+
+        Def(GSistem, "terminal");
+        Def(GSistem, "otomasyon");
+        Page(GSistem, "kurallar", "Kurallar");
+        Def(GSistem, "numarator");
+        Def(GSistem, "ayarlar");
+
+        Page(GGuvenlik, "backup", "Yedekleme");
+        Page(GGuvenlik, "history", "İşlem Geçmişi ve Geri Al");
+        Page(GGuvenlik, "bakim", "Bakım");
+        Page(GGuvenlik, "pc", "Bilgisayar Durumu");
+
+        _navView = CollectionViewSource.GetDefaultView(NavItems);
+        _navView.GroupDescriptions.Add(new PropertyGroupDescription(nameof(NavItem.Group)));
+        _navView.Filter = o => o is NavItem n && (string.IsNullOrWhiteSpace(_navSearch)
+            || TR.CompareInfo.IndexOf(n.Title, _navSearch.Trim(), CompareOptions.IgnoreCase) >= 0
+            || TR.CompareInfo.IndexOf(n.Group, _navSearch.Trim(), CompareOptions.IgnoreCase) >= 0);
+    }
+
+    // ---------- Kasaları yenile (Mesaj Sunucusu) ----------
+
+    /// <summary>
+    /// Bir yazımdan sonra: Mesaj Sunucusu PIN'i varsa kasalara yenileme RefreshDelayMs sonra gider
+    /// (art arda yazımlar tek yenilemede birleşir); yoksa elle yenileme uyarısı döner.
+    /// </summary>
+    public Task<string> CacheNoteAsync()
+    {
+        if (string.IsNullOrWhiteSpace(_msgPass)) return Task.FromResult(SambaDb.CacheWarning);
+        _refreshCts?.Cancel();
+        var cts = _refreshCts = new CancellationTokenSource();
+        _refreshPending = true;
+        _ = RefreshLaterAsync(cts.Token);
+        return Task.FromResult("Kasalar birkaç saniye içinde yenilenecek.");
+    }
+
+    private async Task RefreshLaterAsync(CancellationToken ct)
+    {
+        try { await Task.Delay(RefreshDelayMs, ct); }
+        catch (OperationCanceledException) { return; }
+        _refreshPending = false;
+        if (!await SambaMessageServer.RefreshAsync(_cfg, _msgPass!)) Status = SambaDb.CacheWarning;
+    }
+
+    /// <summary>IHost: yazımdan sonra çağrılır; refreshCache ise kasa yenileme notunu döner.</summary>
+    public async Task<string> AfterWriteAsync(bool refreshCache)
+        => refreshCache ? await CacheNoteAsync() : "";
+
+    /// <summary>"⟳ Kasaları yenile": bekleyen yenilemeyi beklemeden hemen gönderir.</summary>
+    private async Task RefreshCacheManualAsync()
+    {
+        _refreshCts?.Cancel();
+        _refreshPending = false;
+        if (string.IsNullOrWhiteSpace(_msgPass)) { Status = SambaDb.CacheWarning; return; }
+        Status = "Kasalara yenileme gönderiliyor…";
+        Status = await SambaMessageServer.RefreshAsync(_cfg, _msgPass)
+            ? "✓ Kasalara yenileme gönderildi."
+            : SambaDb.CacheWarning;
+    }
+
+    /// <summary>Pencere kapanırken bekleyen kasa yenilemesini hemen gönderir.</summary>
+    public void FlushPendingRefreshOnExit()
+    {
+        if (!_refreshPending || string.IsNullOrWhiteSpace(_msgPass)) return;
+        _refreshCts?.Cancel();
+        _refreshPending = false;
+        var pass = _msgPass;
+        // Arka planda çalışır: arayüz iş parçacığına geri dönmeye çalışıp kilitlenmesin.
+        Task.Run(() => SambaMessageServer.RefreshAsync(_cfg, pass)).Wait(TimeSpan.FromSeconds(10));
+    }
+
+    // ---------- İşlem geçmişi ve geri al ----------
+
+    /// <summary>İşlem geçmişini günlükten yeniden okur (en yeni üstte).</summary>
+    public void LoadHistory()
+    {
+        History.Clear();
+        foreach (var e in AuditLog.ReadLatest(1000)) History.Add(e);
+    }
+
+    /// <summary>Günlük dosyasının klasörünü Gezgin'de açar.</summary>
+    private void OpenHistoryFolder()
+    {
+        var dir = System.IO.Path.GetDirectoryName(AuditLog.FilePath);
+        if (string.IsNullOrEmpty(dir)) return;
+        System.IO.Directory.CreateDirectory(dir);
+        Process.Start(new ProcessStartInfo(dir) { UseShellExecute = true });
+    }
+
+    /// <summary>
+    /// Bir işlemi geri alır: önce ne geri alınacağını ve sonradan değişenleri gösterip onay ister,
+    /// sonra kaydı tek işlemde geri alır, günlükte "geri alındı" diye işaretler ve geçmişi yeniler.
+    /// </summary>
+    public async Task UndoAsync(AuditEntry? entry)
+    {
+        if (entry is null || !entry.CanUndo) { Status = "Geri alınacak işlem yok."; return; }
+        await Run(async () =>
+        {
+            var conflict = await _db.ConflictNoteAsync(entry);
+            var text = $"Bu işlem geri alınsın mı?\n\n{entry.TimeText} · {entry.Action}\n{entry.Detail}"
+                + (conflict is null ? "" : "\n\n⚠ İşlemden sonra değişenler:\n" + conflict + "\nGeri alınırsa bunlar da işlemden önceki haline döner.");
+            if (MessageBox.Show(text, "Geri al", MessageBoxButton.OKCancel,
+                    conflict is null ? MessageBoxImage.Question : MessageBoxImage.Warning) != MessageBoxResult.OK) return;
+            var msg = await _db.UndoAsync(entry, CancellationToken.None);
+            AuditLog.MarkUndone(entry);
+            LoadHistory();
+            await ReloadMenuAsync();
+            Status = "↶ Geri alındı: " + msg + " " + await CacheNoteAsync();
+        }, "Geri alınamadı");
+    }
 
     public string Search
     {

@@ -206,7 +206,7 @@ namespace EvvoBex.Yonetim
         }
 
         /// <summary>Riskli bir işlemden önce otomatik yedek. Başarısız olursa yine de devam edilsin mi ister.</summary>
-        private async Task<bool> EnsureBackupAsync(string reason)
+        public async Task<bool> EnsureBackupAsync(string reason)
         {
             if (!_cfg.AutoBackupBeforeRisky) return true;
             // Within the cooldown window after the last successful automatic backup, risky actions

@@ -6,7 +6,7 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EvvoBex.Yonetim.Core;
-using EvvoBex.Yonetim.Themes;
+using EvvoBex.Yonetim.ViewModels;
 using EvvoBex.Yonetim.Views;
 
 namespace EvvoBex.Yonetim;

@@ -3,6 +3,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EvvoBex.Yonetim.Core;
+using EvvoBex.Yonetim.ViewModels;
 using EvvoBex.Yonetim.Views;
 
 namespace EvvoBex.Yonetim;

@@ -872,7 +872,7 @@ public partial class MainWindow : Window
         if (key == "bulk") _ = _vm.LoadBulkScopeAsync();
         if (key == "offmenu") _ = _vm.LoadOffMenuAsync();
         if (key == "backup") _ = _vm.LoadBackupsAsync();
-        if (key == "history") _ = _vm.LoadHistory();
+        if (key == "history") _vm.LoadHistory();
         if (key == "bakim") _ = _vm.LoadHealthAsync();
         if (key == "stock") _ = _vm.LoadStockAsync();
         if (key == "purchase")

@@ -73,9 +73,9 @@ public static class AuditLog
         lock (Gate)
         {
             var all = ReadAll();
-            foreach (var e in all.Where(e => e.Id == entry.Id)) e.Undone = true;
+            foreach (var e in all.Where(e => e.Id == entry.Id)) { e.Undone = true; e.CanUndo = false; }
             File.WriteAllLines(FilePath, all.Select(e => JsonSerializer.Serialize(e)));
-            entry.Undone = true;
+            entry.Undone = true; entry.CanUndo = false;
         }
     }
 

@@ -10,6 +10,7 @@ using System.Windows.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EvvoBex.Yonetim.Core;
+using EvvoBex.Yonetim.Views;
 
 namespace EvvoBex.Yonetim.ViewModels;
 

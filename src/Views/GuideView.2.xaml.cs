@@ -14,7 +14,7 @@ public partial class GuideView : UserControl
     {
         // Navigates only when a topic is selected and it has a target; otherwise the click does
         // nothing.
-        if (DataContext is ViewModels.GuideViewModel vm && vm.Selected is { } t && t.HasTarget)
+        if (DataContext is GuideViewModel vm && vm.Selected is { } t && t.HasTarget)
         {
             vm.Navigate?.Invoke(t.Target);
         }
@@ -22,7 +22,7 @@ public partial class GuideView : UserControl
 
     private void Tour_Click(object sender, RoutedEventArgs e)
     {
-        if (DataContext is ViewModels.GuideViewModel vm && vm.Selected is { } t && t.HasTour)
+        if (DataContext is GuideViewModel vm && vm.Selected is { } t && t.HasTour)
         {
             vm.StartTour?.Invoke(t.Tour);
         }

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using EvvoBex.Yonetim.ViewModels;
 
 namespace EvvoBex.Yonetim.Views;
 
