@@ -253,7 +253,7 @@ public sealed partial class MainViewModel : ObservableObject, Views.IHost
     /// <summary>Açık POS veritabanı.</summary>
     public SambaDb Db => _db;
 
-    /// <summary>Alt durum satırına yazar.</summary>
+    /// <summary>Durum satırına yazar.</summary>
     public void SetStatus(string text) => Status = text;
 
     /// <summary>Türkçe kültür (tr-TR): para ve sayı gösterimi.</summary>
