@@ -97,7 +97,7 @@ public sealed class ReportsViewModel : ObservableObject
             case "lastmonth": var lm = new DateTime(today.Year, today.Month, 1).AddMonths(-1); FromDate = lm; ToDate = lm.AddMonths(1).AddDays(-1); break;
             case "30":        FromDate = today.AddDays(-29); ToDate = today; break;
             case "wp":
-                var wp = await _host.Db.GetLastWorkPeriodAsync();
+                var wp = await _host.Db.GetLastWorkPeriodCutoffAsync();
                 if (wp is null)
                 {
                     _host.SetStatus("İş günü kaydı bulunamadı; bugün gösteriliyor.");
@@ -107,10 +107,10 @@ public sealed class ReportsViewModel : ObservableObject
                 {
                     // Operatörün gün kapatırken onayladığı tam aralık —
                     // gün-yuvarlama / bir sonraki gün bug'ı burada kaybolur.
-                    _exactFrom = wp.Value.open;
-                    _exactTo = wp.Value.close;
-                    FromDate = wp.Value.open.Date;           // DatePicker gösterimi
-                    ToDate = wp.Value.close.Date;
+                    _exactFrom = wp.Value.Start;
+                    _exactTo = wp.Value.End;
+                    FromDate = wp.Value.Start.Date;           // DatePicker gösterimi
+                    ToDate = wp.Value.End.Date;
                 }
                 break;
             default:          FromDate = ToDate = today; break;
