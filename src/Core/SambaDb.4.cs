@@ -256,6 +256,39 @@ public sealed partial class SambaDb
         return list;
     }
 
+    /// <summary>Otomasyon kuralları: olay, koşullar, sıralı eylemler ve eşleme sayısı
+    /// (AppRules, ActionContainers, AppActions, AppRuleMaps).</summary>
+    public async Task<List<RuleRow>> GetRulesAsync(CancellationToken ct = default)
+    {
+        var list = new List<RuleRow>();
+        await using var c = await OpenAsync(ct);
+        await using var cmd = new SqlCommand(@"SET NOCOUNT ON;
+            SELECT r.Id, ISNULL(r.Name,''), ISNULL(r.EventName,''), ISNULL(r.EventConstraints,''), r.SortOrder,
+                   (SELECT COUNT(*) FROM AppRuleMaps m WHERE m.AppRuleId = r.Id)
+              FROM AppRules r ORDER BY r.SortOrder, r.Id;
+            SELECT ac.AppRuleId, ISNULL(NULLIF(a.Name,''), ISNULL(ac.Name,''))
+              FROM ActionContainers ac LEFT JOIN AppActions a ON a.Id = ac.AppActionId
+             ORDER BY ac.AppRuleId, ac.SortOrder, ac.Id;", c);
+        await using var r = await cmd.ExecuteReaderAsync(ct);
+        while (await r.ReadAsync(ct))
+            list.Add(new RuleRow
+            {
+                Id = r.GetInt32(0), Name = r.GetString(1), EventName = r.GetString(2),
+                Constraints = ConstraintText(r.GetString(3)), SortOrder = r.GetInt32(4), Maps = r.GetInt32(5),
+            });
+        await r.NextResultAsync(ct);
+        while (await r.ReadAsync(ct))
+            list.FirstOrDefault(x => x.Id == r.GetInt32(0))?.Actions.Add(r.GetString(1));
+        return list;
+    }
+
+    /// <summary>"Ad;İşlem;Değer#…" biçimindeki olay koşullarını okunur yazar; değeri boş olanlar atlanır.</summary>
+    static string ConstraintText(string raw)
+        => string.Join(" · ", raw.Split('#', StringSplitOptions.RemoveEmptyEntries)
+            .Select(p => p.Split(';'))
+            .Where(p => p.Length != 3 || p[2].Length > 0)
+            .Select(p => p.Length == 3 ? $"{p[0]} {p[1]} {p[2]}" : string.Join(";", p)));
+
     /// <summary>Varlık kaydını ekler ya da günceller; aynı tipte aynı ad varsa hata verir.<br/>
     /// Özel alanlardan yalnız verilenler değişir. Geri alma için değişim kümesini döndürür.</summary>
     public async Task<(int Id, ChangeSet Cs)> SaveEntityAsync(int? id, int typeId, string name, Dictionary<string, string?> fields, string? notes, CancellationToken ct = default)
