@@ -223,7 +223,7 @@ public static class CsvPrices
         int comma = s.LastIndexOf(',');
         int dot = s.LastIndexOf('.');
         // With neither separator present both indexes are -1 and '.' is taken, which is harmless.
-        // "1.234,50" gives ',' as decimal and becomes 1234.50; "1,234" becomes 1234, not 1.234.
+        // "1.234,50" gives ',' as decimal and becomes 1234.50; "1,234" becomes 1.234, not 1234.
         char dec = comma > dot ? ',' : '.';
         char group = dec == ',' ? '.' : ',';
         s = s.Replace(group.ToString(), "").Replace(dec, '.');
