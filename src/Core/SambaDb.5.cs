@@ -38,6 +38,76 @@ public sealed partial class SambaDb
         catch { await tx.RollbackAsync(ct); throw; }
     }
 
+    /// <summary>Fiyat listesi tablosu: fiyat listesi etiketleri ve porsiyon başına bir satır (etiket → fiyat Id, fiyat; "" = normal fiyat).</summary>
+    public async Task<(List<string> Tags, List<PriceGridRow> Rows)> GetPriceGridAsync(CancellationToken ct = default)
+    {
+        var tags = new List<string>();
+        var rows = new List<PriceGridRow>();
+        var byPortion = new Dictionary<int, PriceGridRow>();
+        await using var c = await OpenAsync(ct);
+        await using (var cmd = new SqlCommand("SELECT PriceTag FROM MenuItemPriceDefinitions WHERE ISNULL(PriceTag,'')<>'' ORDER BY PriceTag", c))
+        await using (var r = await cmd.ExecuteReaderAsync(ct))
+            while (await r.ReadAsync(ct)) tags.Add(r.GetString(0));
+        await using (var cmd = new SqlCommand(@"SELECT p.Id, ISNULL(mi.Name,''), ISNULL(p.Name,''), ISNULL(mi.GroupCode,'')
+            FROM MenuItemPortions p JOIN MenuItems mi ON mi.Id = p.MenuItemId
+            ORDER BY mi.GroupCode, mi.Name, p.Id", c))
+        await using (var r = await cmd.ExecuteReaderAsync(ct))
+            while (await r.ReadAsync(ct))
+            {
+                var row = new PriceGridRow { PortionId = r.GetInt32(0), Product = r.GetString(1), Portion = r.GetString(2), Group = r.GetString(3) };
+                rows.Add(row);
+                byPortion[row.PortionId] = row;
+            }
+        // The lowest price Id wins when a portion has several rows under one tag.
+        await using (var cmd = new SqlCommand("SELECT Id, MenuItemPortionId, ISNULL(PriceTag,''), Price FROM MenuItemPrices ORDER BY Id", c))
+        await using (var r = await cmd.ExecuteReaderAsync(ct))
+            while (await r.ReadAsync(ct))
+                if (byPortion.TryGetValue(r.GetInt32(1), out var row))
+                    row.Prices.TryAdd(r.GetString(2), (r.GetInt32(0), r.GetDecimal(3)));
+        return (tags, rows);
+    }
+
+    /// <summary>Fiyat tablosundaki değişiklikleri tek işlemde yazar (boş fiyat satırı siler, olmayanı ekler);
+    /// geri alma için değişim kümesini döndürür.</summary>
+    public async Task<ChangeSet> SavePriceChangesAsync(List<PriceChange> changes, CancellationToken ct = default)
+    {
+        var cs = new ChangeSet { Module = "fiyatgrid" };
+        const string where = "MenuItemPortionId=@p AND ISNULL(PriceTag,'')=@t";
+        await using var c = await OpenAsync(ct);
+        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(ct);
+        try
+        {
+            foreach (var ch in changes)
+            {
+                if (ch.NewPrice < 0) throw new ArgumentException("Fiyat negatif olamaz.");
+                var tag = ch.Tag ?? "";
+                var before = await DSnap(c, tx, "MenuItemPrices", where, ct, ("@p", ch.PortionId), ("@t", tag));
+                if (ch.NewPrice is not decimal price)
+                {
+                    if (before.Count == 0) continue;
+                    cs.Deleted.AddRange(before);
+                    await DExec(c, tx, "DELETE FROM MenuItemPrices WHERE " + where, ct, ("@p", ch.PortionId), ("@t", tag));
+                }
+                else if (before.Count > 0)
+                {
+                    cs.Updated.AddRange(before);
+                    await DExec(c, tx, "UPDATE MenuItemPrices SET Price=@v WHERE " + where, ct, ("@v", price), ("@p", ch.PortionId), ("@t", tag));
+                }
+                else
+                {
+                    // The normal price is stored with a NULL tag, as every other price writer does.
+                    int id = Convert.ToInt32(await DScalar(c, tx,
+                        "INSERT INTO MenuItemPrices (MenuItemPortionId, PriceTag, Price) VALUES (@p, @t, @v); SELECT CAST(SCOPE_IDENTITY() AS int);",
+                        ct, ("@p", ch.PortionId), ("@t", tag.Length == 0 ? null : tag), ("@v", price)));
+                    cs.Inserted.Add(new TableId("MenuItemPrices", id));
+                }
+            }
+            await tx.CommitAsync(ct);
+            return cs;
+        }
+        catch { await tx.RollbackAsync(ct); throw; }
+    }
+
     /// <summary>Ekran menüsü için kategori satırı: aynı menüdeki ilk kategoriyi (yoksa herhangi birini) örnek alır.</summary>
     internal static async Task<int> InsertCategoryAsync(SqlConnection c, SqlTransaction? tx,
         int menuId, string name, CancellationToken ct)

@@ -157,25 +157,32 @@ public sealed partial class SambaDb
         while (await r.ReadAsync(ct))
         {
             decimal old = r.GetDecimal(3);
-            decimal calc = mode switch
-            {
-                "percent" => old * (1 + value / 100m),
-                "add" => old + value,
-                "set" => value,
-                _ => old
-            };
-            // Rounds to 2 decimals first, then to the roundTo step. Example: old 47.30, percent 10
-            // gives 52.03. With roundTo 0.5 that is 104.06 steps, rounded to 104, so 52.00.
-            // Example: set 12.25 with roundTo 0.5 is 24.5 steps, rounded away from zero to 25, so
-            // 12.50. An unknown mode leaves the price as it is.
-            decimal nv = Math.Round(calc, 2, MidpointRounding.AwayFromZero);
-            if (roundTo > 0) nv = Math.Round(nv / roundTo, 0, MidpointRounding.AwayFromZero) * roundTo;  // bankacı yuvarlaması yerine yarımda yukarı
-            // The result is floored at zero, so a large negative "add" or percent gives 0, never a
-            // negative price.
-            if (nv < 0) nv = 0;
+            decimal nv = BulkNewPrice(old, mode, value, roundTo);
             list.Add(new BulkPriceRow { PriceId = r.GetInt32(0), Product = r.IsDBNull(1) ? "" : r.GetString(1), Portion = r.IsDBNull(2) ? "" : r.GetString(2), Old = old, New = nv });
         }
         return list;
+    }
+
+    /// <summary>Toplu fiyat hesabı: tek fiyatın yeni değeri ("percent"/"add"/"set", yuvarlama adımı).</summary>
+    public static decimal BulkNewPrice(decimal old, string mode, decimal value, decimal roundTo)
+    {
+        decimal calc = mode switch
+        {
+            "percent" => old * (1 + value / 100m),
+            "add" => old + value,
+            "set" => value,
+            _ => old
+        };
+        // Rounds to 2 decimals first, then to the roundTo step. Example: old 47.30, percent 10
+        // gives 52.03. With roundTo 0.5 that is 104.06 steps, rounded to 104, so 52.00.
+        // Example: set 12.25 with roundTo 0.5 is 24.5 steps, rounded away from zero to 25, so
+        // 12.50. An unknown mode leaves the price as it is.
+        decimal nv = Math.Round(calc, 2, MidpointRounding.AwayFromZero);
+        if (roundTo > 0) nv = Math.Round(nv / roundTo, 0, MidpointRounding.AwayFromZero) * roundTo;  // bankacı yuvarlaması yerine yarımda yukarı
+        // The result is floored at zero, so a large negative "add" or percent gives 0, never a
+        // negative price.
+        if (nv < 0) nv = 0;
+        return nv;
     }
 
     /// <summary>Fiyatları toplu uygular; değişen satır sayısını döner.</summary>
@@ -340,6 +347,43 @@ public sealed partial class SambaDb
             await ExecAsync(c, tx, "INSERT INTO MenuItemPrices (MenuItemPortionId, PriceTag, Price) VALUES (@p, NULL, @v)", ("@p", portionId), ("@v", price), ct);
         await InsertScreenMenuItemAsync(c, tx, categoryId, itemId, ct);
         return itemId;
+    }
+
+    /// <summary>Ürünü bir kategoriye menü butonu olarak ekler (menü dışı ürünü geri koyar).</summary>
+    public async Task AddScreenMenuItemAsync(int categoryId, int itemId, CancellationToken ct = default)
+    {
+        await using var c = await OpenAsync(ct);
+        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(ct);
+        try
+        {
+            await InsertScreenMenuItemAsync(c, tx, categoryId, itemId, ct);
+            await tx.CommitAsync(ct);
+        }
+        catch { await tx.RollbackAsync(ct); throw; }
+    }
+
+    /// <summary>Hiçbir menüde butonu olmayan ürünler (porsiyon sayısı, ana fiyat, sipariş sayısıyla).</summary>
+    public async Task<List<OffMenuProduct>> GetOffMenuProductsAsync(CancellationToken ct = default)
+    {
+        var list = new List<OffMenuProduct>();
+        await using var c = await OpenAsync(ct);
+        await using var cmd = new SqlCommand(@"SET NOCOUNT ON;
+            SELECT mi.Id, ISNULL(mi.Name,''), ISNULL(mi.GroupCode,''),
+                   (SELECT COUNT(*) FROM MenuItemPortions p WHERE p.MenuItemId = mi.Id),
+                   ISNULL((SELECT TOP 1 mp.Price FROM MenuItemPrices mp JOIN MenuItemPortions p ON p.Id = mp.MenuItemPortionId
+                           WHERE p.MenuItemId = mi.Id AND mp.PriceTag IS NULL ORDER BY p.Id), 0),
+                   (SELECT COUNT(*) FROM Orders o WHERE o.MenuItemId = mi.Id)
+            FROM MenuItems mi
+            WHERE NOT EXISTS (SELECT 1 FROM ScreenMenuItems si WHERE si.MenuItemId = mi.Id)
+            ORDER BY mi.Name;", c);
+        await using var r = await cmd.ExecuteReaderAsync(ct);
+        while (await r.ReadAsync(ct))
+            list.Add(new OffMenuProduct
+            {
+                ItemId = r.GetInt32(0), Name = r.GetString(1), GroupCode = r.GetString(2),
+                PortionCount = r.GetInt32(3), Price = r.GetDecimal(4), OrderCount = r.GetInt32(5),
+            });
+        return list;
     }
 
     private static async Task InsertScreenMenuItemAsync(SqlConnection c, SqlTransaction tx, int categoryId, int itemId, CancellationToken ct)
