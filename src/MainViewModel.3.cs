@@ -34,6 +34,72 @@ namespace EvvoBex.Yonetim
             get => _newCategoryName;
             set { if (SetProperty(ref _newCategoryName, value)) AddCategoryCommand.NotifyCanExecuteChanged(); }
         }
+
+        private async Task RenameCategoryAsync()
+        {
+            if (SelectedCategory is not { } c) return;
+            var name = (CategoryNameEdit ?? "").Trim();
+            if (name.Length == 0) { Status = "Kategori adı boş olamaz."; return; }
+            if (name == c.Name) { Status = "Kategori adı zaten aynı."; return; }
+            await Run(async () =>
+            {
+                await _db.RenameCategoryAsync(c.Id, name);
+                AuditLog.Write("Kategori adı değiştirildi", $"\"{c.Name}\" → \"{name}\"", true, "catRename", new RenameUndo(c.Id, c.Name, name));
+                await ReloadMenuAsync();
+                SelectedCategory = Categories.FirstOrDefault(x => x.Id == c.Id);
+                Status = $"Kategori adı değiştirildi → \"{name}\". " + await CacheNoteAsync();
+            }, "Kategori adı değiştirilemedi");
+        }
+
+        private async Task MoveCategoryAsync(int dir)
+        {
+            if (SelectedCategory is not { } c) return;
+            await Run(async () =>
+            {
+                // The whole menu's order is kept, because the move renumbers every category in it.
+                var before = await _db.SnapshotCategorySortAsync(c.Id);
+                await _db.MoveCategoryAsync(c.Id, dir);
+                AuditLog.Write("Kategori sırası değiştirildi", $"\"{c.Name}\" {(dir < 0 ? "yukarı" : "aşağı")} taşındı", true, "sortOrders", before);
+                await ReloadMenuAsync();
+                SelectedCategory = Categories.FirstOrDefault(x => x.Id == c.Id);
+                Status = $"\"{c.Name}\" {(dir < 0 ? "yukarı" : "aşağı")} taşındı. " + await CacheNoteAsync();
+            }, "Kategori taşınamadı");
+        }
+
+        private async Task AddCategoryAsync()
+        {
+            var name = (NewCategoryName ?? "").Trim();
+            if (name.Length == 0) return;
+            await Run(async () =>
+            {
+                // "Tüm menüler" (Id 0) leaves the choice of menu to SambaDb.AddCategoryAsync.
+                int id = await _db.AddCategoryAsync(SelectedMenu?.Id ?? 0, name);
+                AuditLog.Write("Kategori eklendi", $"\"{name}\"", true, "catAdded", id);
+                NewCategoryName = "";
+                await ReloadMenuAsync();
+                SelectedCategory = Categories.FirstOrDefault(x => x.Id == id);
+                Status = $"Kategori eklendi: \"{name}\". " + await CacheNoteAsync();
+            }, "Kategori eklenemedi");
+        }
+
+        private async Task DeleteCategoryAsync()
+        {
+            if (SelectedCategory is not { } c) return;
+            if (MessageBox.Show(
+                $"\"{c.Name}\" kategorisi silinsin mi?\n\nİçindeki {c.ProductCount} ürünün bu kategorideki menü butonu da kaldırılır; ürünler, fiyatları ve satış geçmişi silinmez.",
+                "Kategori sil", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
+            if (!await EnsureBackupAsync($"\"{c.Name}\" kategorisini silme")) return;
+            await Run(async () =>
+            {
+                // The category row and its screen items are snapshotted before the delete, so the
+                // "restoreRows" entry brings both back under their old ids.
+                var snap = await _db.SnapshotCategoryAsync(c.Id);
+                await _db.DeleteCategoryAsync(c.Id);
+                AuditLog.Write("Kategori silindi", $"\"{c.Name}\" ({c.ProductCount} ürün butonu)", true, "restoreRows", snap);
+                await ReloadMenuAsync();
+                Status = $"\"{c.Name}\" silindi (Geri Al ile geri getirilebilir). " + await CacheNoteAsync();
+            }, "Kategori silinemedi");
+        }
         public MasaRow SelectedMasa
         {
             get => _selectedMasa;
@@ -52,6 +118,78 @@ namespace EvvoBex.Yonetim
         public int BulkModeIndex { get => _bulkModeIndex; set { if (SetProperty(ref _bulkModeIndex, value)) RecomputeBulk(); } }
         public string BulkValue { get => _bulkValue; set { if (SetProperty(ref _bulkValue, value)) RecomputeBulk(); } }
         public int RoundIndex { get => _roundIndex; set { if (SetProperty(ref _roundIndex, value)) RecomputeBulk(); } }
+
+        /// <summary>BulkModes sırasıyla SambaDb.PreviewBulkPriceAsync'in mod adları.</summary>
+        private static readonly string[] BulkModeKeys = ["percent", "add", "set"];
+
+        private int? BulkCategoryId() => SelectedBulkTarget is { Id: > 0 } t ? t.Id : null;
+        private int? BulkMenuId() => BulkCategoryId() is null && SelectedMenu is { Id: > 0 } m ? m.Id : null;
+        private decimal BulkRoundTo() => RoundIndex <= 0 ? 0m : decimal.Parse(RoundOptions[RoundIndex], TR);
+
+        /// <summary>Seçili kapsamın (tüm menü ya da bir kategori) temel fiyatlarını okur ve önizlemeyi yeniden hesaplar.</summary>
+        public async Task LoadBulkScopeAsync()
+        {
+            // A reload clears BulkTargets, and the combo box then writes null here; nothing is chosen.
+            if (SelectedBulkTarget is null) return;
+            await Run(async () =>
+            {
+                // An unknown mode leaves every price as it is, so these rows hold the current prices.
+                var rows = await _db.PreviewBulkPriceAsync(BulkMenuId(), BulkCategoryId(), "", 0m, 0m);
+                _bulkBase.Clear();
+                _bulkBase.AddRange(rows);
+                RecomputeBulk();
+                Status = $"{_bulkBase.Count} fiyat · {SelectedBulkTarget?.Name}";
+            }, "Fiyatlar okunamadı");
+        }
+
+        /// <summary>Önizlemeyi _bulkBase'ten mod, değer ve yuvarlamaya göre yeniden hesaplar; değer geçersizse fiyatlar aynı kalır.</summary>
+        private void RecomputeBulk()
+        {
+            bool ok = TryParsePrice(BulkValue, out var value);
+            decimal round = BulkRoundTo();
+            BulkPreview.Clear();
+            foreach (var b in _bulkBase)
+                BulkPreview.Add(new BulkPriceRow
+                {
+                    PriceId = b.PriceId, Product = b.Product, Portion = b.Portion, Old = b.Old,
+                    New = ok ? SambaDb.BulkNewPrice(b.Old, BulkModeKeys[BulkModeIndex], value, round) : b.Old,
+                });
+        }
+
+        private async Task PreviewBulkAsync()
+        {
+            if (!TryParsePrice(BulkValue, out var value)) { Status = "Geçersiz değer. Örnek: 10 ya da 2,50"; return; }
+            await Run(async () =>
+            {
+                var rows = await _db.PreviewBulkPriceAsync(BulkMenuId(), BulkCategoryId(), BulkModeKeys[BulkModeIndex], value, BulkRoundTo());
+                _bulkBase.Clear();
+                _bulkBase.AddRange(rows);
+                BulkPreview.Clear();
+                foreach (var r in rows) BulkPreview.Add(r);
+                Status = $"{rows.Count} fiyat · {rows.Count(r => r.New != r.Old)} tanesi değişecek.";
+            }, "Önizleme hazırlanamadı");
+        }
+
+        private async Task ApplyBulkAsync()
+        {
+            var rows = BulkPreview.Where(r => r.New != r.Old).ToList();
+            if (rows.Count == 0) { Status = "Değişecek fiyat yok: değer girip önizleyin."; return; }
+            var scope = SelectedBulkTarget?.Name ?? "";
+            if (MessageBox.Show($"{scope}\n{rows.Count} fiyat değişecek ({BulkModes[BulkModeIndex]}: {BulkValue}).\n\nUygulansın mı?",
+                "Toplu fiyat", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
+            if (!await EnsureBackupAsync("Toplu fiyat değişikliği")) return;
+            await Run(async () =>
+            {
+                int n = await _db.ApplyBulkPriceAsync(rows);
+                AuditLog.Write("Toplu fiyat değiştirildi", $"{scope} · {BulkModes[BulkModeIndex]}: {BulkValue} · {n} fiyat", true, "pricesById",
+                    rows.Select(r => new PriceIdUndo(r.PriceId, r.Old, r.New)).ToList());
+                // The preview is emptied so the same change cannot be applied twice by accident.
+                _bulkBase.Clear();
+                BulkPreview.Clear();
+                await ReloadMenuAsync();
+                Status = $"{n} fiyat güncellendi (geri alınabilir). " + await CacheNoteAsync();
+            }, "Toplu fiyat uygulanamadı");
+        }
 
         // Yazıcı eşleme
         public PrinterMapRow SelectedPrinterMap
@@ -79,9 +217,85 @@ namespace EvvoBex.Yonetim
         public OffMenuProduct SelectedOffMenu { get => _selectedOffMenu; set { if (SetProperty(ref _selectedOffMenu, value)) ReAddToMenuCommand.NotifyCanExecuteChanged(); } }
         public Category ReAddCategory { get => _reAddCategory; set { if (SetProperty(ref _reAddCategory, value)) ReAddToMenuCommand.NotifyCanExecuteChanged(); } }
 
+        /// <summary>Hiçbir menüde butonu olmayan ürünleri yükler.</summary>
+        public async Task LoadOffMenuAsync()
+        {
+            await Run(async () =>
+            {
+                OffMenu.Clear();
+                foreach (var p in await _db.GetOffMenuProductsAsync()) OffMenu.Add(p);
+                OffMenuCount = OffMenu.Count;
+                Status = $"Menüde olmayan {OffMenu.Count} ürün.";
+            }, "Menü dışı ürünler okunamadı");
+        }
+
+        private async Task ReAddToMenuAsync()
+        {
+            if (SelectedOffMenu is not { } p || ReAddCategory is not { } c) return;
+            await Run(async () =>
+            {
+                await _db.AddScreenMenuItemAsync(c.Id, p.ItemId);
+                AuditLog.Write("Ürün menüye geri eklendi", $"\"{p.Name}\" → {c.Name}", true, "menuAdded", new MenuAddUndo(p.ItemId, c.Id));
+                await ReloadMenuAsync();
+                await LoadOffMenuAsync();
+                Status = $"\"{p.Name}\" \"{c.Name}\" kategorisine eklendi. " + await CacheNoteAsync();
+            }, "Menüye eklenemedi");
+        }
+
         // Veri aktarım
         public string ImportFile { get => _importFile; set => SetProperty(ref _importFile, value); }
         public string ImportSummary { get => _importSummary; set => SetProperty(ref _importSummary, value); }
+
+        private void ExportCsv()
+        {
+            var dlg = new Microsoft.Win32.SaveFileDialog { Filter = "CSV (*.csv)|*.csv", FileName = "fiyatlar.csv" };
+            if (dlg.ShowDialog() != true) return;
+            try
+            {
+                CsvPrices.Export(Products, dlg.FileName);
+                Status = $"{Products.Count} satır dışa aktarıldı → {dlg.FileName}";
+            }
+            catch (Exception ex) { Status = "Dışa aktarılamadı: " + ex.Message; }
+        }
+
+        private void ImportCsv()
+        {
+            var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "CSV (*.csv;*.txt)|*.csv;*.txt|Tüm dosyalar|*.*" };
+            if (dlg.ShowDialog() != true) return;
+            ImportFile = dlg.FileName;
+            ImportPreview.Clear();
+            try
+            {
+                foreach (var r in CsvPrices.Preview(dlg.FileName, Products.ToList())) ImportPreview.Add(r);
+                ImportSummary = $"{ImportPreview.Count} satır okundu · {ImportPreview.Count(r => r.WillApply)} fiyat güncellenecek.";
+            }
+            catch (Exception ex) { ImportSummary = "Dosya okunamadı: " + ex.Message; }
+            ApplyImportCommand.NotifyCanExecuteChanged();
+        }
+
+        private async Task ApplyImportAsync()
+        {
+            var rows = ImportPreview.Where(r => r.WillApply).ToList();
+            if (rows.Count == 0) return;
+            if (MessageBox.Show($"{rows.Count} fiyat CSV dosyasındaki değerle güncellensin mi?",
+                "CSV fiyat aktarımı", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
+            if (!await EnsureBackupAsync("CSV fiyat aktarımı")) return;
+            await Run(async () =>
+            {
+                var items = rows.Select(r => (PortionId: r.PortionId, Price: r.New!.Value)).ToList();
+                // The untagged prices are read first, so undo can also remove a price that did
+                // not exist before; a portion listed twice keeps the last price, as the write does.
+                var olds = await _db.GetNormalPricesAsync(items.Select(i => i.PortionId));
+                int n = await _db.ApplyPortionPricesAsync(items);
+                var undo = items.GroupBy(i => i.PortionId).Select(g => new PriceUndo(g.Key, olds[g.Key], g.Last().Price)).ToList();
+                AuditLog.Write("CSV ile fiyat aktarıldı", $"{n} fiyat · {System.IO.Path.GetFileName(ImportFile)}", true, "prices", undo);
+                ImportPreview.Clear();
+                ImportSummary = $"{n} fiyat uygulandı.";
+                ApplyImportCommand.NotifyCanExecuteChanged();
+                await ReloadMenuAsync();
+                Status = $"{n} fiyat CSV'den güncellendi (geri alınabilir). " + await CacheNoteAsync();
+            }, "CSV uygulanamadı");
+        }
 
         // Ayarlar / geçmiş
         public bool AutoBackup { get => _cfg.AutoBackupBeforeRisky; set { if (_cfg.AutoBackupBeforeRisky != value) { _cfg.AutoBackupBeforeRisky = value; ConfigStore.Save(_cfg); OnPropertyChanged(); } } }
