@@ -38,7 +38,7 @@ public partial class DefEditorView : UserControl
                     ? new DataGridLength(1, DataGridLengthUnitType.Star)
                     : new DataGridLength(f.ListWidth)
             };
-            if (f.Kind is FieldKind.Number or FieldKind.Decimal)
+            if (f.Kind is FieldKind.Int or FieldKind.Decimal)
                 col.ElementStyle = new Style(typeof(System.Windows.Controls.TextBlock))
                 {
                     Setters = { new Setter(System.Windows.FrameworkElement.HorizontalAlignmentProperty,
@@ -170,7 +170,7 @@ public partial class DefEditorView : UserControl
                         UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged });
                 ed.SetValue(System.Windows.FrameworkElement.MarginProperty, new Thickness(0, 2, 0, 2));
                 ed.SetValue(System.Windows.Controls.Control.PaddingProperty, new Thickness(6, 2, 6, 2));
-                if (f.Kind is FieldKind.Number or FieldKind.Decimal)
+                if (f.Kind is FieldKind.Int or FieldKind.Decimal)
                 {
                     ed.SetValue(System.Windows.Controls.TextBox.TextAlignmentProperty, System.Windows.TextAlignment.Right);
                     col.Width = new DataGridLength(f.Kind == FieldKind.Decimal ? 90 : 80);
@@ -323,6 +323,18 @@ public partial class DefEditorView : UserControl
     }
 
     public System.Windows.FrameworkElement ListElement => ListGrid;
+
+    /// <summary>Görsel ağaçta derinlik öncelikli ilk T türündeki öğe.</summary>
+    private static T? FindChild<T>(System.Windows.DependencyObject d) where T : System.Windows.DependencyObject
+    {
+        for (int i = 0, n = System.Windows.Media.VisualTreeHelper.GetChildrenCount(d); i < n; i++)
+        {
+            var child = System.Windows.Media.VisualTreeHelper.GetChild(d, i);
+            if (child is T t) return t;
+            if (FindChild<T>(child) is { } found) return found;
+        }
+        return null;
+    }
 }
 
 /// <summary>Renk metni (#RRGGBB, #AARRGGBB ya da CSS adı) -> önizleme Brush.</summary>
@@ -333,4 +345,33 @@ public sealed class ColorTextToBrush : System.Windows.Data.IValueConverter
         => ImageStore.BrushOf(value as string) ?? System.Windows.Media.Brushes.Transparent;
     public object ConvertBack(object? value, Type t, object? p, System.Globalization.CultureInfo c)
         => System.Windows.Data.Binding.DoNothing;
+}
+
+/// <summary>Zorunlu alan işareti: true → " *".</summary>
+public sealed class MarkNotNull : System.Windows.Data.IValueConverter
+{
+    public object Convert(object? value, Type t, object? p, System.Globalization.CultureInfo c)
+        => value is true ? " *" : "";
+    public object ConvertBack(object? value, Type t, object? p, System.Globalization.CultureInfo c)
+        => System.Windows.Data.Binding.DoNothing;
+}
+
+/// <summary>Alt tablonun türü (ChildDef.IsMap): eşleme ya da satır listesi.</summary>
+public sealed class RichKindText : System.Windows.Data.IValueConverter
+{
+    public object Convert(object? value, Type t, object? p, System.Globalization.CultureInfo c)
+        => value is true ? "nerede geçerli (eşleme)" : "alt tablo";
+    public object ConvertBack(object? value, Type t, object? p, System.Globalization.CultureInfo c)
+        => System.Windows.Data.Binding.DoNothing;
+}
+
+/// <summary>Alanın kaydetmedeki denetimini (FieldVM.TryGetValue) yazarken uygular: boş zorunlu alan, geçersiz sayı, fazla uzunluk.</summary>
+public sealed class RequiredRule : ValidationRule
+{
+    public RequiredRule() => ValidationStep = ValidationStep.UpdatedValue;
+
+    public override ValidationResult Validate(object? value, System.Globalization.CultureInfo cultureInfo)
+        => value is System.Windows.Data.BindingExpression { DataItem: FieldVM f } && !f.TryGetValue(out _, out var error)
+            ? new ValidationResult(false, error)
+            : ValidationResult.ValidResult;
 }

@@ -52,6 +52,10 @@ public sealed class FieldVM : ObservableObject
     public bool IsCombo   => Def.Kind is FieldKind.Lookup or FieldKind.Choice;
     public bool IsTextLookup => Def.Kind == FieldKind.TextLookup;
     public bool IsNumber  => Def.Kind is FieldKind.Int or FieldKind.Decimal;
+    /// <summary>Metin kutusuyla düzenlenen alan (metin, sayı, renk, çok satırlı, kod).</summary>
+    public bool IsPlainText => IsTextBox || IsColor || IsMulti || IsCode;
+    /// <summary>Birden çok satır alan metin (çok satırlı ya da kod).</summary>
+    public bool IsLines => IsMulti || IsCode;
 
     // ---- atama alanları (kind'a göre biri dolu) ----
     bool _readOnly;
