@@ -485,7 +485,7 @@ public partial class MainWindow : Window
                         var fieldKind = ch.Def.Fields.FirstOrDefault(x => x.Column == col)?.Kind;
                         // Only text-like columns are typed one letter at a time; other kinds get
                         // their final value at once.
-                        if (fieldKind is FieldKind.Text or FieldKind.Number or FieldKind.Color or FieldKind.TextLookup)
+                        if (fieldKind is FieldKind.Text or FieldKind.Int or FieldKind.Color or FieldKind.TextLookup)
                         {
                             // harfleri tek tek — izlerken "sipariş notu" yazılır gibi oluyor
                             for (int i = 1; i <= val.Length; i++)
