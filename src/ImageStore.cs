@@ -28,7 +28,7 @@ public static class ImageStore
             b.Freeze();
             return b;
         }
-        catch (FormatException) { return null; }
+        catch (Exception ex) when (ex is FormatException or NotSupportedException) { return null; }
     }
 
     /// <summary>Resim dosyasını dosyayı kilitlemeden yükler; yol boşsa, dosya yoksa ya da okunamazsa null.</summary>
