@@ -252,7 +252,7 @@ namespace EvvoBex.Yonetim
 
             await Run(async () =>
             {
-                var old = await _db.SetNormalPriceAsync(p.PortionId, np);
+                var old = await _db.UpdatePlainPriceAsync(p.PortionId, np, default);
                 // old is null when the portion had no price before. The PriceUndo keeps that null
                 // so undo can tell "no price" apart from zero.
                 AuditLog.Write("Fiyat değiştirildi", $"{p.Name} ({p.PortionText}): {(old.HasValue ? Money(old.Value) : "fiyat yoktu")} → {Money(np)}",
@@ -342,6 +342,91 @@ namespace EvvoBex.Yonetim
             }, "Kaydedilemedi");
         }
 
+        // ---------------- ürün ekleme / taşıma / çift buton ----------------
+
+        private async Task AddProductAsync()
+        {
+            if (SelectedAddCategory is not { } cat) return;
+            var name = (NewProductName ?? "").Trim();
+            decimal price = 0;
+            if (!string.IsNullOrWhiteSpace(NewProductPrice) && !TryParsePrice(NewProductPrice, out price))
+            { Status = "Geçersiz fiyat. Örnek: 25,50"; return; }
+            await Run(async () =>
+            {
+                var id = await _db.AddProductAsync(cat.Id, name, price);
+                AuditLog.Write("Ürün eklendi", $"\"{name}\" · {Money(price)} → {cat.Name}", true, "productsAdded", new List<int> { id });
+                NewProductName = "";
+                NewProductPrice = "";
+                await ReloadMenuAsync();
+                Status = $"\"{name}\" eklendi → {cat.Name}. " + await CacheNoteAsync();
+            }, "Ürün eklenemedi");
+        }
+
+        /// <summary>Her satır bir ürün: "Ad;Fiyat", "Ad[Tab]Fiyat" ya da "Ad Fiyat"; fiyatsız satır 0 ₺.</summary>
+        private async Task AddProductsBulkAsync()
+        {
+            if (BulkProductCategory is not { } cat) return;
+            var items = new List<(string Name, decimal Price)>();
+            foreach (var raw in (BulkProductText ?? "").Split('\n'))
+            {
+                var line = raw.Trim();
+                if (line.Length == 0) continue;
+                var name = line;
+                decimal price = 0;
+                var cut = line.LastIndexOfAny(new[] { '\t', ';' });
+                if (cut >= 0)
+                {
+                    name = line[..cut].Trim();
+                    var pt = line[(cut + 1)..].Trim();
+                    if (pt.Length > 0 && !TryParsePrice(pt, out price)) { Status = "Fiyat okunamadı: " + line; return; }
+                }
+                else
+                {
+                    var sp = line.LastIndexOf(' ');
+                    if (sp > 0 && TryParsePrice(line[(sp + 1)..], out var p)) { name = line[..sp].Trim(); price = p; }
+                }
+                if (name.Length > 0) items.Add((name, price));
+            }
+            if (items.Count == 0) { Status = "Eklenecek ürün yok: her satıra bir ürün yazın (Ad;Fiyat)."; return; }
+            await Run(async () =>
+            {
+                var ids = await _db.AddProductsBulkAsync(cat.Id, items);
+                AuditLog.Write("Ürünler eklendi (toplu)", $"{ids.Count} ürün → {cat.Name}: " + string.Join(", ", items.Select(i => i.Name)),
+                    true, "productsAdded", ids);
+                BulkProductText = "";
+                await ReloadMenuAsync();
+                Status = $"{ids.Count} ürün eklendi → {cat.Name}. " + await CacheNoteAsync();
+            }, "Ürünler eklenemedi");
+        }
+
+        private async Task MoveProductAsync()
+        {
+            if (SelectedProduct is not { } p || MoveTargetCategory is not { } target) return;
+            if (target.Id == p.CategoryId) { Status = "Ürün zaten bu kategoride."; return; }
+            await Run(async () =>
+            {
+                var undo = await _db.MoveScreenItemAsync(p.ScreenMenuItemId, target.Id);
+                AuditLog.Write("Ürün taşındı", $"\"{p.Name}\": {p.Category} → {target.Name}", true, "moveItem", undo);
+                await ReloadMenuAsync();
+                Status = $"\"{p.Name}\" → {target.Name} taşındı. " + await CacheNoteAsync();
+            }, "Ürün taşınamadı");
+        }
+
+        private async Task FixDuplicatesAsync()
+        {
+            await Run(async () =>
+            {
+                var snap = await _db.SnapshotDuplicateScreenItemsAsync();
+                if (snap.Count == 0) { Status = "Aynı kategoride çift menü butonu yok."; return; }
+                if (MessageBox.Show($"Aynı kategoride birden çok kez duran {snap.Count} menü butonu silinsin mi?\n\nHer üründen ilk buton kalır.",
+                    "Çift butonlar", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
+                var n = await _db.FixDuplicateScreenItemsAsync();
+                AuditLog.Write("Çift menü butonları silindi", $"{n} buton", true, "restoreRows", snap);
+                await ReloadMenuAsync();
+                Status = $"{n} çift menü butonu silindi. " + await CacheNoteAsync();
+            }, "Çift butonlar silinemedi");
+        }
+
         private async Task DeleteProductAsync()
         {
             if (SelectedProduct is not { } p) return;
@@ -426,6 +511,33 @@ namespace EvvoBex.Yonetim
                 $"\"{p.Name}\" menüden kaldırılsın mı (pasife al)?\n\nÜrün, fiyatları ve satış geçmişi silinmez; POS'ta görünmez. \"Pasif Ürünler\" ekranından geri eklenebilir.",
                 "Pasife al", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
             await HideProductsAsync(new List<int> { p.ItemId }, $"\"{p.Name}\"");
+        }
+
+        /// <summary>Seçili/işaretli ürünleri onay alıp menüden kaldırır (pasife alır).</summary>
+        public async Task HideByIdsAsync(List<int> ids)
+        {
+            ids = ids.Distinct().ToList();
+            if (ids.Count == 0) { Status = "Gizlemek için satırları seçin (Ctrl ile çoklu) ya da kutucukları işaretleyin."; return; }
+            if (MessageBox.Show(
+                $"{ids.Count} ürün menüden kaldırılsın mı (pasife al)?\n\nÜrünler, fiyatları ve satış geçmişi silinmez; POS'ta görünmez. \"Pasif Ürünler\" ekranından geri eklenebilir.",
+                "Pasife al", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
+            await HideProductsAsync(ids, $"{ids.Count} ürün");
+        }
+
+        /// <summary>
+        /// Only the screen-menu buttons are removed; their snapshot is logged as "restoreRows" so undo
+        /// puts them back.
+        /// </summary>
+        private async Task HideProductsAsync(List<int> ids, string label)
+        {
+            await Run(async () =>
+            {
+                var snap = await _db.SnapshotScreenItemsAsync(ids);
+                var n = await _db.RemoveFromMenuAsync(ids);
+                AuditLog.Write("Ürün menüden kaldırıldı", $"{label}: {n} menü butonu", true, "restoreRows", snap);
+                await ReloadMenuAsync();
+                Status = $"{label} menüden kaldırıldı (pasife alındı; Geri Al ile geri getirilebilir). " + await CacheNoteAsync();
+            }, "Pasife alınamadı");
         }
     }
 }

@@ -74,4 +74,41 @@ public sealed partial class MainViewModel
     /// </summary>
     public IRelayCommand LookClearImageCommand => _lookNoImg ??= new RelayCommand(() => LookImage = "");
     public IAsyncRelayCommand SaveLookCommand => _saveLook ??= new AsyncRelayCommand(SaveLookAsync);
+
+    /// <summary>Seçili ürünün buton rengi, resmi ve kategori rengi okunur.</summary>
+    private async Task LoadLookAsync(Product? p)
+    {
+        _lookCatColor = "";
+        LookColor = "";
+        LookImage = "";
+        LookHasButton = false;
+        if (p is not null)
+            await Run(async () =>
+            {
+                var look = await _db.GetItemLookAsync(p.ItemId, p.CategoryId);
+                _lookCatColor = look.CategoryItemColor ?? "";
+                LookColor = look.Color;
+                LookImage = look.ImagePath ?? "";
+                LookHasButton = look.HasButton;
+            }, "Buton görünümü okunamadı");
+        OnPropertyChanged(nameof(LookPreviewBrush));
+        OnPropertyChanged(nameof(LookColorText));
+    }
+
+    /// <summary>
+    /// The item's screen-menu rows are snapshotted first and logged as "rowsUpdate", so undo writes
+    /// the old colour and image back.
+    /// </summary>
+    private async Task SaveLookAsync()
+    {
+        if (SelectedProduct is not { } p) return;
+        await Run(async () =>
+        {
+            var snap = await _db.SnapshotScreenItemsAsync(new[] { p.ItemId });
+            var n = await _db.SetItemLookAsync(p.ItemId, LookColor, LookImage);
+            AuditLog.Write("Buton görünümü değişti", $"\"{p.Name}\": renk {LookColorText} · resim {LookImageText}",
+                true, "rowsUpdate", snap);
+            Status = $"\"{p.Name}\" buton görünümü kaydedildi ({n} buton). " + await CacheNoteAsync();
+        }, "Buton görünümü kaydedilemedi");
+    }
 }

@@ -311,7 +311,7 @@ public sealed partial class MainViewModel
                 $"\"{name}\" · {Money(price)} → {cat}" +
                 (QaBarcode.Trim().Length > 0 ? " · barkod " + QaBarcode.Trim() : "") +
                 (parts.Count > 0 ? " · " + string.Join(", ", parts) : ""),
-                canUndo: true, "quickAdded", result);
+                undoable: true, "quickAdded", result);
             // The newest rows come first. The log entry is kept so the row can be undone later.
             QaSession.Insert(0, new QuickRow
             {
@@ -339,49 +339,12 @@ public sealed partial class MainViewModel
     {
         await Run(async () =>
         {
-            OperationResult result;
-            if (hit.HasMenuItem)
-            {
-                // Ham veri (int Portions) üzerinden: "$ ..." metni replace edilip geri okunursa
-                // çok-fiyatlı ürünlerde porsiyon ayrıştırması bozulup kullanıcının diğer fiyatları silinirdi.
-                var detail = await _db.GetMenuItemDetailAsync(hit.MenuItemId);
-                // Multi-priced items are sent back with their stored portions unchanged, so the
-                // new price is not applied to them. A single-priced item gets one "Normal" portion
-                // at the new price.
-                var portions = detail.IsMulti
-                    ? detail.Portions.Select(p => new PortionEdit { Id = p.Id, Name = p.Name, Price = p.Price, Multiplier = p.Multiplier }).ToList()
-                    : new System.Collections.Generic.List<PortionEdit>
-                    {
-                        new() { Name = "Normal", Price = price, Multiplier = 1 },
-                    };
-                result = await _db.UpdateMenuItemAsync(new MenuItemUpdate
-                {
-                    Id = hit.MenuItemId,
-                    Category = hit.Category,
-                    Name = hit.Name,
-                    Barcode = hit.Barcode, // düzenleme için zorunlu alan; aynı kalıyor
-                    Image = detail.Image, // mevcut buton görseli korunur
-                    Portions = portions,
-                });
-            }
-            else
-            {
-                result = await _db.UpdateStockItemAsync(new StockItemUpdate
-                {
-                    Id = hit.InventoryItemId,
-                    Category = hit.Category,
-                    Name = hit.Name,
-                    Barcode = hit.Barcode,
-                    ProductCode = null,
-                    Unit = null,
-                    SaleUnit = hit.SalePrice.HasValue ? "Porsion" : null,
-                    SalePrice = hit.SalePrice ?? 0,
-                });
-            }
-            AuditLog.Write(AuditCategories.ProductPriceUpdated,
-                $"\"{hit.Name}\": {Money(hit.Price)} → {Money(price)}" +
+            // Only the price of the hit's portion changes; name, category, portions and image stay.
+            var old = await _db.UpdatePlainPriceAsync(hit.PortionId, price, default);
+            AuditLog.Write("Fiyat değiştirildi",
+                $"\"{hit.Name}\": {(old.HasValue ? Money(old.Value) : "fiyat yoktu")} → {Money(price)}" +
                 (string.IsNullOrWhiteSpace(QaBarcode) ? "" : " · barkod " + QaBarcode.Trim()),
-                canUndo: true, UndoAction.PriceChanged, result);
+                undoable: true, "prices", new System.Collections.Generic.List<PriceUndo> { new PriceUndo(hit.PortionId, old, price) });
             // No Entry is set, so price updates in the session list cannot be undone from the row.
             QaSession.Insert(0, new QuickRow
             {

@@ -362,6 +362,32 @@ public sealed partial class SambaDb
         catch { try { await tx.RollbackAsync(); } catch { } throw; }
     }
 
+    /// <summary>Bir menü butonunu başka kategoriye taşır (kategorinin sonuna). Geri alma için eski kategori ve
+    /// sırayı döndürür.</summary>
+    public async Task<MoveItemUndo> MoveScreenItemAsync(int screenMenuItemId, int targetCategoryId, CancellationToken ct = default)
+    {
+        await using var c = await OpenAsync(ct);
+        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(ct);
+        try
+        {
+            int oldCat, oldSort;
+            await using (var cmd = new SqlCommand("SELECT ScreenMenuCategoryId, SortOrder FROM ScreenMenuItems WHERE Id=@id", c, tx))
+            {
+                cmd.Parameters.AddWithValue("@id", screenMenuItemId);
+                await using var r = await cmd.ExecuteReaderAsync(ct);
+                if (!await r.ReadAsync(ct)) throw new InvalidOperationException("Menü butonu bulunamadı.");
+                oldCat = r.GetInt32(0); oldSort = r.GetInt32(1);
+            }
+            var sort = Convert.ToInt32(await Scalar(c, tx,
+                "SELECT ISNULL(MAX(SortOrder),0)+10 FROM ScreenMenuItems WHERE ScreenMenuCategoryId=@c", ct, ("@c", targetCategoryId)) ?? 10);
+            await Exec(c, tx, "UPDATE ScreenMenuItems SET ScreenMenuCategoryId=@c, SortOrder=@s WHERE Id=@id", ct,
+                ("@c", targetCategoryId), ("@s", sort), ("@id", screenMenuItemId));
+            await tx.CommitAsync(ct);
+            return new MoveItemUndo(screenMenuItemId, oldCat, oldSort);
+        }
+        catch { await tx.RollbackAsync(ct); throw; }
+    }
+
     // --- masalar (Entities + EntityTypes "Masalar") ---
     public async Task<int> GetMasaTypeIdAsync(CancellationToken ct = default)
     {

@@ -367,6 +367,33 @@ public sealed partial class SambaDb
     }
 
     /// <summary>
+    /// Verilen ürünlerden şu an AÇIK adisyonda duranlar: ürün, adı ve sipariş sayısı.
+    /// </summary>
+    public async Task<List<(int Id, string Name, int Count)>> GetOpenTicketUsageAsync(List<int> menuItemIds, CancellationToken ct = default)
+    {
+        var ids = menuItemIds.Distinct().ToList();
+        var list = new List<(int Id, string Name, int Count)>();
+        if (ids.Count == 0) return list;
+        await using var c = await OpenAsync(ct);
+        await using var cmd = new SqlCommand(
+            "SELECT o.MenuItemId, MAX(ISNULL(o.MenuItemName,'')), COUNT(*) FROM Orders o JOIN Tickets t ON t.Id=o.TicketId\n" +
+            "              WHERE t.IsClosed=0 AND o.MenuItemId IN (" + string.Join(",", ids.Select((_, i) => "@i" + i)) + ") GROUP BY o.MenuItemId", c);
+        for (int i = 0; i < ids.Count; i++) cmd.Parameters.AddWithValue("@i" + i, ids[i]);
+        await using var r = await cmd.ExecuteReaderAsync(ct);
+        while (await r.ReadAsync(ct)) list.Add((r.GetInt32(0), r.GetString(1), r.GetInt32(2)));
+        return list;
+    }
+
+    /// <summary>
+    /// Ürünün geçmişteki tüm sipariş satırlarının sayısı.
+    /// </summary>
+    public async Task<int> GetOrderCountAsync(int menuItemId, CancellationToken ct = default)
+    {
+        await using var c = await OpenAsync(ct);
+        return Convert.ToInt32(await Scalar(c, "SELECT COUNT(*) FROM Orders WHERE MenuItemId=@i", ct, ("@i", menuItemId)) ?? 0);
+    }
+
+    /// <summary>
     /// Bu MenuItem id'lerinden biri AÇIK bir adisyonda sipariş olarak duruyorsa fırlatır; hata mesajı
     /// ürün adlarını ve sipariş sayılarını listeler.
     /// </summary>

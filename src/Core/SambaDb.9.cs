@@ -122,6 +122,25 @@ public sealed partial class SambaDb
         catch { await tx.RollbackAsync(ct); throw; }
     }
 
+    /// <summary>Ürünleri menüden kaldırır (pasife alır): yalnız ekran menüsü butonları silinir; ürün, porsiyon,
+    /// fiyat ve satış geçmişi kalır. Tek transaction. Dönüş: silinen buton sayısı.</summary>
+    public async Task<int> RemoveFromMenuAsync(IEnumerable<int> menuItemIds, CancellationToken ct = default)
+    {
+        var ids = menuItemIds.Distinct().ToList();
+        if (ids.Count == 0) return 0;
+        await using var c = await OpenAsync(ct);
+        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(ct);
+        try
+        {
+            int n = 0;
+            foreach (var id in ids)
+                n += await Exec(c, tx, "DELETE FROM ScreenMenuItems WHERE MenuItemId=@id", ct, ("@id", id));
+            await tx.CommitAsync(ct);
+            return n;
+        }
+        catch { await tx.RollbackAsync(ct); throw; }
+    }
+
     /// <summary>Aynı ürün bir ekran kategorisinde birden çok kez varsa sadece
     /// <c>MIN(Id)</c>'li olanı bırakır (idempotent, ScreenMenuItems'e unique constraint yok).</summary>
     public async Task<int> FixDuplicateScreenItemsAsync(CancellationToken ct = default)
