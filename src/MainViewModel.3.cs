@@ -362,7 +362,7 @@ namespace EvvoBex.Yonetim
             }, "Ürün eklenemedi");
         }
 
-        /// <summary>Her satır bir ürün: "Ad;Fiyat", "Ad[Tab]Fiyat" ya da "Ad Fiyat"; fiyatsız satır 0 ₺.</summary>
+        /// <summary>Her satır bir ürün: "Ad;Fiyat" ya da "Ad[Tab]Fiyat" (Excel'den yapıştırma); fiyatsız satır 0 ₺.</summary>
         private async Task AddProductsBulkAsync()
         {
             if (BulkProductCategory is not { } cat) return;
@@ -379,11 +379,6 @@ namespace EvvoBex.Yonetim
                     name = line[..cut].Trim();
                     var pt = line[(cut + 1)..].Trim();
                     if (pt.Length > 0 && !TryParsePrice(pt, out price)) { Status = "Fiyat okunamadı: " + line; return; }
-                }
-                else
-                {
-                    var sp = line.LastIndexOf(' ');
-                    if (sp > 0 && TryParsePrice(line[(sp + 1)..], out var p)) { name = line[..sp].Trim(); price = p; }
                 }
                 if (name.Length > 0) items.Add((name, price));
             }
