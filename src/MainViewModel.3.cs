@@ -236,6 +236,31 @@ namespace EvvoBex.Yonetim
             }
         }
 
+        /// <summary>"Şimdi yedekle": tam yedek alır, listeyi ve genel bakıştaki son yedeği yeniler.</summary>
+        private async Task BackupNowAsync()
+        {
+            Busy = true;
+            Status = "Yedek alınıyor…";
+            try
+            {
+                var file = await _db.BackupAsync("Elle alınan yedek");
+                AuditLog.Write("Yedek alındı", file, false);
+                await LoadBackupsAsync();
+                await RefreshOverviewExtrasAsync();
+                Status = "✓ Yedek alındı: " + file;
+            }
+            catch (Exception ex) { Status = "Yedek alınamadı: " + SambaDb.FriendlyBackupError(ex); }
+            finally { Busy = false; }
+        }
+
+        /// <summary>Bu veritabanının yedeklerini SQL Server yedek geçmişinden listeler.</summary>
+        public async Task LoadBackupsAsync()
+            => await Run(async () =>
+            {
+                Backups.Clear();
+                foreach (var b in await _db.GetBackupsAsync()) Backups.Add(b);
+            }, "Yedek listesi okunamadı (msdb erişimi yok)");
+
         private static string Money(decimal v) => v.ToString("#,##0.00", TR) + " ₺";
 
         // ---------------- fiyat düzenleme ----------------

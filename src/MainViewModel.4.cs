@@ -75,16 +75,16 @@ public sealed partial class MainViewModel : ObservableObject, IHost
             // An empty payment list would make Max throw, so the divisor falls back to 1. A zero
             // maximum then gets bar length 0 instead of dividing by zero. Each bar is amount /
             // largest amount, so 250 against a top of 1000 fills 0.25.
-            var maxPay = d.TodayPayments.Count == 0 ? 1m : d.TodayPayments.Max(p => p.amount);
+            var maxPay = d.TodayPayments.Count == 0 ? 1m : d.TodayPayments.Max(p => p.Amount);
             foreach (var (name, amount) in d.TodayPayments)
                 TodayPayments.Add(new BarItem(name, Money(amount),
-                    maxPay == 0 ? 0 : (double)(amount / maxPay)));
+                    maxPay == 0 ? 0 : (double)(amount / maxPay), ""));
             HasTodayPayments = TodayPayments.Count > 0;
 
             TodayTop.Clear();
             // This uses the same empty-list and zero-maximum guards as the payment bars, measured
             // on each product's total rather than its quantity.
-            var maxTop = d.TodayTop.Count == 0 ? 1m : d.TodayTop.Max(p => p.total);
+            var maxTop = d.TodayTop.Count == 0 ? 1m : d.TodayTop.Max(p => p.Amount);
             foreach (var (name, qty, total) in d.TodayTop)
                 TodayTop.Add(new BarItem(name, Money(total),
                     maxTop == 0 ? 0 : (double)(total / maxTop), $"{qty:0.##} adet"));
@@ -93,7 +93,7 @@ public sealed partial class MainViewModel : ObservableObject, IHost
             Last7.Clear();
             // With no days the divisor stays 0, and the guard below gives every bar length 0. Days
             // with a zero total also get an empty label, so the narrow columns stay blank.
-            var maxDay = d.Last7.Count == 0 ? 0m : d.Last7.Max(p => p.total);
+            var maxDay = d.Last7.Count == 0 ? 0m : d.Last7.Max(p => p.Total);
             foreach (var (date, total) in d.Last7)
                 Last7.Add(new BarItem(date == DateTime.Today ? "Bugün" : date.ToString("ddd", TR),
                     total == 0 ? "" : ShortMoney(total),

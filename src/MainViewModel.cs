@@ -117,7 +117,7 @@ public sealed partial class MainViewModel : ObservableObject, IHost
     /// The "#,0" format groups thousands in row counts, e.g. 1234567 becomes "1,234,567" under a
     /// culture with comma grouping.
     /// </summary>
-    public string HealthTables => Health is null ? "" : "En büyük tablolar: " + string.Join(", ", Health.BigTables.Select(t => $"{t.Name} ({t.Rows:#,0})"));
+    public string HealthTables => Health is null ? "" : "En büyük tablolar: " + string.Join(", ", Health.BigTables.Select(t => $"{t.Table} ({t.Rows:#,0})"));
 
     // ---------- SQL bakım komutları ----------
     public IAsyncRelayCommand RefreshHealthCommand => _hRefresh ??= new AsyncRelayCommand(LoadHealthAsync);

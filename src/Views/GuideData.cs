@@ -363,10 +363,10 @@ public static class GuideData
     /// <summary>
     /// The default icon is the same glyph that the "Yeni" buttons pass explicitly, so leaving the
     /// icon out draws an add-style icon. The primary flag only chooses between
-    /// StepVisual.BtnPrimary and StepVisual.Btn. No other field changes.
+    /// StepVisual.PrimaryButton and StepVisual.Button. No other field changes.
     /// </summary>
     private static GuideStep Btn(string label, string text, string icon = "\uE710", bool primary = false) =>
-        new() { Visual = primary ? StepVisual.BtnPrimary : StepVisual.Btn, Label = label, Icon = icon, Text = text };
+        new() { Visual = primary ? StepVisual.PrimaryButton : StepVisual.Button, Label = label, Icon = icon, Text = text };
 
     /// <summary>
     /// Every Save step is a primary "Kaydet" button with a fixed icon. Only the text can vary. The
