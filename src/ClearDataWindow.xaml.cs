@@ -13,7 +13,7 @@ public partial class ClearDataWindow : Window
     private readonly SambaDb _db;
     private bool _filling;
 
-    /// <summary>Silme yapıldıysa true; pencereyi açan ekranlarını yeniler.</summary>
+    /// <summary>Silme yapıldıysa true; pencereyi açan ekran bununla kartlarını yeniler.</summary>
     public bool Cleared { get; private set; }
 
     /// <summary>Verilen veritabanı için pencereyi kurar; önizleme açılınca okunur.</summary>
