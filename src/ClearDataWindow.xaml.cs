@@ -82,7 +82,6 @@ public partial class ClearDataWindow : Window
             var done = await _db.ClearDataAsync(Options(), TxtConfirm.Text);
             Cleared = true;
             var lines = done.Select(d => $"{d.Item1}: {d.Item2.ToString("#,0", TR)}").ToList();
-            AuditLog.Write("Hareketler silindi", string.Join("; ", lines), false);
             TxtReport.Text = "✓ Tamamlandı:\n" + string.Join("\n", lines);
             TxtConfirm.Text = "";
             await PreviewAsync();
