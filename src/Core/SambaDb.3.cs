@@ -171,7 +171,8 @@ public sealed partial class SambaDb
         }
         var text = Convert.ToString(v, CultureInfo.InvariantCulture) ?? "";
         // max_length is in bytes (-1 = max); n-types take two bytes a character.
-        int max = col.MaxLength <= 0 ? 0 : col.Type is "nvarchar" or "nchar" ? col.MaxLength / 2 : col.MaxLength;
+        // ntext/text report 16 (a pointer size), not a length limit.
+        int max = col.MaxLength <= 0 || col.Type is "ntext" or "text" ? 0 : col.Type is "nvarchar" or "nchar" ? col.MaxLength / 2 : col.MaxLength;
         if (max > 0 && text.Length > max) throw new InvalidOperationException($"'{label}' en fazla {max} karakter olabilir.");
         return text;
     }
