@@ -55,7 +55,7 @@ public partial class ClearDataWindow : Window
                 : $"⚠ {p.OpenTickets} açık adisyon var ({p.OpenAmount.ToString("#,##0.00", TR)} ₺ ödenmemiş); onlar da silinir.";
             string sessions = !p.SessionsVisible ? "Diğer bağlantılar görülemedi (yetki yok)."
                 : p.OtherSessions.Count == 0 ? "Veritabanına bağlı başka program yok."
-                : "⚠ Veritabanına bağlı başka programlar var; silmeden önce SambaPOS'u kapatın:\n  " + string.Join("\n  ", p.OtherSessions);
+                : "⚠ Veritabanına bağlı başka programlar var; silmeden önce POS programını kapatın:\n  " + string.Join("\n  ", p.OtherSessions);
             TxtSummary.Text = $"Veritabanı: {p.Database}\n{tickets}\n{open}\n{sessions}";
             TxtConfirmHint.Text = $"Onaylamak için veritabanının adını yazın: {p.Database}";
         }

@@ -4,7 +4,7 @@ using EvvoBex.Yonetim.Core;
 
 namespace EvvoBex.Yonetim;
 
-/// <summary>Bu bilgisayarda ve ağda SambaPOS veritabanlarını arar; seçileni <see cref="Selected"/> ile verir.</summary>
+/// <summary>Bu bilgisayarda ve ağda POS veritabanlarını arar; seçileni <see cref="Selected"/> ile verir.</summary>
 public partial class DbPickerWindow : Window
 {
     private readonly CancellationTokenSource _cts = new();
@@ -33,8 +33,8 @@ public partial class DbPickerWindow : Window
             Tree.ItemsSource = servers;
             var dbs = servers.Sum(s => s.Databases.Count);
             TxtStatus.Text = dbs == 0
-                ? $"{servers.Count} sunucu tarandı, SambaPOS veritabanı bulunamadı. SQL kullanıcısı ve şifresini yazıp yeniden tarayın."
-                : $"{servers.Count} sunucuda {dbs} SambaPOS veritabanı bulundu. Birini seçin.";
+                ? $"{servers.Count} sunucu tarandı, POS veritabanı bulunamadı. SQL kullanıcısı ve şifresini yazıp yeniden tarayın."
+                : $"{servers.Count} sunucuda {dbs} POS veritabanı bulundu. Birini seçin.";
         }
         catch (OperationCanceledException) { }
         catch (Exception ex) { TxtStatus.Text = "Tarama başarısız: " + ex.Message; }

@@ -8,7 +8,7 @@ namespace EvvoBex.Yonetim;
 /// <summary>Düğme renkleri ve düğme resimleri: palet, renk metninden fırça, resim yükleme ve küçültüp kaydetme.</summary>
 public static class ImageStore
 {
-    /// <summary>Renk seçicide gösterilen hazır renkler: HTML biçimi (#RRGGBB) ve SambaPOS'un sakladığı biçim (#AARRGGBB).</summary>
+    /// <summary>Renk seçicide gösterilen hazır renkler: HTML biçimi (#RRGGBB) ve POS'un sakladığı biçim (#AARRGGBB).</summary>
     public static IReadOnlyList<(string HtmlColor, string Hex)> Palette { get; } =
     [
         ("#E53935", "#FFE53935"), ("#D81B60", "#FFD81B60"), ("#8E24AA", "#FF8E24AA"), ("#5E35B1", "#FF5E35B1"),

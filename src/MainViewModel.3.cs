@@ -271,7 +271,7 @@ namespace EvvoBex.Yonetim
         public string MapHeader => SelectedPrinterMap?.Display ?? "Bir yazdırma görevi seçin";
         public string SelectedWindowsPrinter { get => _selectedWindowsPrinter; set { if (SetProperty(ref _selectedWindowsPrinter, value)) TestPrintCommand.NotifyCanExecuteChanged(); } }
 
-        /// <summary>SambaPOS yazıcı tanımlarını ve Windows yazıcılarını yükler.</summary>
+        /// <summary>POS yazıcı tanımlarını ve Windows yazıcılarını yükler.</summary>
         public async Task LoadPrintersAsync()
         {
             await Run(async () =>

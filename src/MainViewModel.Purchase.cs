@@ -118,8 +118,7 @@ public sealed partial class MainViewModel
         if (PurchaseRows.Count == 0) { Status = "Belgeye en az bir satır ekleyin."; return; }
         // The work period is checked again here because it may have closed since the screen was
         // prepared.
-        try { WorkPeriodOpen = await _db.HasActiveWorkPeriodAsync(); }
-        catch (Exception ex) { Status = "Stok girişi kaydedilemedi: " + ex.Message; return; }
+        WorkPeriodOpen = await _db.HasActiveWorkPeriodAsync();
         if (!WorkPeriodOpen) { Status = PurchaseHint; return; }
         var zeroCost = PurchaseRows.Count(r => r.UnitPrice == 0);
         var go = System.Windows.MessageBox.Show(

@@ -53,7 +53,7 @@ public static class ConfigStore
     private static string Encode(string s) => string.IsNullOrEmpty(s) ? "" : Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
     private static string Decode(string s) => string.IsNullOrEmpty(s) ? "" : Encoding.UTF8.GetString(Convert.FromBase64String(s));
 
-    /// <summary>SambaPOS'un kendi ayar dosyasındaki (SambaSettings.txt) ilk bağlantı; yoksa null.</summary>
+    /// <summary>POS'un kendi ayar dosyasındaki (SambaSettings.txt) ilk bağlantı; yoksa null.</summary>
     public static (AppConfig cfg, string pass)? AutoDetect()
     {
         foreach (var (server, db, cred) in DbDiscovery.SettingsConnections())

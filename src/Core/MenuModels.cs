@@ -101,7 +101,7 @@ public sealed class MasaRow
     public string Name { get; init; } = "";
 }
 
-/// <summary>SambaPOS yazıcı tanımı.</summary>
+/// <summary>POS yazıcı tanımı.</summary>
 public sealed class PrinterRow
 {
     public int Id { get; init; }

@@ -97,9 +97,7 @@ public sealed class ReportsViewModel : ObservableObject
             case "lastmonth": var lm = new DateTime(today.Year, today.Month, 1).AddMonths(-1); FromDate = lm; ToDate = lm.AddMonths(1).AddDays(-1); break;
             case "30":        FromDate = today.AddDays(-29); ToDate = today; break;
             case "wp":
-                (DateTime Start, DateTime End, bool IsOpen)? wp;
-                try { wp = await _host.Db.GetLastWorkPeriodCutoffAsync(); }
-                catch (Exception ex) { _host.SetStatus("Rapor alınamadı: " + ex.Message); return; }
+                var wp = await _host.Db.GetLastWorkPeriodCutoffAsync();
                 if (wp is null)
                 {
                     _host.SetStatus("İş günü kaydı bulunamadı; bugün gösteriliyor.");
@@ -250,14 +248,10 @@ public sealed class ReportsViewModel : ObservableObject
         };
         // A cancelled dialog writes nothing and leaves the status unchanged.
         if (dlg.ShowDialog() != true) return;
-        try
-        {
-            // Line breaks inside fields become spaces so each record stays on a single CSV line;
-            // semicolons inside names are kept as they are.
-            File.WriteAllText(dlg.FileName, header + "\r\n" + string.Join("\r\n", lines.Select(r => r.Replace('\r', ' ').Replace('\n', ' '))),
-                new UTF8Encoding(true));
-            _host.SetStatus("✓ Rapor kaydedildi: " + dlg.FileName);
-        }
-        catch (Exception ex) { _host.SetStatus("Rapor kaydedilemedi: " + ex.Message); }
+        // Line breaks inside fields become spaces so each record stays on a single CSV line;
+        // semicolons inside names are kept as they are.
+        File.WriteAllText(dlg.FileName, header + "\r\n" + string.Join("\r\n", lines.Select(r => r.Replace('\r', ' ').Replace('\n', ' '))),
+            new UTF8Encoding(true));
+        _host.SetStatus("✓ Rapor kaydedildi: " + dlg.FileName);
     }
 }
