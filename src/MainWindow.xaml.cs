@@ -833,18 +833,18 @@ public partial class MainWindow : Window
 
         GuideHost.Visibility = key == "egitim" ? Visibility.Visible : Visibility.Collapsed;
         // Hosts get their view model only on first visit, so it is not built or bound before it is
-        // needed.
-        if (key == "pc" && PcHost.DataContext is null) PcHost.DataContext = _vm.Pc;
+        // needed; until then they inherit the window's.
+        if (key == "pc" && PcHost.DataContext == _vm) PcHost.DataContext = _vm.Pc;
         PcHost.Visibility = key == "pc" ? Visibility.Visible : Visibility.Collapsed;
-        if (key == "raporlar" && ReportsHost.DataContext is null) ReportsHost.DataContext = _vm.Reports;
+        if (key == "raporlar" && ReportsHost.DataContext == _vm) ReportsHost.DataContext = _vm.Reports;
         ReportsHost.Visibility = key == "raporlar" ? Visibility.Visible : Visibility.Collapsed;
-        if (key == "adisyonlar" && TicketsHost.DataContext is null) TicketsHost.DataContext = _vm.TicketsVm;
+        if (key == "adisyonlar" && TicketsHost.DataContext == _vm) TicketsHost.DataContext = _vm.TicketsVm;
         TicketsHost.Visibility = key == "adisyonlar" ? Visibility.Visible : Visibility.Collapsed;
-        if (key == "musteriler" && EntitiesHost.DataContext is null) EntitiesHost.DataContext = _vm.EntitiesVm;
+        if (key == "musteriler" && EntitiesHost.DataContext == _vm) EntitiesHost.DataContext = _vm.EntitiesVm;
         EntitiesHost.Visibility = key == "musteriler" ? Visibility.Visible : Visibility.Collapsed;
-        if (key == "kurallar" && RulesHost.DataContext is null) RulesHost.DataContext = _vm.RulesVm;
+        if (key == "kurallar" && RulesHost.DataContext == _vm) RulesHost.DataContext = _vm.RulesVm;
         RulesHost.Visibility = key == "kurallar" ? Visibility.Visible : Visibility.Collapsed;
-        if (key == "fiyatgrid" && PriceGridHost.DataContext is null)
+        if (key == "fiyatgrid" && PriceGridHost.DataContext == _vm)
         {
             _vm.PriceGridVm.Navigate = k => SelectNav(k);
             PriceGridHost.DataContext = _vm.PriceGridVm;

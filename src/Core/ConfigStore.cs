@@ -31,11 +31,12 @@ public static class ConfigStore
 
     private static string FilePath => Path.Combine(Folder, "ayarlar.json");
 
-    /// <summary>Kayıtlı ayarlar; hiç kayıt yoksa null.</summary>
+    /// <summary>Kayıtlı ayarlar; hiç kayıt yoksa ya da dosya okunamıyorsa null.</summary>
     public static AppConfig? Load()
     {
         if (!File.Exists(FilePath)) return null;
-        return JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(FilePath));
+        try { return JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(FilePath)); }
+        catch (JsonException) { return null; }
     }
 
     public static void Save(AppConfig cfg)

@@ -13,7 +13,7 @@ namespace EvvoBex.Yonetim.Core;
 /// </summary>
 public static class SambaMessageServer
 {
-    /// <summary>Server alanı → makine adı (boşsa localhost).</summary>
+    /// <summary>Server alanı → makine adı (boşsa, "." ya da "(local)" ise localhost).</summary>
     public static string HostOf(string server)
     {
         // SQL Server names such as "PC\SQLEXPRESS" or "PC,1433" reduce to "PC".
@@ -23,7 +23,7 @@ public static class SambaMessageServer
         var com = host.IndexOf(',');
         if (com >= 0) host = host[..com];
         host = host.Trim();
-        return host.Length == 0 ? "localhost" : host;
+        return host.Length == 0 || host == "." || host.Equals("(local)", StringComparison.OrdinalIgnoreCase) ? "localhost" : host;
     }
 
     public static async Task<bool> RefreshAsync(AppConfig cfg, string messagePass,

@@ -96,7 +96,7 @@ public sealed class ConfigStoreTests : IDisposable
     public void Settings_round_trip_keeps_password_and_pin_out_of_plain_text()
     {
         Assert.Null(ConfigStore.Load());
-        var cfg = new AppConfig { Server = "KASA\\SQLEXPRESS", Database = "SambaPOS5", User = "sa", MessagePort = 9001, AutoBackupBeforeRisky = false };
+        var cfg = new AppConfig { Server = "KASA\\SQLEXPRESS", Database = "Restoran", User = "sa", MessagePort = 9001, AutoBackupBeforeRisky = false };
         ConfigStore.SetPassword(cfg, "Gizli;Şifre\"1");
         ConfigStore.SetMessagePass(cfg, "4821");
 
@@ -108,12 +108,21 @@ public sealed class ConfigStoreTests : IDisposable
         Assert.DoesNotContain("4821", text);
         Assert.Equal("Gizli;Şifre\"1", ConfigStore.GetPassword(back));
         Assert.Equal("4821", ConfigStore.GetMessagePass(back));
-        Assert.Equal(("KASA\\SQLEXPRESS", "SambaPOS5", "sa", 9001, false),
+        Assert.Equal(("KASA\\SQLEXPRESS", "Restoran", "sa", 9001, false),
             (back.Server, back.Database, back.User, back.MessagePort, back.AutoBackupBeforeRisky));
 
         ConfigStore.SetPassword(back, "");
         ConfigStore.Save(back);
         Assert.Equal("", ConfigStore.GetPassword(ConfigStore.Load()!));
         Assert.Equal("4821", ConfigStore.GetMessagePass(ConfigStore.Load()!));
+    }
+
+    [Fact]
+    public void Cut_off_settings_file_loads_as_no_settings()
+    {
+        Directory.CreateDirectory(ConfigStore.Folder);
+        File.WriteAllText(Path.Combine(ConfigStore.Folder, "ayarlar.json"), "{\"Server\": \"KASA");
+
+        Assert.Null(ConfigStore.Load());
     }
 }

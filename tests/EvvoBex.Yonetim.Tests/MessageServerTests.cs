@@ -29,6 +29,7 @@ public sealed class MessageServerTests
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             _http.Prefixes.Add($"http://127.0.0.1:{Port}/");
+            _http.Prefixes.Add($"http://localhost:{Port}/");
             _http.Start();
             _loop = Serve(token, graphql);
         }
@@ -54,8 +55,8 @@ public sealed class MessageServerTests
             }
         }
 
-        public AppConfig Config(string user = "") =>
-            new() { Server = "127.0.0.1\\SQLEXPRESS", MessagePort = Port, MessageUser = user };
+        public AppConfig Config(string user = "", string server = "127.0.0.1\\SQLEXPRESS") =>
+            new() { Server = server, MessagePort = Port, MessageUser = user };
 
         public async ValueTask DisposeAsync()
         {
@@ -77,6 +78,16 @@ public sealed class MessageServerTests
         Assert.Superset(new HashSet<string> { "grant_type=password", "client_id=pda", "username=garson", "password=4821" }, form);
         Assert.Equal("Bearer tok-123", server.Hits[1].Auth);
         Assert.Contains("mutation { postResetCacheMessage { message } }", server.Hits[1].Body);
+    }
+
+    [Theory]
+    [InlineData(".\\SQLEXPRESS")]
+    [InlineData("(local)\\SQLEXPRESS")]
+    public async Task Local_server_names_reach_the_message_server_on_this_machine(string server)
+    {
+        await using var listener = new Listener((200, Token), (200, Reset));
+
+        Assert.True(await SambaMessageServer.RefreshAsync(listener.Config(server: server), "4821"));
     }
 
     [Theory]
