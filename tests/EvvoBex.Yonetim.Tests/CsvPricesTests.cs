@@ -70,6 +70,7 @@ public sealed class CsvPricesTests : IDisposable
     [InlineData("Ayran;;abc;", "Geçersiz fiyat (atlanır)", 101, null)]
     [InlineData("Ayran;;-5;", "Geçersiz fiyat (atlanır)", 101, null)]
     [InlineData("Ayran;;;", "Geçersiz fiyat (atlanır)", 101, null)]
+    [InlineData("Ayran;;0;", "Güncellenecek", 101, 0)]             // zero is a valid price
     [InlineData("ayran;normal;25;", "Aynı", 101, 25)]
     [InlineData("Başka ad;;70;103", "Güncellenecek", 103, 70)]    // portion number wins over name
     [InlineData("Ayran;;30;999", "Güncellenecek", 101, 30)]        // unknown number falls back to name

@@ -7,7 +7,7 @@ public sealed class HealthAdviceTests
 {
     private static DbHealth H(string edition = "Standard Edition", decimal used = 500, string recovery = "SIMPLE",
         int? logBackupDays = null, decimal logMb = 100, decimal logUsed = 50, bool autoClose = false,
-        bool autoShrink = false, string pageVerify = "CHECKSUM", int? fullDays = 1, int? checkDays = 1,
+        bool autoShrink = false, string pageVerify = "CHECKSUM", double? fullDays = 1, int? checkDays = 1,
         int frag = 0, int open = 0) => new()
     {
         Edition = edition, DataMb = used * 2, DataUsedMb = used, RecoveryModel = recovery,
@@ -16,7 +16,7 @@ public sealed class HealthAdviceTests
         FragmentedIndexes = frag, OpenTickets = open,
     };
 
-    private static DateTime? Ago(int? days) => days is { } d ? DateTime.Now.AddDays(-d) : null;
+    private static DateTime? Ago(double? days) => days is { } d ? DateTime.Now.AddDays(-d) : null;
 
     [Fact]
     public void Healthy_database_gets_only_ok_advice()
@@ -74,8 +74,8 @@ public sealed class HealthAdviceTests
             "autoShrink" => H(autoShrink: true),
             "tornPage" => H(pageVerify: "TORN_PAGE_DETECTION"),
             "noBackup" => H(fullDays: null),
-            "oldBackup" => H(fullDays: 8),
-            "weekOldBackup" => H(fullDays: 6),
+            "oldBackup" => H(fullDays: 7.5),          // the limit is 7 days
+            "weekOldBackup" => H(fullDays: 6.5),
             "noCheckDb" => H(checkDays: null),
             "fragmented" => H(frag: 3),
             "openTickets" => H(open: 5),

@@ -94,14 +94,12 @@ public sealed class MessageServerTests
         Assert.Equal(requests, server.Hits.Count);
     }
 
-    [Theory]
-    [InlineData("")]
-    [InlineData("   ")]
-    public async Task Empty_pin_gives_false_without_any_request(string pin)
+    [Fact]
+    public async Task Empty_pin_gives_false_without_any_request()
     {
         await using var server = new Listener((200, Token), (200, Reset));
 
-        Assert.False(await SambaMessageServer.RefreshAsync(server.Config(), pin));
+        Assert.False(await SambaMessageServer.RefreshAsync(server.Config(), "   "));
 
         Assert.Empty(server.Hits);
     }

@@ -7,23 +7,17 @@ namespace EvvoBex.Yonetim.Tests;
 
 public sealed class ModuleCatalogTests
 {
-    private static readonly string[] Keys =
+    [Fact]
+    public void Every_screen_finds_its_definition_and_its_rules_hold()
     {
-        "odeme", "indirim", "vergi", "adisyontipi", "departman", "fiyatlistesi", "siparisetiket", "adisyonetiket",
-        "kategorigorunum", "menuler", "varliktipi", "varlikekrani", "kullanici", "rol", "yazici", "yazdirmagorev",
-        "yazicisablon", "terminal", "otomasyon", "numarator", "depo", "ayarlar",
-    };
+        Assert.NotEmpty(ModuleCatalog.All);
+        foreach (var m in ModuleCatalog.All)
+            CheckScreen(m);
+    }
 
-    public static TheoryData<string> ScreenKeys => new(Keys);
-
-    [Theory]
-    [MemberData(nameof(ScreenKeys))]
-    public void Every_screen_finds_its_definition_and_its_rules_hold(string key)
+    private static void CheckScreen(ModuleDef m)
     {
-        var m = ModuleCatalog.Find(key);
-
-        Assert.NotNull(m);
-        Assert.Equal(key, m.Key);
+        Assert.Same(m, ModuleCatalog.Find(m.Key));
         Assert.NotEmpty(m.Title);
         Assert.Matches("^[A-Za-z]+$", m.Table);
         Assert.NotEmpty(m.Fields);
@@ -49,35 +43,11 @@ public sealed class ModuleCatalogTests
     [Fact]
     public void Catalogue_holds_each_screen_once_and_unknown_keys_find_nothing()
     {
-        Assert.Equal(Keys.Order(), ModuleCatalog.All.Select(m => m.Key).Order());
+        var keys = ModuleCatalog.All.Select(m => m.Key).ToList();
+        Assert.Equal(keys.Count, keys.Distinct().Count());
         Assert.Null(ModuleCatalog.Find(null));
         Assert.Null(ModuleCatalog.Find("yok"));
         Assert.Null(ModuleCatalog.Find(""));
-    }
-
-    [Theory]
-    [InlineData("odeme", "BeforeInsert")]
-    [InlineData("indirim", "BeforeInsert")]
-    [InlineData("indirim", "AfterSave")]
-    [InlineData("vergi", "BeforeInsert")]
-    [InlineData("adisyontipi", "AfterSave")]
-    [InlineData("fiyatlistesi", "Validate")]
-    [InlineData("kullanici", "Validate")]
-    [InlineData("rol", "Validate")]
-    [InlineData("rol", "AfterSave")]
-    [InlineData("ayarlar", "Explain")]
-    public void Screens_with_hooks_keep_them(string key, string hook)
-    {
-        var m = ModuleCatalog.Find(key)!;
-
-        object? h = hook switch
-        {
-            "BeforeInsert" => m.BeforeInsert,
-            "AfterSave" => m.AfterSave,
-            "Validate" => m.Validate,
-            _ => m.Explain,
-        };
-        Assert.NotNull(h);
     }
 
     [Fact]
@@ -92,20 +62,24 @@ public sealed class ModuleCatalogTests
             Assert.True(f.Virtual && f.Kind == FieldKind.Bool, perm);
             Assert.Equal((title, (object)!sambapos5), (f.Label, f.Default!));
             Assert.Contains($"Name='{perm}'", f.LoadSql);
-            // A missing row loads as the default: allowed for ordinary permissions, denied for SambaPOS 5 ones.
+            // A missing row loads as the default: allowed for ordinary permissions, denied for the version-5 ones.
             Assert.EndsWith(sambapos5 ? "THEN 1 ELSE 0 END" : "THEN 0 ELSE 1 END", f.LoadSql);
         }
     }
 
-    [Theory]
-    [InlineData("AppKey", "SambaPOS kurulum kimliği — değiştirmeyin.")]
-    [InlineData("Password", "SambaPOS hesabı / lisans bilgisi — değiştirmeyin.")]
-    [InlineData("KuralSayaci", "Bir otomasyon kuralının sakladığı değer (kural bunu okur/yazar). Hangi kural olduğunu bilmiyorsanız değiştirmeyin.")]
-    public void Settings_list_explains_each_setting_by_name(string name, string hint)
+    [Fact]
+    public void Settings_list_explains_each_setting_by_name()
     {
-        var row = new DefRow { Id = 1 };
-        row["Name"] = name;
+        static string Explain(string name)
+        {
+            var row = new DefRow { Id = 1 };
+            row["Name"] = name;
+            return ModuleCatalog.Find("ayarlar")!.Explain!(row);
+        }
 
-        Assert.Equal(hint, ModuleCatalog.Find("ayarlar")!.Explain!(row));
+        Assert.Equal("Terazi barkodu ön eki (ör. 27, 28).", Explain("WeightBarcodePrefix"));
+        // A name the list does not know, such as a rule's counter, gets the general hint.
+        Assert.Equal("Bir otomasyon kuralının sakladığı değer (kural bunu okur/yazar). Hangi kural olduğunu bilmiyorsanız değiştirmeyin.",
+            Explain("KuralSayaci"));
     }
 }

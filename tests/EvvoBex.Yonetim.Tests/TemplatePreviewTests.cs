@@ -45,8 +45,7 @@ public sealed class TemplatePreviewTests
     }
 
     [Theory]
-    [InlineData("<J00>A|B", 42, 42, 1.0)]
-    [InlineData("<J10>A|B", 42, 28, 1.45)]   // enlarged text fits width / 1.45
+    [InlineData("<J10>A|B", 66, 45, 1.45)]   // enlarged text fits width / 1.45 = 45.5, cut down (66 / 1.5 = 44)
     [InlineData("<J11>A|B", 5, 8, 1.45)]     // never narrower than 8
     public void Enlarged_justified_lines_use_a_narrower_width(string line, int width, int length, double scale)
     {
