@@ -49,6 +49,7 @@ public sealed class DefEditorViewModel : ObservableObject
         NewCommand = new AsyncRelayCommand(NewAsync, () => Def.CanAdd && _schemaChecked && _schemaError == null);
         SaveCommand = new AsyncRelayCommand(SaveAsync, () => HasSelection);
         DeleteCommand = new AsyncRelayCommand(DeleteAsync, () => HasSelection && _editId != null && Def.CanDelete);
+        CopyCommand = new RelayCommand(Copy, () => HasSelection && _editId != null && Def.CanAdd);
         CancelCommand = new RelayCommand(CloseForm);
     }
 
@@ -86,6 +87,7 @@ public sealed class DefEditorViewModel : ObservableObject
             if (!SetProperty(ref _hasSelection, value)) return;
             SaveCommand.NotifyCanExecuteChanged();
             DeleteCommand.NotifyCanExecuteChanged();
+            CopyCommand.NotifyCanExecuteChanged();
             OnPropertyChanged(nameof(HasPreview));
         }
     }
@@ -113,15 +115,17 @@ public sealed class DefEditorViewModel : ObservableObject
     public IAsyncRelayCommand SaveCommand { get; }
     /// <summary>Açık kaydı siler.</summary>
     public IAsyncRelayCommand DeleteCommand { get; }
+    /// <summary>Açık kaydı aynı değerler ve alt satırlarla yeni, kaydedilmemiş bir kayda çevirir.</summary>
+    public IRelayCommand CopyCommand { get; }
     /// <summary>Formu kaydetmeden kapatır.</summary>
     public IRelayCommand CancelCommand { get; }
 
     private SambaDb Db => _host.Db;
 
-    /// <summary>Ekran açılınca: ilk seferde şemayı denetler; form açık değilse seçim listelerini ve kayıtları yeniden okur.</summary>
+    /// <summary>Ekran açılınca: ilk seferde şemayı denetler; seçim listelerini ve kayıtları yeniden okur, açık form korunur.</summary>
     public async Task ActivateAsync()
     {
-        if (_busy || HasSelection) return;
+        if (_busy) return;
         _busy = true;
         try
         {
@@ -139,6 +143,12 @@ public sealed class DefEditorViewModel : ObservableObject
             if (_schemaError != null) return;
             await LoadListsAsync();
             await LoadRowsAsync();
+            // The open record is reselected in the new list without reopening, so what is typed stays.
+            if (_editId is int id)
+            {
+                _selected = Rows.FirstOrDefault(r => r.Id == id);
+                OnPropertyChanged(nameof(Selected));
+            }
         }
         catch (Exception ex) { _host.SetStatus(Def.Title + " okunamadı: " + ex.Message); }
         finally { _busy = false; }
@@ -275,6 +285,7 @@ public sealed class DefEditorViewModel : ObservableObject
         Children = children;
         HasSelection = true;
         DeleteCommand.NotifyCanExecuteChanged();
+        CopyCommand.NotifyCanExecuteChanged();
         HookPreview(Def.Preview == "printerTemplate"
             ? fields.FirstOrDefault(f => f.Def.Column.Equals("Template", StringComparison.OrdinalIgnoreCase))
             : null);
@@ -320,8 +331,29 @@ public sealed class DefEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(HasPreview));
     }
 
-    private string FormName() =>
-        Fields.Concat(AdvancedFields).FirstOrDefault(f => f.Def.Column.Equals(Def.NameColumn, StringComparison.OrdinalIgnoreCase))?.Text.Trim() ?? "";
+    private FieldVM? NameField() =>
+        Fields.Concat(AdvancedFields).FirstOrDefault(f => f.Def.Column.Equals(Def.NameColumn, StringComparison.OrdinalIgnoreCase));
+
+    private string FormName() => NameField()?.Text.Trim() ?? "";
+
+    private void Copy()
+    {
+        // As on a new record, only the field's own read-only flag holds; a name locked on edit is free.
+        foreach (var f in Fields.Concat(AdvancedFields)) f.ReadOnly = f.Def.ReadOnly;
+        // The name differs, so the unique-name check passes.
+        if (NameField() is { } name) name.Text = name.Text.Trim() + " (kopya)";
+        // Child rows with Id 0 are inserted under the new record.
+        foreach (var ch in Children)
+        {
+            foreach (var r in ch.Rows) r.Id = 0;
+            ch.Dirty = true;
+        }
+        _editId = null;
+        _selected = null;
+        OnPropertyChanged(nameof(Selected));
+        DeleteCommand.NotifyCanExecuteChanged();
+        CopyCommand.NotifyCanExecuteChanged();
+    }
 
     private async Task SaveAsync()
     {
