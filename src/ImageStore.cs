@@ -56,13 +56,14 @@ public static class ImageStore
     public static string FolderOf(AppConfig cfg) =>
         !string.IsNullOrWhiteSpace(cfg.ImageFolder) ? cfg.ImageFolder! : Path.Combine(ConfigStore.Folder, "Resimler");
 
-    /// <summary>En uzun kenarı <see cref="MaxSide"/> pikseli geçmeyecek biçimde küçültüp PNG olarak klasöre yazar; kaydedilen yolu döner.</summary>
+    /// <summary>En uzun kenarı <see cref="MaxSide"/> pikseli geçmeyecek biçimde küçültüp PNG olarak klasöre, kendi adlı yeni bir dosyaya yazar; kaydedilen yolu döner.</summary>
     public static string SaveResized(string source, string name, string folder)
     {
         Directory.CreateDirectory(folder);
         var safe = string.Concat(name.Trim().Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch));
         if (safe.Length == 0) safe = "resim";
-        var target = Path.Combine(folder, safe + ".png");
+        // Each save gets a file of its own, so the file in use stays until the saved path changes.
+        var target = Path.Combine(folder, $"{safe}-{DateTime.Now:yyyyMMddHHmmssfff}.png");
 
         var src = new BitmapImage();
         src.BeginInit();

@@ -515,6 +515,9 @@ namespace EvvoBex.Yonetim
                 foreach (var p in await _db.GetProductsAsync(mid, null)) Products.Add(p);
                 ProductsView.Refresh();
 
+                // The bound boxes lose their items when the list is rebuilt, so the choices are
+                // kept by Id.
+                int? addId = SelectedAddCategory?.Id, bulkId = BulkProductCategory?.Id, reAddId = ReAddCategory?.Id;
                 Categories.Clear();
                 foreach (var c in await _db.GetCategoriesAsync(mid)) Categories.Add(c);
                 BulkTargets.Clear();
@@ -526,11 +529,10 @@ namespace EvvoBex.Yonetim
                 _selectedBulkTarget = BulkTargets[0];
                 OnPropertyChanged(nameof(SelectedBulkTarget));
 
-                // Default selections are filled only when they are still null, so a reload keeps a
-                // choice the user already made.
-                if (SelectedAddCategory == null && Categories.Count > 0) SelectedAddCategory = Categories[0];
-                if (BulkProductCategory == null && Categories.Count > 0) BulkProductCategory = Categories[0];
-                if (ReAddCategory == null && Categories.Count > 0) ReAddCategory = Categories[0];
+                // A reload keeps a choice the user already made; the first category is the default.
+                SelectedAddCategory = Categories.FirstOrDefault(c => c.Id == addId) ?? Categories.FirstOrDefault();
+                BulkProductCategory = Categories.FirstOrDefault(c => c.Id == bulkId) ?? Categories.FirstOrDefault();
+                ReAddCategory = Categories.FirstOrDefault(c => c.Id == reAddId) ?? Categories.FirstOrDefault();
 
                 Status = $"{Products.Count} satır · {Categories.Count} kategori yüklendi.";
             }
@@ -681,12 +683,15 @@ namespace EvvoBex.Yonetim
                 // audit entry holds the old name and portions for undo.
                 var snap = await _db.SnapshotProductEditAsync(keepId, name);
 
-                await _db.UpdateProductAsync(keepId, name, p.GroupCode, ProductBarcodeEdit);
+                // Portions go first: their open-ticket check may refuse, and then nothing is saved.
                 await _db.SavePortionsAsync(keepId,
                     Portions.Select(x => (x.Id, x.Name, x.Multiplier, x.Price)),
                     _deletedPortionIds.ToList());
+                await _db.UpdateProductAsync(keepId, name, p.GroupCode, ProductBarcodeEdit);
 
                 var pText = string.Join(", ", Portions.Select(x => x.Name + " " + Money(x.Price)));
+                // Counted now: the reload below replaces the portions.
+                var portionCount = Portions.Count;
                 AuditLog.Write("Ürün düzenlendi",
                     $"\"{snap.Name}\" → \"{name}\" · barkod: {ProductBarcodeEdit} · porsiyonlar: {pText}",
                     true, "productEdit", snap);
@@ -696,7 +701,7 @@ namespace EvvoBex.Yonetim
                 await ReloadMenuAsync();
                 foreach (var q in Products)
                     if (q.ItemId == keepId) { SelectedProduct = q; break; }
-                Status = $"Kaydedildi → \"{name}\" ({Portions.Count} porsiyon). " + await CacheNoteAsync();
+                Status = $"Kaydedildi → \"{name}\" ({portionCount} porsiyon). " + await CacheNoteAsync();
             }, "Kaydedilemedi");
         }
 

@@ -344,6 +344,8 @@ public sealed partial class SambaDb
             var list = new List<(int id, int sort)>();
             await using (var r = await cmd.ExecuteReaderAsync())
                 while (await r.ReadAsync()) list.Add((r.GetInt32(0), r.GetInt32(1)));
+            // The list is taken in display order (SortOrder, then Id) before one category moves.
+            list.Sort((a, b) => a.sort != b.sort ? a.sort.CompareTo(b.sort) : a.id.CompareTo(b.id));
             int idx = list.FindIndex(x => x.id == categoryId);
             // Moving the first category up or the last one down leaves the order unchanged and
             // writes nothing.

@@ -109,9 +109,11 @@ public sealed partial class SambaDb
             await EnsureNotInOpenTicketsAsync(c, tx, ids, ct);
             foreach (var id in ids)
             {
-                // Rows are deleted children first: screen entries, then prices, then portions,
-                // then the product itself. This follows the foreign keys.
+                // Rows are deleted children first: screen entries, recipe items and recipes, then
+                // prices, then portions, then the product itself. This follows the foreign keys.
                 await ExecAsync(c, tx, "DELETE FROM ScreenMenuItems WHERE MenuItemId=@id", ("@id", id), ct);
+                await ExecAsync(c, tx, "DELETE FROM RecipeItems WHERE RecipeId IN (SELECT Id FROM Recipes WHERE PortionId IN (SELECT Id FROM MenuItemPortions WHERE MenuItemId=@id))", ("@id", id), ct);
+                await ExecAsync(c, tx, "DELETE FROM Recipes WHERE PortionId IN (SELECT Id FROM MenuItemPortions WHERE MenuItemId=@id)", ("@id", id), ct);
                 await ExecAsync(c, tx, "DELETE FROM MenuItemPrices WHERE MenuItemPortionId IN (SELECT Id FROM MenuItemPortions WHERE MenuItemId=@id)", ("@id", id), ct);
                 await ExecAsync(c, tx, "DELETE FROM MenuItemPortions WHERE MenuItemId=@id", ("@id", id), ct);
                 await ExecAsync(c, tx, "DELETE FROM MenuItems WHERE Id=@id", ("@id", id), ct);
