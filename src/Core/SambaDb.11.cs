@@ -92,7 +92,7 @@ public sealed partial class SambaDb
             case "productEdit":
             {
                 var u = JsonSerializer.Deserialize<ProductEditUndo>(e.UndoData, Json)!;
-                var cur = Convert.ToString(await Scalar(c, "SELECT Name FROM MenuItems WHERE Id=@i", ct, ("@i", u.ItemId)));
+                var cur = await Scalar(c, "SELECT Name FROM MenuItems WHERE Id=@i", ct, ("@i", u.ItemId)) as string;
                 // A null name means the row is gone, so it is reported as deleted.
                 if (cur == null) sb.AppendLine("• Ürün artık yok (silinmiş).");
                 else if (cur != u.NewName) sb.AppendLine($"• Ürün adı sonradan değişmiş: şu an \"{cur}\".");
@@ -101,7 +101,7 @@ public sealed partial class SambaDb
             case "catRename":
             {
                 var u = JsonSerializer.Deserialize<RenameUndo>(e.UndoData, Json)!;
-                var cur = Convert.ToString(await Scalar(c, "SELECT Name FROM ScreenMenuCategories WHERE Id=@i", ct, ("@i", u.Id)));
+                var cur = await Scalar(c, "SELECT Name FROM ScreenMenuCategories WHERE Id=@i", ct, ("@i", u.Id)) as string;
                 // A missing category adds no note. Only a name that differs from the one written
                 // is reported.
                 if (cur != null && cur != u.New) sb.AppendLine($"• Kategori adı sonradan değişmiş: şu an \"{cur}\".");

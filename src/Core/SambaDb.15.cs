@@ -125,7 +125,7 @@ public sealed partial class SambaDb
                 string stockUnit = string.IsNullOrWhiteSpace(q.StockUnit) ? "Adet" : q.StockUnit.Trim();
                 // The first warehouse by SortOrder then Id is used. With no warehouses the name is
                 // null, and NULL is stored.
-                string warehouse = Convert.ToString(await Scalar(connection, tx, "SELECT TOP 1 Name FROM Warehouses ORDER BY SortOrder, Id", ct, Array.Empty<(string, object)>()));
+                string? warehouse = await Scalar(connection, tx, "SELECT TOP 1 Name FROM Warehouses ORDER BY SortOrder, Id", ct, Array.Empty<(string, object)>()) as string;
                 inventoryItemId = Convert.ToInt32(await Scalar(connection, tx, "INSERT INTO InventoryItems (Barcode, GroupCode, WarehouseCode, BaseUnit, TransactionUnit, TransactionUnitMultiplier, Warehouse, DefaultBaseUnitCost, DefaultTransactionUnitCost, ForeignCurrencyId, CustomTags, Name)\n                      VALUES (@b, @g, NULL, @u, @u, 1, @w, 0, 0, 0, NULL, @n); SELECT CAST(SCOPE_IDENTITY() AS int);", ct,
                     ("@b", barcode.Length > 0 ? barcode : (object)DBNull.Value),
                     ("@g", (object)category),

@@ -86,7 +86,7 @@ public sealed partial class SambaDb
                     // it is re-inserted later.
                     foreach (var snap in pe.Portions)
                     {
-                        var currentName = Convert.ToString(await Scalar(conn, tx, "SELECT Name FROM MenuItemPortions WHERE Id=@p", ct, ("@p", snap.Id)));
+                        var currentName = await Scalar(conn, tx, "SELECT Name FROM MenuItemPortions WHERE Id=@p", ct, ("@p", snap.Id)) as string;
                         if (currentName != null && currentName != Convert.ToString(snap.Get("Name")))
                             removedPortions.Add(snap.Id);
                     }

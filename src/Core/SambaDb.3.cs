@@ -333,7 +333,7 @@ public sealed partial class SambaDb
 
     private async Task SaveChildrenAsync(SqlConnection c, SqlTransaction tx, ChildDef ch, int parentId, List<ChildEdit>? edits, bool parentIsNew, ChangeSet cs, CancellationToken ct)
     {
-        var labels = ch.Fields.ToDictionary(f => f.Column, f => f.Label, StringComparer.OrdinalIgnoreCase);
+        var labels = ch.Fields.DistinctBy(f => f.Column, StringComparer.OrdinalIgnoreCase).ToDictionary(f => f.Column, f => f.Label, StringComparer.OrdinalIgnoreCase);
         // A null list means the section was not edited, and an empty list means every row was
         // removed; the two must not be merged.
         if (edits == null) // alt tablo düzenlenmemiş: yalnız yeni üründe varsayılan satırı oluştur

@@ -90,7 +90,7 @@ public sealed partial class SambaDb
         {
             // Rows without an Id can only be matched by every stored column, so identical
             // duplicate rows are all deleted and "removed" counts each of them.
-            var where = string.Join(" AND ", row.Cols.Select((x, i) => $"[{x.N}]=@w{i}"));
+            var where = string.Join(" AND ", row.Cols.Select((x, i) => x.V == null ? $"[{x.N}] IS NULL" : $"[{x.N}]=@w{i}"));
             removed += await DExec(c, tx, $"DELETE FROM [{row.Table}] WHERE {where}", ct,
                 row.Cols.Select((x, i) => ("@w" + i, x.ToValue())).ToArray());
         }
@@ -131,7 +131,7 @@ public sealed partial class SambaDb
         // Id'siz tablolar: aynı satır yoksa tüm sütunlarıyla geri eklenir
         foreach (var row in cs.Deleted.Except(withId))
         {
-            var where = string.Join(" AND ", row.Cols.Select((x, i) => $"[{x.N}]=@w{i}"));
+            var where = string.Join(" AND ", row.Cols.Select((x, i) => x.V == null ? $"[{x.N}] IS NULL" : $"[{x.N}]=@w{i}"));
             var ps = row.Cols.Select((x, i) => ("@w" + i, x.ToValue())).ToArray();
             // Skipping an identical existing row keeps a repeated undo from inserting the same
             // Id-less row twice.

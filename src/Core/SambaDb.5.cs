@@ -321,7 +321,7 @@ public sealed partial class SambaDb
                 ("@b", barcode.Trim())) ?? 0) > 0)
             throw new InvalidOperationException("'" + barcode.Trim() + "' barkodu başka bir stok kartında kullanılıyor.");
         // With no warehouses the value is null and is stored as NULL.
-        var warehouse = Convert.ToString(await Scalar(c, "SELECT TOP 1 Name FROM Warehouses ORDER BY SortOrder, Id", ct));
+        var warehouse = await Scalar(c, "SELECT TOP 1 Name FROM Warehouses ORDER BY SortOrder, Id", ct) as string;
         var id = await Scalar(c, @"INSERT INTO InventoryItems (Barcode, GroupCode, WarehouseCode, BaseUnit, TransactionUnit, TransactionUnitMultiplier, Warehouse, DefaultBaseUnitCost, DefaultTransactionUnitCost, ForeignCurrencyId, CustomTags, Name)
               VALUES (@b, @g, NULL, @bu, @tu, @m, @w, @cost, @tcost, 0, NULL, @n); SELECT CAST(SCOPE_IDENTITY() AS int);",
             ct: ct,

@@ -81,8 +81,8 @@ public sealed partial class SambaDb
         {
             // The first warehouse by SortOrder then Id becomes the warehouse name of every new
             // card; with no warehouses this is null and is written as NULL.
-            var warehouse = Convert.ToString(await Scalar(c, tx,
-                "SELECT TOP 1 Name FROM Warehouses ORDER BY SortOrder, Id", ct));
+            var warehouse = await Scalar(c, tx,
+                "SELECT TOP 1 Name FROM Warehouses ORDER BY SortOrder, Id", ct) as string;
 
             foreach (var it in items)
             {

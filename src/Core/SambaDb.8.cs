@@ -284,8 +284,8 @@ public sealed partial class SambaDb
         {
             // A missing category yields a null group name, and the product is written with a NULL
             // GroupCode.
-            string? grp = Convert.ToString(await Scalar(c, tx,
-                "SELECT Name FROM ScreenMenuCategories WHERE Id=@c", ct, ("@c", categoryId)));
+            string? grp = await Scalar(c, tx,
+                "SELECT Name FROM ScreenMenuCategories WHERE Id=@c", ct, ("@c", categoryId)) as string;
             int itemId = await InsertOneProductAsync(c, tx, categoryId, grp, name, price, ct);
             await tx.CommitAsync(ct);
             return itemId;
@@ -306,8 +306,8 @@ public sealed partial class SambaDb
             var ids = new List<int>();
             // The group name is read once, inside the transaction. Every product in the batch gets
             // the same GroupCode.
-            string? grp = Convert.ToString(await Scalar(c, tx,
-                "SELECT Name FROM ScreenMenuCategories WHERE Id=@c", ct, ("@c", categoryId)));
+            string? grp = await Scalar(c, tx,
+                "SELECT Name FROM ScreenMenuCategories WHERE Id=@c", ct, ("@c", categoryId)) as string;
             foreach (var it in items)
             {
                 string name = (it.Name ?? "").Trim();

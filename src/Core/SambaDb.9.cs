@@ -199,8 +199,8 @@ public sealed partial class SambaDb
                 // The stored name is compared trimmed and case-insensitive under the current
                 // culture. So "Büyük " against "büyük" is not a rename and is not blocked. A
                 // missing row gives a null name and is skipped.
-                var old = Convert.ToString(await Scalar(c, tx,
-                    "SELECT Name FROM MenuItemPortions WHERE Id=@p", ct, ("@p", p.Id)));
+                var old = await Scalar(c, tx,
+                    "SELECT Name FROM MenuItemPortions WHERE Id=@p", ct, ("@p", p.Id)) as string;
                 if (old is not null && !old.Trim().Equals(p.Name.Trim(), StringComparison.CurrentCultureIgnoreCase))
                     touched.Add(p.Id);
             }

@@ -260,9 +260,10 @@ public sealed partial class SambaDb
         c.InfoMessage += (_, e) => msgs.AppendLine(e.Message);
         await using (var cmd = new SqlCommand("EXEC sp_updatestats", c) { CommandTimeout = 1800 })
             await cmd.ExecuteNonQueryAsync(ct);
-        // Lines with "updated" are counted, except those reporting " 0 index". The figure
-        // therefore depends on the server's English message text.
-        int n = msgs.ToString().Split('\n').Count(l => l.Contains("updated", StringComparison.OrdinalIgnoreCase) && !l.Contains(" 0 index", StringComparison.OrdinalIgnoreCase));
+        // Each table's summary line ("N index(es)/statistic(s) have been updated") is counted,
+        // except those reporting " 0 index". The figure therefore depends on the server's English
+        // message text.
+        int n = msgs.ToString().Split('\n').Count(l => l.Contains("statistic(s) have been updated", StringComparison.OrdinalIgnoreCase) && !l.Contains(" 0 index", StringComparison.OrdinalIgnoreCase));
         return $"İstatistikler güncellendi ({n} tablo).";
     }
 

@@ -16,7 +16,7 @@ public static class TestPrint
     public static void Print(string windowsPrinterName)
     {
         using var localServer = new LocalPrintServer();
-        var queue  = localServer.GetPrintQueue(windowsPrinterName);
+        using var queue = localServer.GetPrintQueue(windowsPrinterName);
         // Setting the queue directly sends the page to the named printer without showing the
         // dialog to the user.
         var dialog = new PrintDialog { PrintQueue = queue };
