@@ -253,6 +253,9 @@ public partial class MainWindow : Window
         // temizle" instead of "Tekrar göster".
         _tourLeavesForm = false;
         TourPauseBtn.Content = "Duraklat";
+        // A tour replaced on its final step leaves its end action here; this tour's pause button
+        // must pause, not run that action.
+        TourPauseBtn.Tag = null;
         TourNextBtn.Content = "İleri ▶";
         TourLayer.Visibility = Visibility.Visible;
         try

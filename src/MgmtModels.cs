@@ -33,7 +33,7 @@ public sealed class PurchaseRow : ObservableObject
     /// multiplier 12 adds "(= 24 …)".
     /// </summary>
     public string QuantityText => $"{Quantity.ToString("#,##0.###", TR)} {Unit}"
-        + (Multiplier > 1 ? $" (= {Quantity * Multiplier:#,##0.###} {Item.BaseUnit})" : "");
+        + (Multiplier > 1 ? $" (= {(Quantity * Multiplier).ToString("#,##0.###", TR)} {Item.BaseUnit})" : "");
     public string UnitPriceText => $"{UnitPrice.ToString("#,##0.00##", TR)} ₺";
     public string TotalText => $"{Total.ToString("#,##0.00", TR)} ₺";
 }

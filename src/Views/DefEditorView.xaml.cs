@@ -15,7 +15,11 @@ public partial class DefEditorView : UserControl
     {
         InitializeComponent();
         // Liste sütunları, VM atanınca(DataContextChanged) bağlanır — sırası önemli.
-        DataContextChanged += (_, _) => BuildListColumns();
+        DataContextChanged += (_, e) =>
+        {
+            if (e.OldValue is DefEditorViewModel old) old.Rows.CollectionChanged -= Rows_Changed;
+            BuildListColumns();
+        };
     }
 
     private DefEditorViewModel? Vm => DataContext as DefEditorViewModel;
@@ -24,9 +28,9 @@ public partial class DefEditorView : UserControl
     private void BuildListColumns()
     {
         ListGrid.Columns.Clear();
-        // This returns with the columns already cleared, so setting the DataContext to null leaves
-        // an empty list grid.
-        if (Vm == null) return;
+        // This returns with the columns already cleared and the count emptied, so setting the
+        // DataContext to null leaves an empty list grid.
+        if (Vm == null) { UpdateCount(); return; }
 
         foreach (var f in Vm.ListColumns)
         {

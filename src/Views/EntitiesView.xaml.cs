@@ -107,8 +107,8 @@ public sealed class EntitiesViewModel : ObservableObject
 
     public async Task ActivateAsync()
     {
-        // After the first activation only the rows reload; the type list is read once and the
-        // current selection is kept.
+        // After the first activation that reads the types only the rows reload; the type list is
+        // read once and the current selection is kept.
         if (_loaded) { await LoadAsync(); return; }
         _loaded = true;
         try
@@ -121,7 +121,7 @@ public sealed class EntitiesViewModel : ObservableObject
             SelectedType = Types.FirstOrDefault(t => t.Name.Contains("Müşteri", StringComparison.CurrentCultureIgnoreCase))
                            ?? Types.OrderByDescending(t => t.Count).FirstOrDefault();
         }
-        catch (Exception ex) { _host.SetStatus("Varlık tipleri okunamadı: " + ex.Message); }
+        catch (Exception ex) { _loaded = false; _host.SetStatus("Varlık tipleri okunamadı: " + ex.Message); }
     }
 
     private async Task LoadAsync()

@@ -111,9 +111,9 @@ public sealed class FieldVM : ObservableObject
                 SelectedOption = match;
                 break;
             case FieldKind.Decimal:
-                // "0.##" drops digits after the second decimal place, so 12.345 is shown as
-                // "12,35". Saving the text again stores the rounded value.
-                Text = v == null ? "" : Convert.ToDecimal(v, CultureInfo.InvariantCulture).ToString("0.##", TR);
+                // Every stored decimal place is shown and trailing zeros are dropped, so 12.50 is
+                // shown as "12,5" and 12.345 as "12,345"; saving the text again stores the same value.
+                Text = v == null ? "" : Convert.ToDecimal(v, CultureInfo.InvariantCulture).ToString("0.############################", TR);
                 break;
             default:
                 Text = v == null ? "" : Convert.ToString(v, CultureInfo.InvariantCulture) ?? "";
@@ -353,7 +353,7 @@ public sealed class ChildRowVM : INotifyPropertyChanged
     {
         FieldKind.Bool => v != null && Convert.ToBoolean(v, CultureInfo.InvariantCulture),
         FieldKind.Lookup or FieldKind.Choice => v == null ? 0 : Convert.ToInt32(v, CultureInfo.InvariantCulture),
-        FieldKind.Decimal => v == null ? "" : Convert.ToDecimal(v, CultureInfo.InvariantCulture).ToString("0.##", CultureInfo.GetCultureInfo("tr-TR")),
+        FieldKind.Decimal => v == null ? "" : Convert.ToDecimal(v, CultureInfo.InvariantCulture).ToString("0.############################", CultureInfo.GetCultureInfo("tr-TR")),
         _ => v == null ? "" : Convert.ToString(v, CultureInfo.InvariantCulture),
     };
 

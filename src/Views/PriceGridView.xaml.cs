@@ -20,8 +20,9 @@ public partial class PriceGridView : UserControl
         // call.
         InitializeComponent();
 
-        DataContextChanged += (_, _) =>
+        DataContextChanged += (_, e) =>
         {
+            if (e.OldValue is PriceGridViewModel old) old.ColumnsChanged -= BuildColumns;
             if (DataContext is PriceGridViewModel vm)
             {
                 // Unsubscribe first so a repeated DataContext change never leaves two BuildColumns

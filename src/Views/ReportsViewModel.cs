@@ -148,7 +148,7 @@ public sealed class ReportsViewModel : ObservableObject
             // not the exclusive bound. A work period whose close is still ahead of now is shown as
             // open.
             RangeText = _exactFrom is null
-                ? (from.Date == to.Date.AddDays(-1) ? $"{from:dd MMMM yyyy dddd}" : $"{from:dd.MM.yyyy} – {to.AddDays(-1):dd.MM.yyyy}")
+                ? (from.Date == to.Date.AddDays(-1) ? from.ToString("dd MMMM yyyy dddd", TR) : $"{from:dd.MM.yyyy} – {to.AddDays(-1):dd.MM.yyyy}")
                 : $"İş günü: {from:dd.MM.yyyy HH:mm} – {(to > DateTime.Now ? "şu an (açık)" : to.ToString("dd.MM.yyyy HH:mm"))}";
             RangeText = string.Format(TR, "{0}", RangeText);
             Kpis.Clear();
@@ -192,6 +192,9 @@ public sealed class ReportsViewModel : ObservableObject
 
     private static string M(decimal v) => v.ToString("#,##0.00", TR) + " ₺";
 
+    /// <summary>CSV alanı: ';' ya da '"' içeren metin tırnağa alınır, içindeki '"' ikilenir.</summary>
+    private static string Csv(string s) => s.Contains(';') || s.Contains('"') ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
+
     private static string Short(decimal v)
         => v >= 10000 ? (v / 1000).ToString("0.#", TR) + "B" : v.ToString("#,##0", TR);
 
@@ -208,28 +211,28 @@ public sealed class ReportsViewModel : ObservableObject
         {
             case 1:
                 key = "urunler"; header = "Ürün;Adet;Tutar";
-                lines = Report.Products.Select(x => $"{x.Name};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
+                lines = Report.Products.Select(x => $"{Csv(x.Name)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
                 break;
             case 2:
                 key = "urun-gruplari"; header = "Ürün grubu;Adet;Tutar";
-                lines = Report.Groups.Select(x => $"{x.Name};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
+                lines = Report.Groups.Select(x => $"{Csv(x.Name)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
                 break;
             case 3:
                 key = "saatlik"; header = "Saat;Adet;Tutar";
-                lines = Report.Hourly.Select(x => $"{x.Name};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
+                lines = Report.Hourly.Select(x => $"{Csv(x.Name)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
                 break;
             case 4:
                 key = "garsonlar"; header = "Kullanıcı;Adisyon;Tutar";
-                lines = Report.Users.Select(x => $"{x.Name};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
+                lines = Report.Users.Select(x => $"{Csv(x.Name)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
                 break;
             case 5:
                 key = "adisyon-tipleri"; header = "Adisyon tipi;Adisyon;Ciro";
-                lines = Report.TicketTypes.Select(x => $"{x.Name};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
+                lines = Report.TicketTypes.Select(x => $"{Csv(x.Name)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
                 break;
             case 6:
                 key = "ikram-iptal"; header = "Saat;Adisyon;Ürün;Adet;Tutar;Kullanıcı;Durum";
                 lines = Report.GiftVoidLines.Select(x =>
-                    $"{x.Time:dd.MM.yyyy HH:mm};{x.TicketNo};{x.Product};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)};{x.User};{x.State}");
+                    $"{x.Time:dd.MM.yyyy HH:mm};{x.TicketNo};{Csv(x.Product)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)};{Csv(x.User)};{Csv(x.State)}");
                 break;
             default:
                 key = "ozet"; header = "Kalem;Tutar";
@@ -238,7 +241,7 @@ public sealed class ReportsViewModel : ObservableObject
                     "Ciro;" + Report.Total.ToString(TR), $"Adisyon;{Report.Tickets}",
                     "İkram;" + Report.GiftAmount.ToString(TR), "İptal;" + Report.VoidAmount.ToString(TR),
                     "İndirim;" + Report.Discounts.ToString(TR),
-                }.Concat(Report.Payments.Select(p => "Ödeme: " + p.Name + ";" + p.Amount.ToString(TR)));
+                }.Concat(Report.Payments.Select(p => Csv("Ödeme: " + p.Name) + ";" + p.Amount.ToString(TR)));
                 break;
         }
         var dlg = new SaveFileDialog
@@ -248,10 +251,16 @@ public sealed class ReportsViewModel : ObservableObject
         };
         // A cancelled dialog writes nothing and leaves the status unchanged.
         if (dlg.ShowDialog() != true) return;
-        // Line breaks inside fields become spaces so each record stays on a single CSV line;
-        // semicolons inside names are kept as they are.
-        File.WriteAllText(dlg.FileName, header + "\r\n" + string.Join("\r\n", lines.Select(r => r.Replace('\r', ' ').Replace('\n', ' '))),
-            new UTF8Encoding(true));
-        _host.SetStatus("✓ Rapor kaydedildi: " + dlg.FileName);
+        // Line breaks inside fields become spaces so each record stays on a single CSV line.
+        try
+        {
+            File.WriteAllText(dlg.FileName, header + "\r\n" + string.Join("\r\n", lines.Select(r => r.Replace('\r', ' ').Replace('\n', ' '))),
+                new UTF8Encoding(true));
+            _host.SetStatus("✓ Rapor kaydedildi: " + dlg.FileName);
+        }
+        catch (Exception ex)
+        {
+            _host.SetStatus("Rapor kaydedilemedi: " + ex.Message);
+        }
     }
 }
