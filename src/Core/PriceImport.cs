@@ -202,7 +202,7 @@ public static class CsvPrices
         return cells;
     }
 
-    private static string Q(string? s)
+    internal static string Q(string? s)
     {
         s ??= "";
         // Only fields holding ';', a quote or a line break get quoted, matching what Split reads

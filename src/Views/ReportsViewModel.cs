@@ -192,9 +192,6 @@ public sealed class ReportsViewModel : ObservableObject
 
     private static string M(decimal v) => v.ToString("#,##0.00", TR) + " ₺";
 
-    /// <summary>CSV alanı: ';' ya da '"' içeren metin tırnağa alınır, içindeki '"' ikilenir.</summary>
-    private static string Csv(string s) => s.Contains(';') || s.Contains('"') ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
-
     private static string Short(decimal v)
         => v >= 10000 ? (v / 1000).ToString("0.#", TR) + "B" : v.ToString("#,##0", TR);
 
@@ -211,28 +208,28 @@ public sealed class ReportsViewModel : ObservableObject
         {
             case 1:
                 key = "urunler"; header = "Ürün;Adet;Tutar";
-                lines = Report.Products.Select(x => $"{Csv(x.Name)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
+                lines = Report.Products.Select(x => $"{CsvPrices.Q(x.Name)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
                 break;
             case 2:
                 key = "urun-gruplari"; header = "Ürün grubu;Adet;Tutar";
-                lines = Report.Groups.Select(x => $"{Csv(x.Name)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
+                lines = Report.Groups.Select(x => $"{CsvPrices.Q(x.Name)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
                 break;
             case 3:
                 key = "saatlik"; header = "Saat;Adet;Tutar";
-                lines = Report.Hourly.Select(x => $"{Csv(x.Name)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
+                lines = Report.Hourly.Select(x => $"{CsvPrices.Q(x.Name)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
                 break;
             case 4:
                 key = "garsonlar"; header = "Kullanıcı;Adisyon;Tutar";
-                lines = Report.Users.Select(x => $"{Csv(x.Name)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
+                lines = Report.Users.Select(x => $"{CsvPrices.Q(x.Name)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
                 break;
             case 5:
                 key = "adisyon-tipleri"; header = "Adisyon tipi;Adisyon;Ciro";
-                lines = Report.TicketTypes.Select(x => $"{Csv(x.Name)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
+                lines = Report.TicketTypes.Select(x => $"{CsvPrices.Q(x.Name)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)}");
                 break;
             case 6:
                 key = "ikram-iptal"; header = "Saat;Adisyon;Ürün;Adet;Tutar;Kullanıcı;Durum";
                 lines = Report.GiftVoidLines.Select(x =>
-                    $"{x.Time:dd.MM.yyyy HH:mm};{x.TicketNo};{Csv(x.Product)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)};{Csv(x.User)};{Csv(x.State)}");
+                    $"{x.Time:dd.MM.yyyy HH:mm};{x.TicketNo};{CsvPrices.Q(x.Product)};{x.Qty.ToString(TR)};{x.Amount.ToString(TR)};{CsvPrices.Q(x.User)};{CsvPrices.Q(x.State)}");
                 break;
             default:
                 key = "ozet"; header = "Kalem;Tutar";
@@ -241,7 +238,7 @@ public sealed class ReportsViewModel : ObservableObject
                     "Ciro;" + Report.Total.ToString(TR), $"Adisyon;{Report.Tickets}",
                     "İkram;" + Report.GiftAmount.ToString(TR), "İptal;" + Report.VoidAmount.ToString(TR),
                     "İndirim;" + Report.Discounts.ToString(TR),
-                }.Concat(Report.Payments.Select(p => Csv("Ödeme: " + p.Name) + ";" + p.Amount.ToString(TR)));
+                }.Concat(Report.Payments.Select(p => CsvPrices.Q("Ödeme: " + p.Name) + ";" + p.Amount.ToString(TR)));
                 break;
         }
         var dlg = new SaveFileDialog
