@@ -86,6 +86,8 @@ public sealed class FieldVM : ObservableObject
     public System.Windows.Media.Brush ColorBrush => ImageStore.BrushOf(Text) ?? System.Windows.Media.Brushes.Transparent;
 
     static readonly CultureInfo TR = CultureInfo.GetCultureInfo("tr-TR");
+    /// <summary>Ondalık alanın düzenleme biçimi: saklanan her basamak, sondaki sıfırlar olmadan.</summary>
+    internal const string DecimalFormat = "0.############################";
 
     /// <summary>Veritabanı değerini yükle.</summary>
     public void Load(object? v)
@@ -113,7 +115,7 @@ public sealed class FieldVM : ObservableObject
             case FieldKind.Decimal:
                 // Every stored decimal place is shown and trailing zeros are dropped, so 12.50 is
                 // shown as "12,5" and 12.345 as "12,345"; saving the text again stores the same value.
-                Text = v == null ? "" : Convert.ToDecimal(v, CultureInfo.InvariantCulture).ToString("0.############################", TR);
+                Text = v == null ? "" : Convert.ToDecimal(v, CultureInfo.InvariantCulture).ToString(DecimalFormat, TR);
                 break;
             default:
                 Text = v == null ? "" : Convert.ToString(v, CultureInfo.InvariantCulture) ?? "";
@@ -353,7 +355,7 @@ public sealed class ChildRowVM : INotifyPropertyChanged
     {
         FieldKind.Bool => v != null && Convert.ToBoolean(v, CultureInfo.InvariantCulture),
         FieldKind.Lookup or FieldKind.Choice => v == null ? 0 : Convert.ToInt32(v, CultureInfo.InvariantCulture),
-        FieldKind.Decimal => v == null ? "" : Convert.ToDecimal(v, CultureInfo.InvariantCulture).ToString("0.############################", CultureInfo.GetCultureInfo("tr-TR")),
+        FieldKind.Decimal => v == null ? "" : Convert.ToDecimal(v, CultureInfo.InvariantCulture).ToString(FieldVM.DecimalFormat, CultureInfo.GetCultureInfo("tr-TR")),
         _ => v == null ? "" : Convert.ToString(v, CultureInfo.InvariantCulture),
     };
 
