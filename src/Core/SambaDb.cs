@@ -1,394 +1,329 @@
-using System.Collections.Concurrent;
+using Microsoft.Data.SqlClient;
 using System.Data;
 using System.Text;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using Microsoft.Data.SqlClient;
 
 namespace EvvoBex.Yonetim.Core;
 
-/// <summary>SambaPOS veritabanı: yedek, sağlık tanısı, bakım ve işlem temizleme.</summary>
+/// <summary>SambaPOS5 SQL Server bağlantısı.</summary>
 public sealed partial class SambaDb
 {
-    /// <summary>
-    /// This matches rows whose JSON holds an "SN":"Status" pair, the shape that FreeStateJson
-    /// writes.
-    /// </summary>
-    private const string StatusRowFilter = "EntityStates LIKE '%\"SN\":\"Status\"%'";
+    public SambaDb(AppConfig cfg, string password) { _config = cfg; _password = password; }
 
-    private AppConfig _config;
-
-    private readonly string _password;
-
-    private string _lastMessage;
-
-    /// <summary>
-    /// Lookups are case-insensitive, matching SQL Server's usual name handling.
-    /// </summary>
-    private readonly Dictionary<string, Dictionary<string, ColInfo>> _cols = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, List<(string Table, string Column, bool IsStatus)>> _refs = new(StringComparer.OrdinalIgnoreCase);
-
-    public const string CacheWarning = "Değişiklik SambaPOS veritabanına kaydedildi. SambaPOS'un bunu göstermesi için: SambaPOS'u kapatıp açın (ya da Yönetim → Yerel Ayarlar üzerinden önbelleği yenileyin).";
-
-    // =============================================================== YEDEK (SQL Server BACKUP DATABASE)
-
-    /// <summary>
-    /// SQL Server'ın kendi BACKUP DATABASE komutuyla tam yedek alır (COPY_ONLY + CHECKSUM: mevcut yedek zincirini bozmaz).
-    /// SambaPOS tablolarına HİÇ yazmaz. Yedeğin yazıldığı gerçek dosya yolunu döndürür.
-    /// </summary>
-    public async Task<string> BackupAsync(string reason, CancellationToken ct = default)
+    public string ConnectionString
     {
-        await using var c = await OpenAsync(ct);
-        string db = c.Database;
-        string file = $"{db}_MimeroYonetim_{DateTime.Now:yyyyMMdd_HHmmss}.bak";
-        string name = "EvvoBex Yönetim Merkezi: " + reason;
-        // The backup set name is limited to 128 characters, so longer reasons are cut off.
-        if (name.Length > 128) name = name[..128];
-
-        // The database name cannot be passed as a parameter, so it is bracket-quoted with any ']'
-        // doubled. The path and name go as parameters. A bare file name lands in the server's
-        // default backup folder on the SQL Server machine, not on this PC. COPY_ONLY leaves the
-        // differential base and log chain untouched. INIT overwrites a file of the same name, and
-        // the seconds in the name keep repeated runs apart.
-        await using (var cmd = new SqlCommand($"BACKUP DATABASE [{db.Replace("]", "]]")}] TO DISK = @f WITH COPY_ONLY, INIT, CHECKSUM, NAME = @n", c)
-        { CommandTimeout = 60 * 15 })
+        get
         {
-            cmd.Parameters.AddWithValue("@f", file);
-            cmd.Parameters.AddWithValue("@n", name);
-            await cmd.ExecuteNonQueryAsync(ct);
-        }
-
-        // Yedeğin düştüğü gerçek fiziksel dosya (msdb.backupmediafamily).
-        string? actual = await ScalarStringAsync(c, "SELECT TOP 1 bmf.physical_device_name FROM msdb.dbo.backupset bs\n              JOIN msdb.dbo.backupmediafamily bmf ON bmf.media_set_id = bs.media_set_id\n              WHERE bs.database_name = DB_NAME() ORDER BY bs.backup_finish_date DESC", ct);
-        // This reads back the newest backup of this database recorded in msdb, so the real
-        // server-side path is returned. If msdb gives no row, the relative name that was sent is
-        // returned instead.
-        return actual ?? file;
-    }
-
-    /// <summary>
-    /// Bu veritabanının son yedeklerini SQL Server'ın yedek geçmişinden (msdb.dbo.backupset/backupmediafamily) listeler.
-    /// </summary>
-    public async Task<List<BackupRow>> GetBackupsAsync(int top = 50, CancellationToken ct = default)
-    {
-        var list = new List<BackupRow>();
-        await using var c = await OpenAsync(ct);
-        await using var cmd = new SqlCommand($"SET NOCOUNT ON;\n            SELECT TOP {top} bs.backup_finish_date, CAST(bs.backup_size/1048576.0 AS decimal(12,1)), bmf.physical_device_name,\n                   bs.type, bs.is_copy_only, ISNULL(bs.user_name,''), ISNULL(bs.name,'')\n            FROM msdb.dbo.backupset bs\n            JOIN msdb.dbo.backupmediafamily bmf ON bmf.media_set_id = bs.media_set_id\n            WHERE bs.database_name = DB_NAME()\n            ORDER BY bs.backup_finish_date DESC;", c);
-        await using var r = await cmd.ExecuteReaderAsync(ct);
-        while (await r.ReadAsync(ct))
-        {
-            string type = r.GetString(3);
-            string kind = type switch { "D" => "Tam", "I" => "Fark", "L" => "Günlük", _ => type };
-            if (r.GetBoolean(4)) kind += " (kopya)";
-            string name = r.GetString(6);
-            // physical_device_name can be NULL, so an empty path is shown in that case.
-            list.Add(new BackupRow { Finished = r.GetDateTime(0), SizeMb = r.GetDecimal(1), Path = r.IsDBNull(2) ? "" : r.GetString(2), Kind = name.Length > 0 ? kind + " · " + name : kind, By = r.GetString(5) });
-        }
-        return list;
-    }
-
-    /// <summary>
-    /// Yedek alırken oluşan sık SQL Server hatalarına (yetki, klasör izni, disk) okunur açıklama verir.
-    /// </summary>
-    public static string FriendlyBackupError(Exception ex)
-    {
-        if (ex is SqlException s)
-        {
-            // These numbers are permission failures for BACKUP. 3201 is failure to open the backup
-            // device, and 3202 is a write failure such as a full disk.
-            if (s.Number is 262 or 3110 or 15247)
-                return "Bu SQL kullanıcısının yedek alma yetkisi yok (db_backupoperator ya da sysadmin gerekir).";
-            if (s.Number == 3201)
-                return "SQL Server yedek klasörüne yazamadı. SQL Server hizmet hesabının yedek klasörüne yazma izni olmalı.";
-            if (s.Number == 3202)
-                return "Diskte yeterli yer yok ya da yedek dosyası yazılamadı.";
-        }
-        return ex.Message;
-    }
-
-    // =============================================================== ALAN (DbSpace) + TANI (DbTune)
-
-    /// <summary>
-    /// Sürüm, kurtarma modeli, veri/günlük dosyası boyutları, son yedek ve bütünlük kontrolü tarihleri,
-    /// dağınık dizinler, açık adisyonlar ve en büyük tablolar.
-    /// </summary>
-    public async Task<DbHealth> GetHealthAsync(CancellationToken ct = default)
-    {
-        await using var c = await OpenAsync(ct);
-        string ver = "", ed = "", rec = "", pv = "";
-        bool ac = false, ash = false;
-
-        await using (var cmd = new SqlCommand(@"SELECT CAST(SERVERPROPERTY('ProductVersion') AS nvarchar(50)) + ' ' + CAST(SERVERPROPERTY('ProductLevel') AS nvarchar(20)),
-              CAST(SERVERPROPERTY('Edition') AS nvarchar(100)), d.recovery_model_desc, d.is_auto_close_on, d.is_auto_shrink_on, d.page_verify_option_desc
-            FROM sys.databases d WHERE d.name = DB_NAME()", c))
-        await using (var r = await cmd.ExecuteReaderAsync(ct))
-            if (await r.ReadAsync(ct))
+            var b = new SqlConnectionStringBuilder
             {
-                ver = r.GetString(0);
-                ed = r.GetString(1);
-                rec = r.GetString(2);
-                ac = r.GetBoolean(3);
-                ash = r.GetBoolean(4);
-                pv = r.GetString(5);
-            }
-
-        // Veri (type=0) ve transaction log (type=1) dosyalarını AYIR: Express sınırı yalnızca veri dosyasına uygulanır.
-        decimal dMb = 0, dUsed = 0, lMb = 0, lUsed = 0;
-        // size and SpaceUsed count 8 KB pages, e.g. 1280 pages × 8 / 1024 = 10.0 MB. A file with
-        // no SpaceUsed value counts as 0.
-        await using (var cmd = new SqlCommand("SELECT type, CAST(size*8/1024.0 AS decimal(12,1)), CAST(ISNULL(FILEPROPERTY(name,'SpaceUsed'),0)*8/1024.0 AS decimal(12,1)) FROM sys.database_files", c))
-        await using (var r = await cmd.ExecuteReaderAsync(ct))
-            while (await r.ReadAsync(ct))
-                if (Convert.ToInt32(r.GetValue(0)) == 0) { dMb += r.GetDecimal(1); dUsed += r.GetDecimal(2); }
-                else { lMb += r.GetDecimal(1); lUsed += r.GetDecimal(2); }
-
-        DateTime? full = null, log = null, chk = null;
-        try
-        {
-            object? g = await Scalar(c, "SELECT MAX(backup_finish_date) FROM msdb.dbo.backupset WHERE database_name=DB_NAME() AND type='D'", ct);
-            // A database with no backups gives NULL from MAX, and 'as DateTime?' turns that into
-            // null.
-            full = g as DateTime?;
-            g = await Scalar(c, "SELECT MAX(backup_finish_date) FROM msdb.dbo.backupset WHERE database_name=DB_NAME() AND type='L'", ct);
-            log = g as DateTime?;
+                DataSource = _config.Server,
+                InitialCatalog = string.IsNullOrWhiteSpace(_config.Database) ? "SambaPOS5" : _config.Database,
+                TrustServerCertificate = true,
+                Encrypt = false,
+                ConnectTimeout = 8,
+                ApplicationName = "EvvoBex Yonetim Merkezi",
+            };
+            // With Windows authentication the stored user and password are ignored.
+            if (_config.WindowsAuth) b.IntegratedSecurity = true;
+            else { b.UserID = _config.User; b.Password = _password; }
+            return b.ConnectionString;
         }
-        catch { /* msdb erişimi yoksa bölüm atlanır */ }
-
-        try
-        {
-            await using var cmd = new SqlCommand("DBCC DBINFO WITH TABLERESULTS, NO_INFOMSGS", c);
-            await using var r = await cmd.ExecuteReaderAsync(ct);
-            while (await r.ReadAsync(ct))
-                if (Convert.ToString(r["Field"]) == "dbi_dbccLastKnownGood"
-                    && DateTime.TryParse(Convert.ToString(r["VALUE"]), out var d) && d.Year > 1900)
-                    chk = d;
-        }
-        catch { }
-
-        // These thresholds (over 10%, over 50 pages, no heaps) match OptimizeIndexesAsync, so this
-        // count is what that method will act on.
-        object? n = await Scalar(c, @"SELECT COUNT(*) FROM sys.dm_db_index_physical_stats(DB_ID(), NULL, NULL, NULL, 'LIMITED') s
-              WHERE s.avg_fragmentation_in_percent > 10 AND s.page_count > 50 AND s.index_id > 0", ct);
-        int frag = Convert.ToInt32(n ?? 0);
-
-        n = await Scalar(c, "SELECT COUNT(*) FROM Tickets WHERE IsClosed=0", ct);
-        int open = Convert.ToInt32(n ?? 0);
-
-        var big = new List<(string Tablo, long Satir)>();
-        // index_id 0 or 1 is the heap or clustered index, so each row is counted once per
-        // partition and not once per index.
-        await using (var cmd = new SqlCommand(@"SELECT TOP 6 t.name, SUM(p.rows) FROM sys.tables t JOIN sys.partitions p ON p.object_id=t.object_id AND p.index_id IN (0,1)
-              GROUP BY t.name ORDER BY SUM(p.rows) DESC", c))
-        await using (var r = await cmd.ExecuteReaderAsync(ct))
-            while (await r.ReadAsync(ct)) big.Add((r.GetString(0), Convert.ToInt64(r.GetValue(1))));
-
-        return new DbHealth
-        {
-            Version = ver, Edition = ed, RecoveryModel = rec, AutoClose = ac, AutoShrink = ash, PageVerify = pv,
-            DataMb = dMb, DataUsedMb = dUsed, LogMb = lMb, LogUsedMb = lUsed,
-            LastFullBackup = full, LastLogBackup = log, LastCheckDb = chk,
-            FragmentedIndexes = frag, OpenTickets = open, BigTables = big
-        };
     }
 
-    /// <summary>Tanı bulgularını insan diline çevirir ve önerilen işlemi verir.</summary>
-    public static List<HealthAdvice> Advise(DbHealth h)
+    private async Task<SqlConnection> OpenAsync(CancellationToken ct = default)
     {
-        var list = new List<HealthAdvice>();
+        // The caller owns the returned open connection and must dispose it.
+        var c = new SqlConnection(ConnectionString);
+        await c.OpenAsync(ct);
+        return c;
+    }
 
-        if (h.IsExpress)
+    public async Task<(bool ok, string message)> TestAsync(CancellationToken ct = default)
+    {
+        try
         {
-            decimal p = h.ExpressLimitPercent;
-            // Up to 60% counts as fine, 60 to below 85% gives a warning, and 85% or more is
-            // critical.
-            list.Add(p >= 85 ? new HealthAdvice("Kritik", $"Express 10 GB sınırının %{p}'i dolu",
-                    "Sınır dolunca SambaPOS yeni adisyon kaydedemez. Eski kayıtların arşivlenmesi ya da SQL Server sürümünün yükseltilmesi gerekir.")
-              : p >= 60 ? new HealthAdvice("Uyarı", $"Express 10 GB sınırının %{p}'i dolu", "Şimdilik sorun yok ama büyümeyi izleyin.")
-              : new HealthAdvice("Tamam", $"Veri boyutu: {h.DataUsedMb:0.#} MB (Express sınırının %{p}'i)", "Yeterli yer var."));
+            using var c = await OpenAsync(ct);
+            // The database only counts as a SambaPOS database when all three of these tables are
+            // present.
+            using var cmd = new SqlCommand("SELECT COUNT(*) FROM sys.tables WHERE name IN ('MenuItems','MenuItemPortions','MenuItemPrices');", c);
+            var n = Convert.ToInt32(await cmd.ExecuteScalarAsync(ct));
+            if (n < 3) return (false, "Bağlantı kuruldu ama bu bir SambaPOS veritabanı gibi görünmüyor (MenuItems/MenuItemPortions/MenuItemPrices tabloları eksik).");
+            // ScalarStringAsync swallows errors, so a missing ProgramSettings or VersionInfo table
+            // just gives null. The second query is tried only when the first returns null, and the
+            // version is left out of the message when both fail.
+            var ver = await ScalarStringAsync(c, "SELECT TOP 1 [Value] FROM ProgramSettings WHERE [Name]='DatabaseVersion'", ct)
+                   ?? await ScalarStringAsync(c, "SELECT TOP 1 CAST([Version] AS nvarchar(50)) FROM VersionInfo ORDER BY [Version] DESC", ct);
+            return (true, $"Bağlantı başarılı. Veritabanı: {c.Database}" + (ver == null ? "" : $" · SambaPOS şema sürümü: {ver}"));
         }
+        catch (Exception ex) { return (false, Friendly(ex)); }
+    }
 
-        // FULL recovery counts as unmanaged when there is no log backup, or the last one is more
-        // than two days old.
-        if (h.RecoveryModel == "FULL" && (h.LastLogBackup is null || (DateTime.Now - h.LastLogBackup.Value).TotalDays > 2))
-            list.Add(new HealthAdvice("Uyarı", "Kurtarma modeli FULL ama düzenli günlük yedeği yok",
-                $"Günlük dosyası ({h.LogMb:0.#} MB) zamanla sınırsız büyür. SambaPOS kurulumlarında genelde SIMPLE modeli önerilir; günlük yedeği alan bir yedekleme planınız yoksa 'Kurtarma modelini SIMPLE yap' önerilir."));
-        else
-            list.Add(new HealthAdvice("Tamam", "Kurtarma modeli: " + h.RecoveryModel, h.RecoveryModel == "SIMPLE" ? "Günlük dosyası kendiliğinden yönetilir." : "Günlük yedekleri alınıyor."));
+    public async Task<Overview> GetOverviewAsync(CancellationToken ct = default)
+    {
+        using var c = await OpenAsync(ct);
+        int prod = await ScalarIntAsync(c, "SELECT COUNT(*) FROM MenuItems", ct);
+        int cat = await ScalarIntAsync(c, "SELECT COUNT(*) FROM ScreenMenuCategories", ct);
+        int por = await ScalarIntAsync(c, "SELECT COUNT(*) FROM MenuItemPortions", ct);
+        var ver = await ScalarStringAsync(c, "SELECT TOP 1 [Value] FROM ProgramSettings WHERE [Name]='DatabaseVersion'", ct) ?? "";
+        return new Overview { ProductCount = prod, CategoryCount = cat, PortionCount = por, SambaVersion = ver, Database = c.Database, Server = _config.Server };
+    }
 
-        // This fires only for a log over 1 GB that is less than 20% used, e.g. 2048 MB with 300 MB
-        // used (300 < 409.6).
-        if (h.LogMb > 1024 && h.LogUsedMb < h.LogMb * 0.2m)
-            list.Add(new HealthAdvice("Uyarı", $"Günlük dosyası büyük ({h.LogMb:0} MB) ve çoğu boş",
-                "Kurtarma modeli SIMPLE ise 'Günlük dosyasını küçült' ile yer kazanılabilir."));
-
-        if (h.AutoClose) list.Add(new HealthAdvice("Uyarı", "AUTO_CLOSE açık",
-            "Veritabanı boşta kalınca kapanıyor; SambaPOS ve bu program ilk bağlantıda saniyelerce bekliyor (kasma). Kapatılması önerilir."));
-        if (h.AutoShrink) list.Add(new HealthAdvice("Uyarı", "AUTO_SHRINK açık",
-            "Sürekli küçültme diski yorar ve dizinleri dağıtır. Kapatılması önerilir."));
-        if (h.PageVerify != "CHECKSUM") list.Add(new HealthAdvice("Uyarı", "Sayfa doğrulama: " + h.PageVerify,
-            "CHECKSUM, disk kaynaklı bozulmayı erken yakalar."));
-
-        if (h.LastFullBackup is null)
-            list.Add(new HealthAdvice("Kritik", "Bu veritabanının hiç yedeği yok", "Yedekleme ekranından hemen bir yedek alın."));
-        else if ((DateTime.Now - h.LastFullBackup.Value).TotalDays > 7)
-            list.Add(new HealthAdvice("Uyarı", $"Son yedek {h.LastFullBackup:dd.MM.yyyy} tarihli", "Haftada en az bir yedek önerilir."));
-        else list.Add(new HealthAdvice("Tamam", $"Son yedek: {h.LastFullBackup:dd.MM.yyyy HH:mm}", ""));
-
-        if (h.LastCheckDb is null) list.Add(new HealthAdvice("Uyarı", "Bütünlük kontrolü hiç yapılmamış",
-            "'Bütünlük kontrolü' disk/dosya bozulmasını erken yakalar (restoran kapalıyken çalıştırın)."));
-        else list.Add(new HealthAdvice("Tamam", $"Son bütünlük kontrolü: {h.LastCheckDb:dd.MM.yyyy}", ""));
-
-        if (h.FragmentedIndexes > 0) list.Add(new HealthAdvice("Uyarı", $"{h.FragmentedIndexes} dağınık dizin",
-            "'Dizinleri düzenle' sorguları hızlandırır."));
-        else list.Add(new HealthAdvice("Tamam", "Dizinler düzenli", ""));
-
-        if (h.OpenTickets > 0) list.Add(new HealthAdvice("Bilgi", $"{h.OpenTickets} açık adisyon var",
-            "Ağır bakım işlemlerini (dizin yeniden oluşturma, bütünlük kontrolü) restoran kapalıyken yapın."));
-
+    public async Task<List<ScreenMenu>> GetScreenMenusAsync(CancellationToken ct = default)
+    {
+        var list = new List<ScreenMenu>();
+        using var c = await OpenAsync(ct);
+        using var cmd = new SqlCommand("SET NOCOUNT ON; SELECT Id, Name FROM ScreenMenus ORDER BY Id;", c);
+        using var r = await cmd.ExecuteReaderAsync(ct);
+        while (await r.ReadAsync(ct)) list.Add(new ScreenMenu { Id = r.GetInt32(0), Name = r.IsDBNull(1) ? "" : r.GetString(1) });
         return list;
     }
 
-    // =============================================================== BAKIM
-
-    /// <summary>Sorgu iyileştiricinin istatistiklerini sp_updatestats ile yeniler. SambaPOS verisini değiştirmez.</summary>
-    public async Task<string> UpdateStatisticsAsync(CancellationToken ct = default)
+    public async Task<List<Category>> GetCategoriesAsync(int? screenMenuId = null, CancellationToken ct = default)
     {
-        await using var c = await OpenAsync(ct);
-        var msgs = new StringBuilder();
-        // sp_updatestats reports each table only through info messages, so the handler must be
-        // attached before the command runs.
-        c.InfoMessage += (_, e) => msgs.AppendLine(e.Message);
-        await using (var cmd = new SqlCommand("EXEC sp_updatestats", c) { CommandTimeout = 1800 })
-            await cmd.ExecuteNonQueryAsync(ct);
-        // Each table's summary line ("N index(es)/statistic(s) have been updated") is counted,
-        // except those reporting " 0 index". The figure therefore depends on the server's English
-        // message text.
-        int n = msgs.ToString().Split('\n').Count(l => l.Contains("statistic(s) have been updated", StringComparison.OrdinalIgnoreCase) && !l.Contains(" 0 index", StringComparison.OrdinalIgnoreCase));
-        return $"İstatistikler güncellendi ({n} tablo).";
+        // The menu filter sits in WHERE after a LEFT JOIN, so with a menu id only categories of
+        // that menu are listed, while categories with no items still appear with a count of 0.
+        string where = screenMenuId.HasValue ? "WHERE sc.ScreenMenuId = @mid" : "";
+        string q = $@"SET NOCOUNT ON;
+            SELECT sc.Id, sc.Name, COUNT(DISTINCT si.MenuItemId) AS N
+            FROM ScreenMenuCategories sc
+            LEFT JOIN ScreenMenuItems si ON si.ScreenMenuCategoryId = sc.Id
+            {where}
+            GROUP BY sc.Id, sc.Name, sc.SortOrder
+            ORDER BY sc.SortOrder, sc.Id;";
+        var list = new List<Category>();
+        using var c = await OpenAsync(ct);
+        using var cmd = new SqlCommand(q, c);
+        if (screenMenuId.HasValue) cmd.Parameters.AddWithValue("@mid", screenMenuId.Value);
+        using var r = await cmd.ExecuteReaderAsync(ct);
+        while (await r.ReadAsync(ct)) list.Add(new Category { Id = r.GetInt32(0), Name = r.IsDBNull(1) ? "" : r.GetString(1), ProductCount = r.GetInt32(2) });
+        return list;
     }
 
-    /// <summary>
-    /// Dağınık dizinleri düzenler (%10'un üzeri: REORGANIZE; izin verilirse %30 ve üzeri: REBUILD).
-    /// </summary>
-    public async Task<List<string>> OptimizeIndexesAsync(bool allowRebuild, CancellationToken ct = default)
+    // Bir ekran menüsündeki (veya tüm) ürünleri + fiyatlarını getirir. priceTag verilirse o fiyat listesi tercih edilir.
+    public async Task<List<Product>> GetProductsAsync(int? screenMenuId = null, string priceTag = null, CancellationToken ct = default)
     {
-        await using var c = await OpenAsync(ct);
-        var targets = new List<(string Sema, string Tablo, string Dizin, double Frag)>();
-        await using (var cmd = new SqlCommand(@"SELECT sc.name, t.name, i.name, s.avg_fragmentation_in_percent
-              FROM sys.dm_db_index_physical_stats(DB_ID(), NULL, NULL, NULL, 'LIMITED') s
-              JOIN sys.indexes i ON i.object_id = s.object_id AND i.index_id = s.index_id
-              JOIN sys.tables t ON t.object_id = s.object_id JOIN sys.schemas sc ON sc.schema_id = t.schema_id
-              WHERE s.avg_fragmentation_in_percent > 10 AND s.page_count > 50 AND s.index_id > 0 AND i.name IS NOT NULL", c) { CommandTimeout = 600 })
-        await using (var r = await cmd.ExecuteReaderAsync(ct))
-            while (await r.ReadAsync(ct)) targets.Add((r.GetString(0), r.GetString(1), r.GetString(2), r.GetDouble(3)));
-
-        var done = new List<string>();
-        foreach (var (sema, table, index, frag) in targets)
-        {
-            // Rebuilding needs both the flag and at least 30% fragmentation. Everything from above
-            // 10% up to that point is only reorganized.
-            bool rebuild = allowRebuild && frag >= 30;
-            // Schema, table and index names are bracket-quoted with ']' doubled because they
-            // cannot be parameters.
-            string sql = $"ALTER INDEX [{index.Replace("]", "]]")}] ON [{sema.Replace("]", "]]")}].[{table.Replace("]", "]]")}] {(rebuild ? "REBUILD" : "REORGANIZE")}";
-            await using var cmd = new SqlCommand(sql, c) { CommandTimeout = 1800 };
-            await cmd.ExecuteNonQueryAsync(ct);
-            done.Add($"{table}.{index}: %{frag:0} → {(rebuild ? "yeniden oluşturuldu" : "düzenlendi")}");
-        }
-        return done;
+        string where = screenMenuId.HasValue ? "AND sc.ScreenMenuId = @mid" : "";
+        // Price fallback order: the row for the requested tag, then the untagged row, then any
+        // row, then 0. With no tag the first step is skipped. Because of the final 0, Price is
+        // never NULL, so GetDecimal(7) cannot hit DBNull.
+        string priceExpr = priceTag != null
+            ? @"COALESCE(
+                 (SELECT TOP 1 Price FROM MenuItemPrices WHERE MenuItemPortionId = mpo.Id AND PriceTag = @tag),
+                 (SELECT TOP 1 Price FROM MenuItemPrices WHERE MenuItemPortionId = mpo.Id AND PriceTag IS NULL),
+                 (SELECT TOP 1 Price FROM MenuItemPrices WHERE MenuItemPortionId = mpo.Id), 0)"
+            : @"COALESCE(
+                 (SELECT TOP 1 Price FROM MenuItemPrices WHERE MenuItemPortionId = mpo.Id AND PriceTag IS NULL),
+                 (SELECT TOP 1 Price FROM MenuItemPrices WHERE MenuItemPortionId = mpo.Id), 0)";
+        // One row per portion, so a screen item with two portions appears twice; items with no
+        // portion are dropped by the inner join. An empty screen item name falls back to the menu
+        // item name.
+        string q = $@"SET NOCOUNT ON;
+            SELECT sc.Id, sc.Name, si.Id, COALESCE(NULLIF(si.Name,''), mi.Name), mi.Id, mpo.Id, mpo.Name, {priceExpr} AS Price,
+                   ISNULL(mi.Barcode,''), ISNULL(mi.GroupCode,'')
+            FROM ScreenMenuItems si
+            JOIN ScreenMenuCategories sc ON sc.Id = si.ScreenMenuCategoryId
+            JOIN MenuItems mi ON mi.Id = si.MenuItemId
+            JOIN MenuItemPortions mpo ON mpo.MenuItemId = mi.Id
+            WHERE 1=1 {where}
+            ORDER BY sc.SortOrder, sc.Id, si.SortOrder, si.Id, mpo.Id;";
+        var list = new List<Product>();
+        using var c = await OpenAsync(ct);
+        using var cmd = new SqlCommand(q, c);
+        if (screenMenuId.HasValue) cmd.Parameters.AddWithValue("@mid", screenMenuId.Value);
+        if (priceTag != null) cmd.Parameters.AddWithValue("@tag", priceTag);
+        using var r = await cmd.ExecuteReaderAsync(ct);
+        while (await r.ReadAsync(ct))
+            list.Add(new Product
+            {
+                CategoryId = r.GetInt32(0), Category = r.IsDBNull(1) ? "" : r.GetString(1),
+                ScreenMenuItemId = r.GetInt32(2), Name = r.IsDBNull(3) ? "" : r.GetString(3),
+                ItemId = r.GetInt32(4), PortionId = r.GetInt32(5),
+                Portion = r.IsDBNull(6) ? "" : r.GetString(6), Price = r.GetDecimal(7),
+                Barcode = r.IsDBNull(8) ? "" : r.GetString(8), GroupCode = r.IsDBNull(9) ? "" : r.GetString(9),
+            });
+        return list;
     }
 
-    /// <summary>DBCC CHECKDB: veriyi değiştirmeden bütünlüğü kontrol eder ve bulunan hataları döndürür. Restoran kapalıyken çalıştırın.</summary>
-    public async Task<List<string>> CheckIntegrityAsync(CancellationToken ct = default)
+    // ---------- yardımcılar ----------
+    private static async Task<int> ScalarIntAsync(SqlConnection c, string q, CancellationToken ct)
     {
-        await using var c = await OpenAsync(ct);
-        var errors = new List<string>();
-        // With NO_INFOMSGS, messages above severity 10 that arrive as info messages are corruption
-        // reports and are collected.
-        c.InfoMessage += (_, e) =>
-        {
-            foreach (SqlError err in e.Errors)
-                if (err.Class > 10) errors.Add(err.Message);
-        };
+        using var cmd = new SqlCommand(q, c);
+        var v = await cmd.ExecuteScalarAsync(ct);
+        // A NULL or missing scalar counts as 0, but a missing table still throws here, unlike
+        // ScalarStringAsync.
+        return (v is null || v is DBNull) ? 0 : Convert.ToInt32(v);
+    }
+
+    private static async Task<string?> ScalarStringAsync(SqlConnection c, string q, CancellationToken ct)
+    {
         try
         {
-            await using var cmd = new SqlCommand("DBCC CHECKDB WITH NO_INFOMSGS", c) { CommandTimeout = 3600 };
-            await cmd.ExecuteNonQueryAsync(ct);
+            using var cmd = new SqlCommand(q, c);
+            var v = await cmd.ExecuteScalarAsync(ct);
+            return (v is null || v is DBNull) ? null : Convert.ToString(v);
         }
-        catch (SqlException x)
+        catch { return null; }
+    }
+
+    private static string Friendly(Exception ex)
+    {
+        // 18456 is a rejected login, 4060 and 911 a database that cannot be opened, and -1, 2, 53
+        // and 40 a server that cannot be reached. Any other error falls through to the raw
+        // message.
+        if (ex is SqlException se)
         {
-            // Errors that end the command are returned as results, so callers get one list and
-            // never an exception for a SqlException.
-            foreach (SqlError err in x.Errors) errors.Add(err.Message);
+            if (se.Number == 18456) return "Kullanıcı adı veya parola hatalı (SQL Server girişi reddetti).";
+            if (se.Number == 911 || se.Number == 4060) return "Veritabanı bulunamadı. Veritabanı adını kontrol edin (ör. SambaPOS5).";
+            if (se.Number == -1 || se.Number == 2 || se.Number == 53 || se.Number == 40) return "SQL Server'a ulaşılamadı. Sunucu adı/IP, örnek adı ve portu kontrol edin; SQL Server ve TCP/IP açık mı?";
         }
-        return errors;
+        return "Bağlantı hatası: " + ex.Message;
     }
 
-    /// <summary>Veritabanının AUTO_CLOSE, AUTO_SHRINK ve kurtarma modeli ayarlarını döndürür.</summary>
-    public async Task<(bool AutoClose, bool AutoShrink, string Recovery)> GetDbOptionsAsync(CancellationToken ct = default)
+    // ---------- dashboard ----------
+    public async Task<DashboardData> GetDashboardAsync(CancellationToken ct = default)
     {
-        // This runs the whole health query just to read three options.
-        var h = await GetHealthAsync(ct);
-        return (h.AutoClose, h.AutoShrink, h.RecoveryModel);
+        var d = new DashboardData();
+        // Day boundaries come from the local machine clock, not from the SQL Server clock.
+        var today = DateTime.Today;
+        using var c = await OpenAsync(ct);
+
+        // Tüm sayaçları tek komutta, ardışık sonuç kümeleri olarak toplar (tarihler yerel makineden).
+        string q = @"SET NOCOUNT ON;
+            SELECT COUNT(*), ISNULL(SUM(TotalAmount),0) FROM Tickets WHERE [Date] >= @d AND [Date] < @e;
+            SELECT COUNT(*), ISNULL(SUM(RemainingAmount),0) FROM Tickets WHERE IsClosed = 0;
+            SELECT ISNULL(SUM(TotalAmount),0) FROM Tickets WHERE [Date] >= @y AND [Date] < @d;
+            SELECT p.Name, SUM(p.Amount) FROM Payments p WHERE p.[Date] >= @d AND p.[Date] < @e GROUP BY p.Name ORDER BY SUM(p.Amount) DESC;
+            SELECT TOP 6 o.MenuItemName, SUM(o.Quantity), SUM(o.Price * o.Quantity)
+              FROM Orders o JOIN Tickets t ON t.Id = o.TicketId
+              WHERE t.[Date] >= @d AND t.[Date] < @e AND o.CalculatePrice = 1
+              GROUP BY o.MenuItemName ORDER BY SUM(o.Price * o.Quantity) DESC;
+            SELECT CAST([Date] AS date), SUM(TotalAmount) FROM Tickets WHERE [Date] >= @w AND [Date] < @e GROUP BY CAST([Date] AS date);
+            SELECT TOP 1 StartDate, EndDate FROM WorkPeriods ORDER BY Id DESC;";
+        using var cmd = new SqlCommand(q, c);
+        cmd.Parameters.AddWithValue("@d", today);
+        cmd.Parameters.AddWithValue("@e", today.AddDays(1));
+        cmd.Parameters.AddWithValue("@y", today.AddDays(-1));
+        // -6 gives seven days including today, matching the Last7 loop.
+        cmd.Parameters.AddWithValue("@w", today.AddDays(-6));
+        using var r = await cmd.ExecuteReaderAsync(ct);
+
+        if (await r.ReadAsync(ct)) { d.TodayTickets = r.GetInt32(0); d.TodayTotal = r.GetDecimal(1); }
+        // The result sets must be read in the order the SELECTs appear in the batch; adding,
+        // removing or reordering a query means moving the matching read block too.
+        await r.NextResultAsync(ct);
+        if (await r.ReadAsync(ct)) { d.OpenTickets = r.GetInt32(0); d.OpenAmount = r.GetDecimal(1); }
+        await r.NextResultAsync(ct);
+        if (await r.ReadAsync(ct)) d.YesterdayTotal = r.GetDecimal(0);
+        await r.NextResultAsync(ct);
+        while (await r.ReadAsync(ct)) d.TodayPayments.Add((r.IsDBNull(0) ? "?" : r.GetString(0), r.GetDecimal(1)));
+        await r.NextResultAsync(ct);
+        while (await r.ReadAsync(ct)) d.TodayTop.Add((r.IsDBNull(0) ? "?" : r.GetString(0), r.GetDecimal(1), r.GetDecimal(2)));
+        await r.NextResultAsync(ct);
+        var map = new Dictionary<DateTime, decimal>();
+        while (await r.ReadAsync(ct)) map[r.GetDateTime(0)] = r.GetDecimal(1);
+        // Builds exactly seven days, oldest first, ending today; days with no tickets get 0
+        // because the map only holds days present in the result. Keys match because CAST(... AS
+        // date) comes back as a midnight DateTime, the same form as DateTime.Today.AddDays.
+        for (int i = 6; i >= 0; i--) { var day = today.AddDays(-i); d.Last7.Add((day, map.GetValueOrDefault(day))); }
+        await r.NextResultAsync(ct);
+        if (await r.ReadAsync(ct))
+        {
+            var s = r.GetDateTime(0); var e = r.GetDateTime(1);
+            d.WorkPeriodStart = s;
+            // A work period counts as open when its end equals its start, so an empty WorkPeriods
+            // table leaves both WorkPeriodStart and WorkPeriodOpen at their defaults.
+            d.WorkPeriodOpen = s == e;
+        }
+        return d;
     }
 
-    /// <summary>İzin verilen veritabanı ayarlarından birini ALTER DATABASE ile değiştirir.</summary>
-    public async Task SetDbOptionAsync(string option, string value, CancellationToken ct = default)
+    // ---------- modüller (genel CRUD) ----------
+    private async Task<Dictionary<string, ColInfo>> ColumnsAsync(SqlConnection c, SqlTransaction? tx, string table, CancellationToken ct)
     {
-        // Option and value are written straight into the DDL, so only these pairs are accepted.
-        // The comparison is case-sensitive, so "off" is rejected.
-        string[] allowed = option switch { "AUTO_CLOSE" => new[] { "ON", "OFF" }, "AUTO_SHRINK" => new[] { "ON", "OFF" }, "RECOVERY" => new[] { "SIMPLE", "FULL" }, _ => throw new ArgumentException("Geçersiz ayar.") };
-        if (!allowed.Contains(value)) throw new ArgumentException("Geçersiz ayar.");
-        await using var c = await OpenAsync(ct);
-        // NO_WAIT makes the change fail at once if other sessions block it, instead of waiting.
-        await using var cmd = new SqlCommand($"ALTER DATABASE [{c.Database.Replace("]", "]]")}] SET {option} {value} WITH NO_WAIT", c);
-        await cmd.ExecuteNonQueryAsync(ct);
+        // Column metadata is cached per table name for the life of this instance, so schema
+        // changes made after the first lookup are not seen. The lock only guards the dictionary;
+        // two callers can both query and the last write wins with the same data.
+        lock (_cols) { if (_cols.TryGetValue(table, out var v)) return v; }
+        var dict = new Dictionary<string, ColInfo>(StringComparer.OrdinalIgnoreCase);
+        using var cmd = new SqlCommand(@"SELECT c.name, ty.name, c.is_nullable, c.is_identity, c.max_length
+            FROM sys.columns c JOIN sys.types ty ON ty.user_type_id = c.user_type_id
+            WHERE c.object_id = OBJECT_ID(@t)", c, tx);
+        // Lookup is always in the dbo schema.
+        cmd.Parameters.AddWithValue("@t", "dbo." + table);
+        using var r = await cmd.ExecuteReaderAsync(ct);
+        while (await r.ReadAsync(ct))
+            dict[r.GetString(0)] = new ColInfo(r.GetString(0), r.GetString(1).ToLowerInvariant(), r.GetBoolean(2), r.GetBoolean(3), r.GetInt16(4));
+        lock (_cols) _cols[table] = dict;
+        return dict;
+    }
+
+    /// <summary>Tabloda olmayan kolonları (tablo yoksa tabloyu) missing listesine ekler.</summary>
+    private async Task CheckColumnsAsync(SqlConnection c, List<string> missing, string table, IEnumerable<string> cols, CancellationToken ct)
+    {
+        var have = await ColumnsAsync(c, null, table, ct);
+        if (have.Count == 0) { missing.Add(table); return; }
+        foreach (var col in cols.Distinct(StringComparer.OrdinalIgnoreCase))
+            if (!have.ContainsKey(col)) missing.Add(table + "." + col);
+    }
+
+    // Bu tabloya (parent olarak) bağlanan alt tablolar: (childTable, kolon, silinince cascade mi)
+    private async Task<List<(string child, string col, bool cascade)>> ReferencesAsync(SqlConnection c, SqlTransaction? tx, string table, CancellationToken ct)
+    {
+        // Same caching rule as ColumnsAsync: foreign keys are read once per table per instance.
+        // delete_referential_action 1 is ON DELETE CASCADE; every other action is reported as
+        // false.
+        lock (_refs) { if (_refs.TryGetValue(table, out var v)) return v; }
+        var list = new List<(string, string, bool)>();
+        using var cmd = new SqlCommand(@"SELECT OBJECT_NAME(fk.parent_object_id), COL_NAME(fkc.parent_object_id, fkc.parent_column_id),
+                   CASE WHEN fk.delete_referential_action = 1 THEN 1 ELSE 0 END
+            FROM sys.foreign_keys fk JOIN sys.foreign_key_columns fkc ON fkc.constraint_object_id = fk.object_id
+            WHERE fk.referenced_object_id = OBJECT_ID(@t)", c, tx);
+        cmd.Parameters.AddWithValue("@t", "dbo." + table);
+        using var r = await cmd.ExecuteReaderAsync(ct);
+        while (await r.ReadAsync(ct)) list.Add((r.GetString(0), r.GetString(1), r.GetInt32(2) == 1));
+        lock (_refs) _refs[table] = list;
+        return list;
     }
 
     /// <summary>
-    /// CHECKPOINT sonrası günlük dosyasını `targetMb` boyutuna küçültür ve günlük dosyasının yeni boyutunu (MB) döndürür.
+    /// Keeps only the column name of each ORDER BY term, dropping ASC/DESC and square brackets. For
+    /// example "[SortOrder] DESC, Id" gives SortOrder and Id.
     /// </summary>
-    public async Task<decimal> ShrinkLogAsync(int targetMb = 64, CancellationToken ct = default)
+    private static IEnumerable<string> OrderColumns(string orderBy) =>
+        orderBy.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+               .Select(p => p.Split(' ', StringSplitOptions.RemoveEmptyEntries)[0].Trim('[', ']'));
+
+    // Modülün kullandığı kolonlar veritabanında yoksa açıklama döner, hepsi varsa null.
+    public async Task<string?> CheckModuleSchemaAsync(ModuleDef m, CancellationToken ct = default)
     {
-        await using var c = await OpenAsync(ct);
-        // Only the first log file is shrunk. A database with no log row fails here before anything
-        // is changed.
-        string lf = Convert.ToString(await Scalar(c, "SELECT TOP 1 name FROM sys.database_files WHERE type=1", ct)) ?? throw new InvalidOperationException("Günlük dosyası bulunamadı.");
-        // CHECKPOINT runs first so that, under SIMPLE recovery, the inactive part of the log can
-        // be cleared before the shrink. The target is in MB; 64 asks for a 64 MB log file.
-        await using (var cmd = new SqlCommand("CHECKPOINT; DBCC SHRINKFILE (@n, @t) WITH NO_INFOMSGS", c) { CommandTimeout = 1800 })
+        using var c = await OpenAsync(ct);
+        var missing = new List<string>();
+        // Every column the module reads or writes is checked, including default columns, sort
+        // columns, Id and the name column, so the screen is closed before any SQL can fail on a
+        // missing column. Virtual fields are skipped because they have no database column.
+        await CheckColumnsAsync(c, missing, m.Table,
+            m.Fields.Where(f => !f.Virtual).Select(f => f.Column)
+                .Concat(m.InsertDefaults.Keys).Concat(OrderColumns(m.OrderBy)).Append("Id").Append(m.NameColumn), ct);
+        foreach (var ch in m.Children)
         {
-            cmd.Parameters.AddWithValue("@n", lf);
-            cmd.Parameters.AddWithValue("@t", targetMb);
-            await cmd.ExecuteNonQueryAsync(ct);
+            var cols = ch.Fields.Select(f => f.Column)
+                .Concat(ch.InsertDefaults.Keys).Concat(OrderColumns(ch.OrderBy)).Append("Id").Append(ch.FkColumn);
+            if (ch.SortColumn != null) cols = cols.Append(ch.SortColumn);
+            await CheckColumnsAsync(c, missing, ch.Table, cols, ct);
         }
-        // This reads the size again because the shrink can stop above the target while active log
-        // is still in use. size is in 8 KB pages: 8192 pages × 8 / 1024 = 64.0 MB.
-        object? n = await Scalar(c, "SELECT CAST(size*8/1024.0 AS decimal(12,1)) FROM sys.database_files WHERE type=1", ct);
-        return Convert.ToDecimal(n ?? 0);
+        return missing.Count == 0 ? null : "Bu SambaPOS sürümünde beklenen alanlar yok: " + string.Join(", ", missing) + ". Yanlış yazmamak için bu ekran kapatıldı.";
     }
 
-    // =============================================================== İŞLEM TEMİZLEME
-
-    private static bool Included(string group, ClearOptions o) => group switch
+    public async Task<List<DefRow>> LoadDefRowsAsync(ModuleDef m, CancellationToken ct = default)
     {
-        "sales" => true,
-        "stock" => o.Stock,
-        "tasks" => o.Tasks,
-        _ => false
-    };
-
-    public static string FreeStateJson(string state)
-        => JsonSerializer.Serialize(new[] { new { S = state, SN = "Status" } }, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
-
-    // ==================================================== ÖN İZLEME / ÇALIŞTIRMA
-
-    private async Task<HashSet<string>> ExistingTablesAsync(SqlConnection c, SqlTransaction tx, CancellationToken ct)
-    {
-        var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        await using var cmd = new SqlCommand("SELECT name FROM sys.tables", c, tx);
-        await using var r = await cmd.ExecuteReaderAsync(ct);
-        while (await r.ReadAsync(ct)) set.Add(r.GetString(0));
-        return set;
+        // The name column is placed first, and duplicates are removed case-insensitively, so
+        // listing it again as a field does not select it twice.
+        var cols = m.Fields.Where(f => !f.Virtual).Select(f => f.Column).Prepend(m.NameColumn)
+                    .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        // Where and OrderBy are added as raw SQL text from the module definition, while table and
+        // column names are wrapped in square brackets.
+        string sql = $"SELECT [Id], {string.Join(", ", cols.Select(x => "[" + x + "]"))} FROM [{m.Table}]"
+                   + (m.Where == null ? "" : " WHERE " + m.Where) + " ORDER BY " + m.OrderBy;
+        using var c = await OpenAsync(ct);
+        return await ReadRowsAsync(c, null, sql, cols, ct);
     }
 }
