@@ -1,9 +1,7 @@
 namespace EvvoBex.Yonetim.Core;
 
 /// <summary>
-/// Ürün görünüm özelliği (T_GENERAL ILike*/IsLook*/IsFocus*) — POS404'te Olympos buton kurallarının
-/// tek geçmeli yansıması: Renk #RRGGBB, HasButton ValueYok=0/ValueHaveness=1/ValueCentered=2 (⇒ Image),
-/// özel buton (IsLook) varsa CategoryItemColor, yoksa IsFocus'ta sarı odak. Jel yan paneli için Color ve
-/// ImagePath yeterli; aynı kural her merci gönderici (cihaz) tarafına da uygular.
+/// Ürün buton görünümü: ilk ekran menüsü butonunun rengi (ButtonColor, #RRGGBB) ve görseli (ImagePath),
+/// ürünün menüde butonu olup olmadığı (HasButton) ve kategorinin buton rengi (MenuItemButtonColor).
 /// </summary>
 public sealed record ItemLook(string Color, string? ImagePath, bool HasButton, string? CategoryItemColor);

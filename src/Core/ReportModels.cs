@@ -6,7 +6,7 @@ public sealed record RepRow(string Name, decimal Qty, decimal Amount, string Ext
 /// <summary>Hediye ikramları / iptaller satır detayı.</summary>
 public sealed record RepLine(DateTime Time, string TicketNo, string Product, decimal Qty, decimal Amount, string User, string State);
 
-/// <summary>Olympos DTO_SalesManagementReport — POS404'ün 12 sekmesini besler.</summary>
+/// <summary>Satış raporu; Raporlar ekranının sekmelerini besler.</summary>
 public sealed class SalesReport
 {
     public DateTime From { get; set; }
@@ -17,7 +17,7 @@ public sealed class SalesReport
     public decimal Gross { get; set; }
     public decimal GiftAmount { get; set; }
     public decimal GiftQty { get; set; }
-    /// <summary>POS404 İptaller — T_SALE_RETURN(1) + dolaylı iptal fiş toplamları (ApplySaleReturns).</summary>
+    /// <summary>İptaller — CalculatePrice=0 ve DecreaseInventory=0 olan siparişler.</summary>
     public decimal VoidAmount { get; set; }
     public decimal VoidQty { get; set; }
     public int OpenTickets { get; set; }

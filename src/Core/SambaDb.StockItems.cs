@@ -16,7 +16,7 @@ public sealed partial class SambaDb
         await cmd.ExecuteNonQueryAsync(ct);
     }
 
-    /// <summary>Son alma dnemini okur.</summary>
+    /// <summary>Son çalışma dönemini okur.</summary>
     public async Task<(DateTime Start, DateTime End, bool IsOpen)?> GetLastWorkPeriodCutoffAsync(CancellationToken ct = default)
     {
         await using var c = await OpenAsync(ct);
@@ -33,7 +33,7 @@ public sealed partial class SambaDb
             : (start, end, false);
     }
 
-    /// <summary>Stok listesi, en son ilem fiyatyla.</summary>
+    /// <summary>Stok listesi, en son işlem fiyatıyla.</summary>
     public async Task<List<StockItem>> GetStockItemsAsync(CancellationToken ct = default)
     {
         // Unit cost is TotalPrice / (Quantity * Multiplier) from the latest transaction, with ties

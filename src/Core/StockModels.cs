@@ -16,7 +16,7 @@ public sealed class StockItem
     public string Barcode { get; init; } = "";
     public decimal DefaultCost { get; init; }
     public int RecipeCount { get; init; }
-    /// <summary>Son alış birim fiyatı (CN_TRANSACTION_ITEM, CN_TRANSACTION_TYPE.Value=2) — POS404 LastUnitPrice.</summary>
+    /// <summary>Son alış birim fiyatı (son InventoryTransactions satırı: TotalPrice / (Quantity × Multiplier)).</summary>
     public decimal? LastUnitPrice { get; init; }
     /// <summary>Grid "Miktar" sütunu (" Koli = 12 Adet" biçimi).</summary>
     public string UnitText =>
@@ -51,7 +51,7 @@ public sealed class NoRecipeItem
     public string Display => Portion is "" or "Normal" ? Product : $"{Product} ({Portion})";
 }
 
-/// <summary>Alış tipi (CN_DOCUMENT_TYPE + kaydetme için gereken ID'ler).</summary>
+/// <summary>Alış tipi (InventoryTransactionDocumentTypes + kaydetme için gereken ID'ler).</summary>
 public sealed class PurchaseType
 {
     public int DocumentTypeId { get; init; }
