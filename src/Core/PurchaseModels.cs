@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
-
 namespace EvvoBex.Yonetim.Core;
 
 /// <summary>Stoğa bağlı kalemler: stok kalemleri ve reçeteler.</summary>

@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
-
 namespace EvvoBex.Yonetim.Core;
 
 public sealed class TicketRow
