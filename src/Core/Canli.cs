@@ -239,7 +239,7 @@ public static class PcInfo
     private static string PosNote(string name) => name switch
     {
         "Samba.Presentation" => "SambaPOS kasa programı",
-        var n when name.StartsWith("Samba.MessagingServer") => "SambaPOS Mesaj Sunucusu (kasaları birbirine bağlar)",
+        _ when name.StartsWith("Samba.MessagingServer") => "SambaPOS Mesaj Sunucusu (kasaları birbirine bağlar)",
         "EvvoBex Yonetim Merkezi" => "bu program",
         "EvvoBex.DevStudio.Agent" => "DevStudio bağlantı servisi (kullanmıyorsanız kapatılabilir)",
         _ => ""

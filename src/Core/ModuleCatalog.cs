@@ -987,11 +987,11 @@ public static class ModuleCatalog
                 if (isAdminNow) return null;
                 // The same query as the delete check. It asks whether the stored user is the only
                 // admin, which would leave no admin once this non-admin role is saved.
-                var stillAdmin = Convert.ToInt32(await SambaDb.HookScalarAsync(ctx,
+                var isLastAdmin = Convert.ToInt32(await SambaDb.HookScalarAsync(ctx,
                     "SELECT CASE WHEN EXISTS (SELECT 1 FROM Users u JOIN UserRoles r ON r.Id=u.UserRole_Id WHERE u.Id=@id AND r.IsAdmin=1)\r\n" +
                     "                       AND NOT EXISTS (SELECT 1 FROM Users u JOIN UserRoles r ON r.Id=u.UserRole_Id WHERE u.Id<>@id AND r.IsAdmin=1) THEN 1 ELSE 0 END",
                     ("@id", ctx.Id)) ?? 0) == 1;
-                return stillAdmin
+                return isLastAdmin
                     ? "Bu, sistemdeki son yönetici kullanıcı. Önce başka bir kullanıcıya yönetici rolü verin."
                     : null;
             },

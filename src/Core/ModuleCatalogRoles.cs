@@ -4,13 +4,13 @@ namespace EvvoBex.Yonetim.Core;
 
 /// <summary>
 /// Roller ve Yetkiler modülü. Permissions tablosunda (Name, Value, UserRoleId) Value=0 izin verir,
-/// 0 dışındaki değer yasaklar. Katalogdaki yetkilerin çoğu kayıt yoksa izinli sayılır; Sambapos5
+/// 0 dışındaki değer yasaklar. Katalogdaki yetkilerin çoğu kayıt yoksa izinli sayılır; DeniedByDefault
 /// işaretli olanlar yalnız açık bir Value=0 kaydıyla izinlidir.
 /// </summary>
 public static class ModuleCatalogRoles
 {
     /// <summary>(Yetki adı, bölüm başlığı, Türkçe açıklama, kayıt yoksa yasak sayılır mı)</summary>
-    public static readonly (string Perm, string Group, string Title, bool Sambapos5)[] Catalog =
+    public static readonly (string Perm, string Group, string Title, bool DeniedByDefault)[] Catalog =
     {
         // — Ekran / menü erişimi —
         ("OpenNavigation",      "EKRAN YETKİLERİ",       "Ana menüye (navigasyon) girebilir",                    false),
@@ -79,34 +79,31 @@ public static class ModuleCatalogRoles
             // A new role has no existing admin users, so the last-admin check below only matters
             // when editing.
             if (ctx.IsNew) return null;
-            var isAdminValue = ctx.Values.GetValueOrDefault("IsAdmin");
             // A missing IsAdmin value counts as false, so the last-admin check runs rather than
             // being skipped.
-            if (Convert.ToBoolean(isAdminValue ?? false)) return null;
+            if (Convert.ToBoolean(ctx.Values.GetValueOrDefault("IsAdmin") ?? false)) return null;
             // Yöneticilik kaldırılırken: bu rol kullanıcısı olan tek yönetici rolüyse kaydetmeyi reddet.
-            var stillAdmin = Convert.ToInt32(await SambaDb.HookScalarAsync(ctx,
+            var isLastAdminRole = Convert.ToInt32(await SambaDb.HookScalarAsync(ctx,
                 @"SELECT CASE WHEN EXISTS (SELECT 1 FROM UserRoles WHERE Id=@id AND IsAdmin=1)
                        AND EXISTS (SELECT 1 FROM Users WHERE UserRole_Id=@id)
                        AND NOT EXISTS (SELECT 1 FROM Users u JOIN UserRoles r ON r.Id=u.UserRole_Id WHERE r.IsAdmin=1 AND r.Id<>@id) THEN 1 ELSE 0 END",
                 ("@id", ctx.Id)) ?? 0);
             // Rejects only when this role is admin now, has users, and no other admin role has any
             // users; an admin role with no users does not count as a fallback.
-            return stillAdmin == 1
+            return isLastAdminRole == 1
                 ? "Bu rol, yönetici kullanıcıların tek rolü. Yöneticiliği kaldırmadan önce başka bir yönetici rolü ve kullanıcısı olmalı."
                 : null;
         },
         AfterSave = async ctx =>
         {
             // Katalogdaki her yetki açıkça yazılır; formda değer yoksa yetkinin varsayılanı kullanılır.
-            var cat = Catalog;
-            for (var i = 0; i < cat.Length; i++)
+            // Group and title are ignored here; only the name and the DeniedByDefault flag decide
+            // what is written.
+            foreach (var (perm, _, _, deniedByDefault) in Catalog)
             {
-                // Group and title are ignored here; only the name and the Sambapos5 flag decide
-                // what is written.
-                var (perm, _, _, sambapos5) = cat[i];
                 // A missing form value falls back to the catalog default: allowed for ordinary
-                // permissions, denied for Sambapos5 ones, the same as the field's Default.
-                var allowed = Convert.ToBoolean(ctx.Values.GetValueOrDefault(FieldKey(perm)) ?? !sambapos5);
+                // permissions, denied for DeniedByDefault ones, the same as the field's Default.
+                var allowed = Convert.ToBoolean(ctx.Values.GetValueOrDefault(FieldKey(perm)) ?? !deniedByDefault);
                 await SetPermission(ctx, perm, allowed);
             }
             // Her departman için UseDepartment_<Id> kaydı yoksa izinli (Value=0) olarak eklenir;
@@ -178,15 +175,15 @@ public static class ModuleCatalogRoles
             },
         };
 
-        // Yetkiler bölüm bölüm; işaretli kutu "izin ver" demektir. Sambapos5 yetkileri yalnız Value=0
+        // Yetkiler bölüm bölüm; işaretli kutu "izin ver" demektir. DeniedByDefault yetkileri yalnız Value=0
         // kaydı varsa işaretli yüklenir, diğerleri Value<>0 kaydı yoksa işaretli yüklenir.
         string? lastGroup = null;
-        foreach (var (perm, group, title, sambapos5) in Catalog)
+        foreach (var (perm, group, title, deniedByDefault) in Catalog)
         {
-            // The two queries mirror the catalog defaults. A Sambapos5 permission with no row
+            // The two queries mirror the catalog defaults. A DeniedByDefault permission with no row
             // loads unchecked, while an ordinary one with no row loads checked. For example, no
             // CanRefund row loads as 0 and no MergeTickets row loads as 1.
-            string load = sambapos5
+            string load = deniedByDefault
                 ? $"SELECT CASE WHEN EXISTS (SELECT 1 FROM Permissions WHERE UserRoleId=@id AND Name='{perm}' AND Value=0) THEN 1 ELSE 0 END"
                 : $"SELECT CASE WHEN EXISTS (SELECT 1 FROM Permissions WHERE UserRoleId=@id AND Name='{perm}' AND Value<>0) THEN 0 ELSE 1 END";
             // Virtual fields are not stored in UserRoles columns; AfterSave reads them from Values
@@ -197,7 +194,7 @@ public static class ModuleCatalogRoles
                 Label = title,
                 Kind = FieldKind.Bool,
                 Virtual = true,
-                Default = !sambapos5,
+                Default = !deniedByDefault,
                 Section = group != lastGroup ? group : null,
                 LoadSql = load,
             });

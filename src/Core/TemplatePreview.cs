@@ -186,11 +186,11 @@ public static class TemplatePreview
                     if (name.StartsWith("ORDERS", StringComparison.OrdinalIgnoreCase))
                     {
                         foreach (var o in Orders)
-                            Act(body, tok2 => OrderToken(tok2, o));
+                            ExpandBody(body, t => OrderToken(t, o));
                     }
                     else if (name.Equals("DISCOUNTS", StringComparison.OrdinalIgnoreCase))
                     {
-                        Act(body, t => t.Trim().ToUpperInvariant() switch
+                        ExpandBody(body, t => t.Trim().ToUpperInvariant() switch
                         {
                             "CALCULATION NAME" or "NAME" => "İskonto %5",
                             "CALCULATION AMOUNT" or "CALCULATION TOTAL" or "AMOUNT" => M(-Discount),
@@ -199,7 +199,7 @@ public static class TemplatePreview
                     }
                     else if (name.Equals("PAYMENTS", StringComparison.OrdinalIgnoreCase))
                     {
-                        Act(body, t => t.Trim().ToUpperInvariant() switch
+                        ExpandBody(body, t => t.Trim().ToUpperInvariant() switch
                         {
                             "PAYMENT NAME" or "NAME" => "Nakit",
                             "PAYMENT AMOUNT" or "AMOUNT" or "TENDERED AMOUNT" => M(Total),
@@ -228,7 +228,7 @@ public static class TemplatePreview
         }
         return outLines;
 
-        void Act(List<string> body, Func<string, string?> resolve)
+        void ExpandBody(List<string> body, Func<string, string?> resolve)
         {
             foreach (var raw in body)
             {
@@ -325,7 +325,7 @@ public static class TemplatePreview
         var head = parts[0];
         // All parts after the first are right-aligned as one block: "A|B|C" at a width of 10 gives
         // "A" followed by five spaces and "B C".
-        var rest = string.Join(" ", parts.Skip(1).Select(p => p));
+        var rest = string.Join(" ", parts.Skip(1));
         var gap = width - head.Length - rest.Length;
         return gap < 1 ? head + " " + rest : head + new string(' ', gap) + rest;
     }
@@ -350,7 +350,7 @@ public static class TemplatePreview
             }
             var tag = m.Groups[1].Value.ToUpperInvariant();
             var body = System.Net.WebUtility.HtmlEncode(m.Groups[3].Value);
-            var style = tag switch
+            var html = tag switch
             {
                 "T" => "<div style='text-align:center;font-weight:bold;font-size:18px'>" + body + "</div>",
                 "C" => "<div style='text-align:center'>" + body + "</div>",
@@ -363,7 +363,7 @@ public static class TemplatePreview
                 "DB" => "</b>",
                 _ => "<div>" + body + "</div>"
             };
-            sb.Append(style);
+            sb.Append(html);
         }
         sb.Append("</body></html>");
         return sb.ToString();

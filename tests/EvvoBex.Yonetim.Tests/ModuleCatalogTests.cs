@@ -56,14 +56,14 @@ public sealed class ModuleCatalogTests
         var fields = ModuleCatalog.Find("rol")!.Fields.ToDictionary(f => f.Column);
 
         Assert.NotEmpty(ModuleCatalogRoles.Catalog);
-        foreach (var (perm, _, title, sambapos5) in ModuleCatalogRoles.Catalog)
+        foreach (var (perm, _, title, deniedByDefault) in ModuleCatalogRoles.Catalog)
         {
             var f = fields["_perm_" + perm];
             Assert.True(f.Virtual && f.Kind == FieldKind.Bool, perm);
-            Assert.Equal((title, (object)!sambapos5), (f.Label, f.Default!));
+            Assert.Equal((title, (object)!deniedByDefault), (f.Label, f.Default!));
             Assert.Contains($"Name='{perm}'", f.LoadSql);
             // A missing row loads as the default: allowed for ordinary permissions, denied for the version-5 ones.
-            Assert.EndsWith(sambapos5 ? "THEN 1 ELSE 0 END" : "THEN 0 ELSE 1 END", f.LoadSql);
+            Assert.EndsWith(deniedByDefault ? "THEN 1 ELSE 0 END" : "THEN 0 ELSE 1 END", f.LoadSql);
         }
     }
 
