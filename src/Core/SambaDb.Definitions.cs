@@ -346,11 +346,11 @@ public sealed partial class SambaDb
             return;
         }
         // Liste: dokunulmayanlar KALIR, fazlalıklar silinir, yenileri eklenir, değişenler güncellenir
-        var db = await DSnap(c, tx, ch.Table, $"[{ch.FkColumn}]=@p", ct, ("@p", parentId));
+        var existingRows = await DSnap(c, tx, ch.Table, $"[{ch.FkColumn}]=@p", ct, ("@p", parentId));
         var keep = edits.Where(e => e.Id > 0)
             .Select(e => e.Id)
             .ToHashSet();
-        var removed = db
+        var removed = existingRows
             .Where(s => !keep.Contains(s.Id))
             .Select(s => s.Id)
             .ToList();

@@ -19,10 +19,10 @@ public sealed partial class SambaDb
         await using var rd = await cmd.ExecuteReaderAsync(ct);
         while (await rd.ReadAsync(ct))
         {
-            var r = new DefRow { Id = rd.GetInt32(0) };
+            var row = new DefRow { Id = rd.GetInt32(0) };
             for (int i = 0; i < cols.Count; i++)
-                r.Values[cols[i]] = rd.IsDBNull(i + 1) ? null : rd.GetValue(i + 1);
-            list.Add(r);
+                row.Values[cols[i]] = rd.IsDBNull(i + 1) ? null : rd.GetValue(i + 1);
+            list.Add(row);
         }
         return list;
     }
@@ -58,7 +58,7 @@ public sealed partial class SambaDb
                     var dup = await DScalar(c, tx,
                         $"SELECT COUNT(*) FROM [{m.Table}] WHERE [{f.Column}]=@v AND Id<>@id"
                         + (m.Where != null ? $" AND ({m.Where})" : ""), ct,
-                        ("@v", v is string vs2 ? vs2.Trim() : v), ("@id", id ?? 0));
+                        ("@v", v is string text ? text.Trim() : v), ("@id", id ?? 0));
                     if (Convert.ToInt32(dup ?? 0) > 0)
                         throw new InvalidOperationException($"'{f.Label}' değeri \"{v}\" başka bir kayıtta kullanılıyor.");
                 }

@@ -251,26 +251,26 @@ public sealed partial class SambaDb
         // void or return. Only CalculatePrice=1 orders go into Gross and the per-product, group,
         // user and hourly lists.
         if (await r.ReadAsync(ct)) { rep.Gross = D(r, 0); rep.GiftAmount = D(r, 1); rep.GiftQty = D(r, 2); rep.VoidAmount = D(r, 3); rep.VoidQty = D(r, 4); }
-        async Task one(List<RepRow> list, Func<SqlDataReader, string>? key = null)
+        async Task ReadNextListAsync(List<RepRow> list, Func<SqlDataReader, string>? key = null)
         {
             await r.NextResultAsync(ct);
             while (await r.ReadAsync(ct)) list.Add(new RepRow(key?.Invoke(r) ?? r.GetString(0), D(r, 1), D(r, 2), ""));
         }
         // The order of these calls must match the order of the SELECTs in the batch. Each call
         // advances to the next result set, so reordering either side fills the wrong lists.
-        await one(rep.Calculations); await one(rep.Payments); await one(rep.Products); await one(rep.Groups); await one(rep.Users); await one(rep.TicketTypes);
+        await ReadNextListAsync(rep.Calculations); await ReadNextListAsync(rep.Payments); await ReadNextListAsync(rep.Products); await ReadNextListAsync(rep.Groups); await ReadNextListAsync(rep.Users); await ReadNextListAsync(rep.TicketTypes);
         await r.NextResultAsync(ct);
-        var hours = new Dictionary<int, (decimal A, decimal B)>();
+        var hours = new Dictionary<int, (decimal Qty, decimal Amount)>();
         while (await r.ReadAsync(ct)) hours[r.GetInt32(0)] = (D(r, 1), D(r, 2));
         // The range runs from the earliest hour with sales to the latest, filling gaps with zero
         // rows. If sales fall only at hours 9 and 14, that gives six rows, 09:00 to 14:00, with 10
         // to 13 at zero.
         if (hours.Count > 0)
             for (int h = hours.Keys.Min(); h <= hours.Keys.Max(); h++)
-                rep.Hourly.Add(new RepRow($"{h:00}:00", hours.GetValueOrDefault(h).A, hours.GetValueOrDefault(h).B, ""));
+                rep.Hourly.Add(new RepRow($"{h:00}:00", hours.GetValueOrDefault(h).Qty, hours.GetValueOrDefault(h).Amount, ""));
         // Daily rows use their date as the key, formatted with the tr-TR culture, so a row reads
         // like "05.03" followed by the Turkish short day name.
-        await one(rep.Daily, rr => rr.GetDateTime(0).ToString("dd.MM ddd", System.Globalization.CultureInfo.GetCultureInfo("tr-TR")));
+        await ReadNextListAsync(rep.Daily, rr => rr.GetDateTime(0).ToString("dd.MM ddd", System.Globalization.CultureInfo.GetCultureInfo("tr-TR")));
         // İkram / iade satırları
         await r.NextResultAsync(ct);
         while (await r.ReadAsync(ct))

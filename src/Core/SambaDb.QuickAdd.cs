@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -32,19 +31,19 @@ public sealed partial class SambaDb
 
         // Negative prices are rejected before extras with blank names are dropped, so a
         // blank-named extra with a negative price still fails here.
-        if (q.Price < decimal.Zero || q.ExtraPortions.Any(((string, decimal) x) => x.Item2 < decimal.Zero))
+        if (q.Price < decimal.Zero || q.ExtraPortions.Any(x => x.Item2 < decimal.Zero))
         {
             throw new ArgumentException("Fiyat negatif olamaz.");
         }
 
         string portionName = string.IsNullOrWhiteSpace(q.PortionName) ? "Normal" : q.PortionName.Trim();
         List<(string, decimal)> extras = q.ExtraPortions
-            .Where(((string, decimal) x) => !string.IsNullOrWhiteSpace(x.Item1))
-            .Select(((string, decimal) x) => (x.Item1.Trim(), x.Item2))
+            .Where(x => !string.IsNullOrWhiteSpace(x.Item1))
+            .Select(x => (x.Item1.Trim(), x.Item2))
             .ToList();
         // The main portion is always first in this list. Portion ids are inserted in the same
         // order, so portionIds[0] is the main portion.
-        List<string> allPortionNames = new string[1] { portionName }.Concat(extras.Select(((string, decimal) x) => x.Item1)).ToList();
+        List<string> allPortionNames = new string[1] { portionName }.Concat(extras.Select(x => x.Item1)).ToList();
         // Duplicates are compared case-insensitively under the current culture, so "Büyük" and
         // "büyük" count as the same portion.
         if (allPortionNames.Distinct(StringComparer.CurrentCultureIgnoreCase).Count() != allPortionNames.Count)
@@ -56,14 +55,14 @@ public sealed partial class SambaDb
 
         // The name and barcode checks run before the transaction opens, so two concurrent adds of
         // the same name can both pass them.
-        if (Convert.ToInt32(await Scalar(connection, "SELECT COUNT(*) FROM MenuItems WHERE Name=@n", ct, ("@n", (object)name)) ?? (object)0) > 0)
+        if (Convert.ToInt32(await Scalar(connection, "SELECT COUNT(*) FROM MenuItems WHERE Name=@n", ct, ("@n", name)) ?? 0) > 0)
         {
             throw new InvalidOperationException("'" + name + "' adında bir ürün zaten var.");
         }
 
         // An empty barcode is stored as NULL and skips the uniqueness check, so many products may
         // have no barcode.
-        if (barcode.Length > 0 && Convert.ToInt32(await Scalar(connection, "SELECT COUNT(*) FROM MenuItems WHERE Barcode=@b", ct, ("@b", (object)barcode)) ?? (object)0) > 0)
+        if (barcode.Length > 0 && Convert.ToInt32(await Scalar(connection, "SELECT COUNT(*) FROM MenuItems WHERE Barcode=@b", ct, ("@b", barcode)) ?? 0) > 0)
         {
             throw new InvalidOperationException("'" + barcode + "' barkodu başka bir üründe kullanılıyor.");
         }
@@ -72,23 +71,23 @@ public sealed partial class SambaDb
         // gives 0, and the menu step below is skipped silently.
         int menuId = q.MenuId > 0
             ? q.MenuId
-            : Convert.ToInt32(await Scalar(connection, "SELECT TOP 1 Id FROM ScreenMenus ORDER BY Id", ct, Array.Empty<(string, object)>()) ?? (object)0);
+            : Convert.ToInt32(await Scalar(connection, "SELECT TOP 1 Id FROM ScreenMenus ORDER BY Id", ct) ?? 0);
 
-        await using SqlTransaction tx = (SqlTransaction)await ((DbConnection)connection).BeginTransactionAsync(ct);
+        await using SqlTransaction tx = (SqlTransaction)await connection.BeginTransactionAsync(ct);
         try
         {
             int menuItemId = Convert.ToInt32(await Scalar(connection, tx, "INSERT INTO MenuItems (Name, GroupCode, Barcode, ItemType) VALUES (@n, @g, @b, 0); SELECT CAST(SCOPE_IDENTITY() AS int);", ct,
-                ("@n", (object)name),
-                ("@g", (object)category),
+                ("@n", name),
+                ("@g", category),
                 ("@b", barcode.Length > 0 ? barcode : (object)DBNull.Value)));
             List<int> portionIds = new List<int>();
             // Every portion gets multiplier 1 and one price row with a NULL price tag.
             foreach ((string portion, decimal price) in new (string, decimal)[1] { (portionName, q.Price) }.Concat(extras))
             {
                 int portionId = Convert.ToInt32(await Scalar(connection, tx, "INSERT INTO MenuItemPortions (Name, MenuItemId, Multiplier) VALUES (@n, @m, 1); SELECT CAST(SCOPE_IDENTITY() AS int);", ct,
-                    ("@n", (object)portion),
-                    ("@m", (object)menuItemId)));
-                await ExecAsync(connection, tx, "INSERT INTO MenuItemPrices (MenuItemPortionId, PriceTag, Price) VALUES (@p, NULL, @v)", ("@p", (object)portionId), ("@v", (object)price), ct);
+                    ("@n", portion),
+                    ("@m", menuItemId)));
+                await ExecAsync(connection, tx, "INSERT INTO MenuItemPrices (MenuItemPortionId, PriceTag, Price) VALUES (@p, NULL, @v)", ("@p", portionId), ("@v", price), ct);
                 portionIds.Add(portionId);
             }
 
@@ -97,8 +96,8 @@ public sealed partial class SambaDb
             if (q.AddToMenu && menuId > 0)
             {
                 object existing = await Scalar(connection, tx, "SELECT TOP 1 Id FROM ScreenMenuCategories WHERE ScreenMenuId=@m AND Name=@n ORDER BY Id", ct,
-                    ("@m", (object)menuId),
-                    ("@n", (object)category));
+                    ("@m", menuId),
+                    ("@n", category));
                 // The "is int" pattern treats a null result, meaning no matching category, as
                 // absent and creates the category.
                 if (existing is int existingId)
@@ -115,7 +114,7 @@ public sealed partial class SambaDb
                 {
                     // This updates every ScreenMenuItems row for this menu item. The item is new,
                     // so only the row inserted just above matches.
-                    await ExecAsync(connection, tx, "UPDATE ScreenMenuItems SET ImagePath=@i WHERE MenuItemId=@m", ("@i", (object)q.ImagePath), ("@m", (object)menuItemId), ct);
+                    await ExecAsync(connection, tx, "UPDATE ScreenMenuItems SET ImagePath=@i WHERE MenuItemId=@m", ("@i", q.ImagePath), ("@m", menuItemId), ct);
                 }
             }
 
@@ -125,28 +124,28 @@ public sealed partial class SambaDb
                 string stockUnit = string.IsNullOrWhiteSpace(q.StockUnit) ? "Adet" : q.StockUnit.Trim();
                 // The first warehouse by SortOrder then Id is used. With no warehouses the name is
                 // null, and NULL is stored.
-                string? warehouse = await Scalar(connection, tx, "SELECT TOP 1 Name FROM Warehouses ORDER BY SortOrder, Id", ct, Array.Empty<(string, object)>()) as string;
+                string? warehouse = await Scalar(connection, tx, "SELECT TOP 1 Name FROM Warehouses ORDER BY SortOrder, Id", ct) as string;
                 inventoryItemId = Convert.ToInt32(await Scalar(connection, tx, "INSERT INTO InventoryItems (Barcode, GroupCode, WarehouseCode, BaseUnit, TransactionUnit, TransactionUnitMultiplier, Warehouse, DefaultBaseUnitCost, DefaultTransactionUnitCost, ForeignCurrencyId, CustomTags, Name)\n                      VALUES (@b, @g, NULL, @u, @u, 1, @w, 0, 0, 0, NULL, @n); SELECT CAST(SCOPE_IDENTITY() AS int);", ct,
                     ("@b", barcode.Length > 0 ? barcode : (object)DBNull.Value),
-                    ("@g", (object)category),
-                    ("@u", (object)stockUnit),
+                    ("@g", category),
+                    ("@u", stockUnit),
                     ("@w", (object)warehouse ?? DBNull.Value),
-                    ("@n", (object)name)));
+                    ("@n", name)));
                 // The recipe attaches only to the main portion, not to the extra portions.
                 int recipeId = Convert.ToInt32(await Scalar(connection, tx, "INSERT INTO Recipes (PortionId, FixedCost, GroupCode, Name) VALUES (@p, 0, @g, @n); SELECT CAST(SCOPE_IDENTITY() AS int);", ct,
-                    ("@p", (object)portionIds[0]),
-                    ("@g", (object)category),
-                    ("@n", (object)(name + " Reçetesi"))));
+                    ("@p", portionIds[0]),
+                    ("@g", category),
+                    ("@n", name + " Reçetesi")));
                 // The recipe gets a single line that uses one unit of the new stock item.
-                await ExecAsync(connection, tx, "INSERT INTO RecipeItems (RecipeId, OrderTag, Quantity, ItemType, InventoryItem_Id, MenuItemPortion_Id) VALUES (@r, NULL, 1, 0, @i, NULL)", ("@r", (object)recipeId), ("@i", (object)inventoryItemId.Value), ct);
+                await ExecAsync(connection, tx, "INSERT INTO RecipeItems (RecipeId, OrderTag, Quantity, ItemType, InventoryItem_Id, MenuItemPortion_Id) VALUES (@r, NULL, 1, 0, @i, NULL)", ("@r", recipeId), ("@i", inventoryItemId.Value), ct);
             }
 
-            await ((DbTransaction)tx).CommitAsync(ct);
+            await tx.CommitAsync(ct);
             return new QuickAddResult(menuItemId, inventoryItemId, screenMenuCategoryId, categoryCreated, portionIds);
         }
         catch
         {
-            await ((DbTransaction)tx).RollbackAsync(ct);
+            await tx.RollbackAsync(ct);
             throw;
         }
     }

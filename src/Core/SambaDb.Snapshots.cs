@@ -240,8 +240,8 @@ public sealed partial class SambaDb
         if (rows.Count == 0) return null;
         var changed = new List<string>();
         await using var c = await OpenAsync(ct);
-        using var cur = JsonDocument.Parse(e.UndoJson);
-        foreach (var row in cur.RootElement.EnumerateArray())
+        using var doc = JsonDocument.Parse(e.UndoJson);
+        foreach (var row in doc.RootElement.EnumerateArray())
         {
             var table = row.GetProperty("t").GetString()!;
             var id = row.GetProperty("id").GetInt32();

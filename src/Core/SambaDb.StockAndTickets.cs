@@ -98,7 +98,7 @@ public sealed partial class SambaDb
                 // The match is by exact name only, so two portions with the same display name
                 // share one stock card and each still gets its own recipe; a card reused here is
                 // not added to invIds, so the result lists only newly opened cards.
-                if (existingInv is int idE) { invId = idE; } // mevcut stok kartına bağla
+                if (existingInv is int existingId) { invId = existingId; } // mevcut stok kartına bağla
                 else
                 {
                     invId = Convert.ToInt32(await Scalar(c, tx,

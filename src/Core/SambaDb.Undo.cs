@@ -306,15 +306,15 @@ public sealed partial class SambaDb
                 }
                 case "purchaseAdded":
                 {
-                    var ps = JsonSerializer.Deserialize<PurchaseSaved>(entry.UndoData, Json);
+                    var purchase = JsonSerializer.Deserialize<PurchaseSaved>(entry.UndoData, Json);
                     // Once a business day covering the purchase date has been closed, that day's
                     // stock figures include this document, so only a correcting entry is allowed.
-                    if (await WorkPeriodEndedAfterAsync(conn, tx, ps.Date, ct))
+                    if (await WorkPeriodEndedAfterAsync(conn, tx, purchase.Date, ct))
                         throw new InvalidOperationException("Bu stok girişinden sonra gün sonu yapılmış; o günün stok hesabı bu belgeyi içeriyor. Geri almak yerine düzeltme girişi yapın.");
                     // Transaction lines go before their document because they reference it.
-                    await ExecAsync(conn, tx, "DELETE FROM InventoryTransactions WHERE InventoryTransactionDocumentId=@d", ("@d", ps.DocumentId), ct);
-                    await ExecAsync(conn, tx, "DELETE FROM InventoryTransactionDocuments WHERE Id=@d", ("@d", ps.DocumentId), ct);
-                    msg = $"Stok girişi belgesi ({ps.LineCount} satır) geri alındı.";
+                    await ExecAsync(conn, tx, "DELETE FROM InventoryTransactions WHERE InventoryTransactionDocumentId=@d", ("@d", purchase.DocumentId), ct);
+                    await ExecAsync(conn, tx, "DELETE FROM InventoryTransactionDocuments WHERE Id=@d", ("@d", purchase.DocumentId), ct);
+                    msg = $"Stok girişi belgesi ({purchase.LineCount} satır) geri alındı.";
                     break;
                 }
                 case "changeset":

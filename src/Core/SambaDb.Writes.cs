@@ -392,7 +392,7 @@ public sealed partial class SambaDb
         // selection) from an existing screen item. Items in the same category are preferred, then
         // the lowest SortOrder, then the lowest Id. Name, colour, image and tag columns are left
         // NULL. TOP 1 keeps it to a single row.
-        const string colRow =
+        const string insertFromTemplateSql =
             "INSERT INTO ScreenMenuItems (Name, Header, Appearance, ScreenMenuCategoryId, MenuItemId, SortOrder, AutoSelect, ButtonColor, Quantity, ImagePath, FontSize, SubMenuTag, ItemPortion, OrderTags, OrderStates, AutomationCommand, AutomationCommandValue, DisablePortionSelection, GroupTag)\n" +
             "            SELECT TOP 1 NULL, NULL, Appearance, @c, @id, @sort, AutoSelect, NULL, Quantity, NULL, FontSize, NULL, NULL, NULL, NULL, NULL, NULL, DisablePortionSelection, NULL\n" +
             "            FROM ScreenMenuItems\n" +
@@ -401,7 +401,7 @@ public sealed partial class SambaDb
         // Example: existing 10, 20, 30 gives 40. The null fallback to 10 applies only if the
         // scalar returns nothing.
         int sort = Convert.ToInt32(await Scalar(c, tx, "SELECT ISNULL(MAX(SortOrder),0)+10 FROM ScreenMenuItems WHERE ScreenMenuCategoryId=@c", ct, ("@c", categoryId)) ?? 10);
-        await using var cmd = new SqlCommand(colRow, c, tx);
+        await using var cmd = new SqlCommand(insertFromTemplateSql, c, tx);
         cmd.Parameters.AddWithValue("@c", categoryId); cmd.Parameters.AddWithValue("@id", itemId); cmd.Parameters.AddWithValue("@sort", sort);
         int inserted = await cmd.ExecuteNonQueryAsync(ct);
         // Zero rows inserted means ScreenMenuItems has no rows at all to copy from. In that case a
