@@ -2,7 +2,7 @@ using Microsoft.Data.SqlClient;
 
 namespace EvvoBex.Yonetim.Core;
 
-/// <summary>SambaPOS MSSQL (Samba.Persistance.Data.SqlEntities) bağlantısı.</summary>
+/// <summary>İşlem verilerini tek transaction içinde temizleme.</summary>
 public sealed partial class SambaDb
 {
     /// <summary>
@@ -60,7 +60,7 @@ public sealed partial class SambaDb
             if (o.EntityStates && !string.IsNullOrWhiteSpace(o.FreeState) && existing.Contains("EntityStateValues"))
             {
                 await using var cmd = new SqlCommand(
-                    "UPDATE EntityStateValues SET EntityStates = @j WHERE EntityStates LIKE '%\"SN\":\"Status\"%'", c, tx)
+                    "UPDATE EntityStateValues SET EntityStates = @j WHERE " + StatusRowFilter, c, tx)
                 { CommandTimeout = 300 };
                 cmd.Parameters.AddWithValue("@j", FreeStateJson(o.FreeState));
                 result.Add(("Masa durumu → \"" + o.FreeState + "\"", await cmd.ExecuteNonQueryAsync(ct)));

@@ -53,7 +53,7 @@ public sealed partial class SambaDb
 
             var usage = new Dictionary<string, int>(StringComparer.Ordinal);
             // The LIKE is only a prefilter. The parsed "SN" check below decides what is counted.
-            await using (var valuesCommand = new SqlCommand("SELECT EntityStates FROM EntityStateValues WHERE EntityStates LIKE '%\"SN\":\"Status\"%'", connection))
+            await using (var valuesCommand = new SqlCommand("SELECT EntityStates FROM EntityStateValues WHERE " + StatusRowFilter, connection))
             await using (var reader = await valuesCommand.ExecuteReaderAsync(ct))
             {
                 while (await reader.ReadAsync(ct))
@@ -91,7 +91,7 @@ public sealed partial class SambaDb
             if (o.EntityStates && !string.IsNullOrEmpty(o.FreeState ?? result.SuggestedFreeState))
             {
                 // These rows are counted as reset, not deleted, matching the label.
-                await using var statusCountCommand = new SqlCommand("SELECT COUNT_BIG(*) FROM EntityStateValues WHERE EntityStates LIKE '%\"SN\":\"Status\"%'", connection);
+                await using var statusCountCommand = new SqlCommand("SELECT COUNT_BIG(*) FROM EntityStateValues WHERE " + StatusRowFilter, connection);
                 string text = "Masa durumu → \"" + (o.FreeState ?? result.SuggestedFreeState) + "\" (silinmez, sıfırlanır)";
                 result.Items.Add((text, "EntityStateValues", Convert.ToInt64(await statusCountCommand.ExecuteScalarAsync(ct))));
             }

@@ -6,7 +6,7 @@ using Microsoft.Data.SqlClient;
 namespace EvvoBex.Yonetim.Core;
 
 /// <summary>
-/// Merkezin şubedeki Samba SQL Server veritabanına bağlanan tarafı.
+/// Geri alma öncesi çakışma notu ve işlem içi komut yardımcıları.
 /// </summary>
 public sealed partial class SambaDb
 {

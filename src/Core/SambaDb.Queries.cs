@@ -9,7 +9,7 @@ using Microsoft.Data.SqlClient;
 namespace EvvoBex.Yonetim.Core;
 
 /// <summary>
-/// SQL Server / Express channel.
+/// Bağlantı dizesiyle tek sorgular, etiketsiz fiyat güncellemesi ve kural olay adları.
 /// </summary>
 public sealed partial class SambaDb
 {

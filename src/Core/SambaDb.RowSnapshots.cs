@@ -8,7 +8,7 @@ using Microsoft.Data.SqlClient;
 namespace EvvoBex.Yonetim.Core;
 
 /// <summary>
-/// Samba (ERP) SQL Server client.
+/// Tablo satırlarının anlık görüntüsü (geri alma için).
 /// </summary>
 public sealed partial class SambaDb
 {

@@ -186,8 +186,7 @@ public sealed partial class SambaDb
         // The answer is cached per table name for the life of the process, so each table is
         // queried once.
         if (IdentityCache.TryGetValue(table, out var v)) return v;
-        const string q = "SELECT OBJECTPROPERTY(OBJECT_ID(@t), 'TableHasIdentity')";
-        var r = await Scalar(c, tx, q, ct, ("@t", table));
+        var r = await Scalar(c, tx, "SELECT OBJECTPROPERTY(OBJECT_ID(@t), 'TableHasIdentity')", ct, ("@t", table));
         // OBJECTPROPERTY yields NULL for an unknown table. That case counts as no identity.
         bool has = r != null && r != DBNull.Value && Convert.ToInt32(r) == 1;
         IdentityCache[table] = has;
@@ -287,7 +286,7 @@ public sealed partial class SambaDb
         catch (Exception ex) { await tx.RollbackAsync(ct); return ex.Message; }
     }
 
-    // --- DB'ye kalicilastirme (her biri tek transaction; menyu artik DB'de!) ---
+    // --- DB'ye yazma (her biri tek transaction) ---
     private static async Task ExecAsync(SqlConnection c, SqlTransaction? tx, string sql, params (string, object?)[] ps)
     {
         await using var cmd = new SqlCommand(sql, c, tx);

@@ -59,7 +59,7 @@ public sealed partial class SambaDb
                 Id = r.GetInt32(0), Name = r.GetString(1), GroupCode = r.GetString(2),
                 BaseUnit = r.GetString(3), TransactionUnit = r.GetString(4), Multiplier = r.GetInt32(5),
                 Barcode = r.GetString(6), DefaultCost = r.GetDecimal(7), RecipeCount = r.GetInt32(8),
-                LastUnitPrice = r.IsDBNull(9) ? (decimal?)null : Math.Round(r.GetDecimal(9), 4),
+                LastUnitPrice = r.IsDBNull(9) ? null : Math.Round(r.GetDecimal(9), 4),
             });
         return list;
     }

@@ -157,8 +157,7 @@ public sealed partial class SambaDb
         while (await r.ReadAsync(ct))
         {
             decimal old = r.GetDecimal(3);
-            decimal nv = BulkNewPrice(old, mode, value, roundTo);
-            list.Add(new BulkPriceRow { PriceId = r.GetInt32(0), Product = r.IsDBNull(1) ? "" : r.GetString(1), Portion = r.IsDBNull(2) ? "" : r.GetString(2), Old = old, New = nv });
+                        list.Add(new BulkPriceRow { PriceId = r.GetInt32(0), Product = r.IsDBNull(1) ? "" : r.GetString(1), Portion = r.IsDBNull(2) ? "" : r.GetString(2), Old = old, New = BulkNewPrice(old, mode, value, roundTo) });
         }
         return list;
     }
@@ -222,8 +221,7 @@ public sealed partial class SambaDb
         if (menu <= 0)
         {
             // MIN over an empty table gives NULL, which Scalar returns as null.
-            var mid = await Scalar(c, "SELECT MIN(ScreenMenuId) FROM ScreenMenuCategories", ct);
-            menu = Convert.ToInt32(mid ?? 1);
+            menu = Convert.ToInt32(await Scalar(c, "SELECT MIN(ScreenMenuId) FROM ScreenMenuCategories", ct) ?? 1);
         }
         await using var tx = (SqlTransaction)await c.BeginTransactionAsync(ct);
         try
@@ -263,8 +261,8 @@ public sealed partial class SambaDb
         cmd.Parameters.AddWithValue("@n", name);
         // Blank or whitespace-only group codes and barcodes are stored as NULL. Other values are
         // stored trimmed.
-        cmd.Parameters.AddWithValue("@g", string.IsNullOrWhiteSpace(groupCode) ? (object)DBNull.Value : groupCode!.Trim());
-        cmd.Parameters.AddWithValue("@b", string.IsNullOrWhiteSpace(barcode) ? (object)DBNull.Value : barcode!.Trim());
+        cmd.Parameters.AddWithValue("@g", string.IsNullOrWhiteSpace(groupCode) ? DBNull.Value : groupCode!.Trim());
+        cmd.Parameters.AddWithValue("@b", string.IsNullOrWhiteSpace(barcode) ? DBNull.Value : barcode!.Trim());
         cmd.Parameters.AddWithValue("@id", menuItemId);
         await cmd.ExecuteNonQueryAsync(ct);
     }
