@@ -38,7 +38,7 @@ public sealed partial class MainViewModel : ObservableObject, IHost
         return vm;
     }
 
-    // ---- Dashboard göstergeleri (yalnız okunur; DashboardView.xaml) ----
+    // ---- Dashboard göstergeleri (yalnız okunur; MainWindow.xaml, PanelOverview) ----
     public string TodayTotalText { get => _todayTotalText; set => SetProperty(ref _todayTotalText, value); }
     public string TodayTicketsText { get => _todayTicketsText; set => SetProperty(ref _todayTicketsText, value); }
     public string OpenText { get => _openText; set => SetProperty(ref _openText, value); }

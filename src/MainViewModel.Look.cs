@@ -62,7 +62,7 @@ public sealed partial class MainViewModel
         if (file == null || SelectedProduct == null) return;
         try
         {
-            LookImage = ImageStore.SaveResized(file, SelectedProduct!.Name, ImageStore.FolderOf(_cfg));
+            LookImage = ImageStore.SaveResized(file, SelectedProduct.Name, ImageStore.FolderOf(_cfg));
         }
         catch (System.Exception ex)
         {

@@ -497,8 +497,7 @@ namespace EvvoBex.Yonetim
             {
                 // A failure to count off-menu products is ignored, and OffMenuCount keeps its
                 // previous value.
-                var off = await _db.GetOffMenuProductsAsync();
-                OffMenuCount = off.Count;
+                OffMenuCount = (await _db.GetOffMenuProductsAsync()).Count;
             }
             catch { }
         }
@@ -815,10 +814,10 @@ namespace EvvoBex.Yonetim
             if (open.Count > 0)
             {
                 var detail = string.Join("\n", open.Take(8).Select(o => $"  • {o.Name} ({o.Count} sipariş)"));
-                var yes = MessageBox.Show(
+                var answer = MessageBox.Show(
                     $"Şu an AÇIK adisyonda olan ürün var:\n\n{detail}\n\nAçık adisyondaki ürün silinemez; SambaPOS o adisyonu hesaplarken hataya düşer.\n\nBunun yerine menüden kaldırılsın mı (pasife al)? Ürün POS'ta görünmez, açık adisyon etkilenmez; adisyon kapandıktan sonra isterseniz silebilirsiniz.",
                     "Ürün açık adisyonda", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-                if (yes == MessageBoxResult.Yes) await HideProductsAsync(ids, label);
+                if (answer == MessageBoxResult.Yes) await HideProductsAsync(ids, label);
                 return;
             }
             int sold = 0;

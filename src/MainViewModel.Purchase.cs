@@ -135,10 +135,9 @@ public sealed partial class MainViewModel
                 r.Item.Id, r.Item.Name, r.Quantity, r.Unit, r.Multiplier, r.Total)).ToList();
             // A missing warehouse is sent as id 0.
             var saved = await _db.SavePurchaseAsync(type, PurchaseWarehouse?.Id ?? 0, PurchaseName, PurchaseDesc, lines);
-            const string category = "Stok girişi";
-            // The result of the save is stored with the log entry as the "purchaseAdded" undo
+                        // The result of the save is stored with the log entry as the "purchaseAdded" undo
             // data.
-            AuditLog.Write(category,
+            AuditLog.Write("Stok girişi",
                 $"{type.Name} · {PurchaseName} · {PurchaseWarehouse?.Name} · "
                 + string.Join(", ", PurchaseRows.Select(r => $"{r.Item.Name} {r.QuantityText} {r.TotalText}")),
                 undoable: true, "purchaseAdded", saved);

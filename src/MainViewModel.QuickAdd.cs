@@ -278,7 +278,7 @@ public sealed partial class MainViewModel
             {
                 try
                 {
-                    imagePath = ImageStore.SaveResized(QaImageFile!, name, ImageStore.FolderOf(_cfg));
+                    imagePath = ImageStore.SaveResized(QaImageFile, name, ImageStore.FolderOf(_cfg));
                     imgNote = "resimli";
                 }
                 catch (Exception ex)
@@ -328,9 +328,7 @@ public sealed partial class MainViewModel
             // focus back to the barcode field.
             ok = true; // odak barkod alanına (sonraki okutma)
             await ReloadMenuAsync();
-            var savedName = name;
-            var cacheNote = await CacheNoteAsync();
-            Status = $"✓ \"{savedName}\" eklendi. {cacheNote}";
+            Status = $"✓ \"{name}\" eklendi. " + await CacheNoteAsync();
         }, "Ürün eklenemedi");
         return ok;
     }
@@ -355,9 +353,7 @@ public sealed partial class MainViewModel
                 Note = "fiyat güncellendi",
             });
             await ReloadMenuAsync();
-            var savedName = hit.Name;
-            var cacheNote = await CacheNoteAsync();
-            Status = $"✓ \"{savedName}\" fiyatı güncellendi: {Money(price)}. {cacheNote}";
+            Status = $"✓ \"{hit.Name}\" fiyatı güncellendi: {Money(price)}. " + await CacheNoteAsync();
             QaClear(keepCategory: true);
         }, "Fiyat güncellenemedi");
     }

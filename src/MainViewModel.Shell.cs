@@ -108,7 +108,7 @@ public sealed partial class MainViewModel : ObservableObject, Views.IHost
     private string _purchaseName = "", _purchaseDesc = "";
     private bool _workPeriodOpen = true;
 
-    // Hızlı Kasa Listesi
+    // Alış satırı girişi
     private string _plSearch = "", _plQty = "1", _plUnitPrice = "";
 
     // Hızlı Ürün Ekle

@@ -954,10 +954,10 @@ public partial class MainWindow : Window
         ApplyLayout();
 
         // Dar pencerede üst düğmelerde yalnız ikon kalır.
-        bool barroomy = w < 980;
-        UndoText.Visibility = barroomy ? Visibility.Collapsed : Visibility.Visible;
-        HelpText.Visibility = barroomy ? Visibility.Collapsed : Visibility.Visible;
-        RefreshText.Visibility = barroomy ? Visibility.Collapsed : Visibility.Visible;
+        bool iconsOnly = w < 980;
+        UndoText.Visibility = iconsOnly ? Visibility.Collapsed : Visibility.Visible;
+        HelpText.Visibility = iconsOnly ? Visibility.Collapsed : Visibility.Visible;
+        RefreshText.Visibility = iconsOnly ? Visibility.Collapsed : Visibility.Visible;
 
         // Gösterge kutuları gövde genişliğine göre 4, 2 ya da 1 sütun.
         double cw = ContentArea.ActualWidth > 0 ? ContentArea.ActualWidth : w - SideCol.Width.Value;

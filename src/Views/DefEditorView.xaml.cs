@@ -24,7 +24,7 @@ public partial class DefEditorView : UserControl
 
     private DefEditorViewModel? Vm => DataContext as DefEditorViewModel;
 
-    // ── Liste tablosu: def.yaml'dan dinamik sütunlar ───────────────────────────
+    // ── Liste tablosu: ModuleCatalog'dan dinamik sütunlar ───────────────────────────
     private void BuildListColumns()
     {
         ListGrid.Columns.Clear();
@@ -38,7 +38,7 @@ public partial class DefEditorView : UserControl
             {
                 Header = f.Label,
                 Binding = new System.Windows.Data.Binding("[" + f.Column + "]"),
-                Width = f.Column.Equals(Vm.Def!.NameColumn, StringComparison.OrdinalIgnoreCase) || f.ListWidth <= 0
+                Width = f.Column.Equals(Vm.Def.NameColumn, StringComparison.OrdinalIgnoreCase) || f.ListWidth <= 0
                     ? new DataGridLength(1, DataGridLengthUnitType.Star)
                     : new DataGridLength(f.ListWidth)
             };
@@ -96,7 +96,7 @@ public partial class DefEditorView : UserControl
     }
 
     // Karttaki alt-tabloyu (Bedenler/Fiyatlar) veri bağlama yerine Tag tabanlı bir
-    // DataGrid'e çeviren genel mekanizma: sütunlar def.yaml'dan gelir.
+    // DataGrid'e çeviren genel mekanizma: sütunlar ModuleCatalog'dan gelir.
     private void ChildGrid_Loaded(object sender, System.Windows.RoutedEventArgs e)
     {
         if (sender is not DataGrid g || g.DataContext is not ChildVM ch) return;
@@ -257,13 +257,10 @@ public partial class DefEditorView : UserControl
     /// <summary>Verilen kolonun karttaki editörünü (önce ana alanlar, sonra Gelişmiş) bulur.</summary>
     public System.Windows.FrameworkElement? FieldEditor(string column)
     {
-        // Only FieldsHost is searched in this loop. The advanced fields are searched afterwards,
-        // and only when the expander content is an ItemsControl.
-        foreach (var host in new[] { FieldsHost })
-        {
-            var found = FindFieldIn(host, column);
-            if (found != null) return found;
-        }
+        // FieldsHost is searched first. The advanced fields are searched afterwards, and only
+        // when the expander content is an ItemsControl.
+        var found = FindFieldIn(FieldsHost, column);
+        if (found != null) return found;
         return AdvExpander.Content is ItemsControl adv ? FindFieldIn(adv, column) : null;
     }
 

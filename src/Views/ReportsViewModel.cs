@@ -150,7 +150,6 @@ public sealed class ReportsViewModel : ObservableObject
             RangeText = _exactFrom is null
                 ? (from.Date == to.Date.AddDays(-1) ? from.ToString("dd MMMM yyyy dddd", TR) : $"{from:dd.MM.yyyy} – {to.AddDays(-1):dd.MM.yyyy}")
                 : $"İş günü: {from:dd.MM.yyyy HH:mm} – {(to > DateTime.Now ? "şu an (açık)" : to.ToString("dd.MM.yyyy HH:mm"))}";
-            RangeText = string.Format(TR, "{0}", RangeText);
             Kpis.Clear();
             Kpis.Add(new BarItem("Ciro", M(r.Total), 0, $"{r.Tickets} adisyon"));
             Kpis.Add(new BarItem("Ortalama adisyon", M(r.Average), 0, $"ürün satışı {M(r.Gross)}"));
