@@ -31,7 +31,7 @@ public sealed partial class SambaDb
 
         // Negative prices are rejected before extras with blank names are dropped, so a
         // blank-named extra with a negative price still fails here.
-        if (q.Price < decimal.Zero || q.ExtraPortions.Any(x => x.Item2 < decimal.Zero))
+        if (q.Price < 0 || q.ExtraPortions.Any(x => x.Item2 < 0))
         {
             throw new ArgumentException("Fiyat negatif olamaz.");
         }
@@ -43,7 +43,7 @@ public sealed partial class SambaDb
             .ToList();
         // The main portion is always first in this list. Portion ids are inserted in the same
         // order, so portionIds[0] is the main portion.
-        List<string> allPortionNames = new string[1] { portionName }.Concat(extras.Select(x => x.Item1)).ToList();
+        List<string> allPortionNames = new[] { portionName }.Concat(extras.Select(x => x.Item1)).ToList();
         // Duplicates are compared case-insensitively under the current culture, so "Büyük" and
         // "büyük" count as the same portion.
         if (allPortionNames.Distinct(StringComparer.CurrentCultureIgnoreCase).Count() != allPortionNames.Count)
@@ -82,7 +82,7 @@ public sealed partial class SambaDb
                 ("@b", barcode.Length > 0 ? barcode : (object)DBNull.Value)));
             List<int> portionIds = new List<int>();
             // Every portion gets multiplier 1 and one price row with a NULL price tag.
-            foreach ((string portion, decimal price) in new (string, decimal)[1] { (portionName, q.Price) }.Concat(extras))
+            foreach ((string portion, decimal price) in new[] { (portionName, q.Price) }.Concat(extras))
             {
                 int portionId = Convert.ToInt32(await Scalar(connection, tx, "INSERT INTO MenuItemPortions (Name, MenuItemId, Multiplier) VALUES (@n, @m, 1); SELECT CAST(SCOPE_IDENTITY() AS int);", ct,
                     ("@n", portion),
